@@ -10,6 +10,10 @@ namespace PelviLio
         public const Int64 Q_INVALID = 0;
         Int64 value = 0;
 
+        public QIL_ID()
+        {
+        }
+
         public QIL_ID(Int64 p)
         {
             this.value = p;

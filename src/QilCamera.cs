@@ -195,7 +195,7 @@ namespace PelviLio
                 int height=0;
                 int nBpp=0;
                 var eRet = QilDll.QIL_GetCameraFrameParam(m_cameraId, ref width, ref height, ref nBpp);
-                return eRet== QilDll.QIL_ERR.QERR_SUCCESS;
+                return eRet== QilDll.QIL_ERR.Q_ERR_SUCCESS;
 
             }
         }
@@ -754,13 +754,13 @@ namespace PelviLio
         {
             if (caliTool == null || caliTool.ToolId == 0)
                 return false;
-            return QilDll.QIL_ERR.QERR_SUCCESS == QilDll.QIL_CalibrateToolMountToCamera(caliTool.ToolId, m_cameraId);
+            return QilDll.QIL_ERR.Q_ERR_SUCCESS == QilDll.QIL_CalibrateToolMountToCamera(caliTool.ToolId, m_cameraId);
         }
         public bool UnMountCalibrateTool(QilCalibrateTool caliTool)
         {
             if (caliTool == null || caliTool.ToolId == 0)
                 return false;
-            return QilDll.QIL_ERR.QERR_SUCCESS == QilDll.QIL_CalibrateToolUnMountToCamera(caliTool.ToolId, m_cameraId);
+            return QilDll.QIL_ERR.Q_ERR_SUCCESS == QilDll.QIL_CalibrateToolUnMountToCamera(caliTool.ToolId, m_cameraId);
         }
     }
 

@@ -53,6 +53,11 @@ namespace PelviLio
             Q_ERR_NOFINDGRAPH = 10,				    //显示区域没有相应的图形数据
         }
 
+        public enum QIL_DIRECTION
+        {
+            QIL_DIR_MIN_X1_MAX_X2 = 0,
+        }
+
         public enum QIL_CURSOR
         {
             QIL_CURSOR_NULL = -1,		//null

@@ -1583,7 +1583,7 @@ namespace PelviLio
         {
             if (m_nImageLibraryType == 0)
             {
-                return (QilDll.QIL_ERR.ERR_qil_success == QilDll.QIL_SearchToolTrain(m_toolId));
+                return (QilDll.QIL_ERR.Q_ERR_SUCCESS == QilDll.QIL_SearchToolTrain(m_toolId));
             }
             else if (m_nImageLibraryType == 1)
             {

@@ -1,4 +1,3 @@
-using QIL_ID = System.UInt64;
 using System;
 namespace PelviLio
 {

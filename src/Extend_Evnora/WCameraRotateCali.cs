@@ -1,6 +1,6 @@
 using LorroviaTool;
 using LorroviaMath;
-using QilDll;
+using static PelviLio.QilDll;
 using System;
 using System.Linq;
 

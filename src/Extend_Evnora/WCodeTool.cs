@@ -283,7 +283,7 @@ namespace PelviLio.Extend_Evnora
             get
             {
                 QIL_ID ImageId = 0;
-                QilDll.QIL_GetImageCopy(m_SourceImage, out ImageId);
+                QilDll.QIL_GetImageCopy(m_SourceImage, ref ImageId);
                 return ImageId;
             }
             set
@@ -293,7 +293,7 @@ namespace PelviLio.Extend_Evnora
                 {
                     QilDll.QIL_FreeImage(m_SourceImage);
                 }
-                QilDll.QIL_GetImageCopy(value, out m_SourceImage);
+                QilDll.QIL_GetImageCopy(value, ref m_SourceImage);
             }
         }
         //类型

@@ -1,5 +1,5 @@
 using LorroviaTool;
-using QilDll;
+using static PelviLio.QilDll;
 using System;
 
 namespace PelviLio.Extend_Evnora

@@ -251,7 +251,7 @@ namespace PelviLio.Extend_Evnora
             int[] NodeType = new int[9];
             QIL_ID ContourID = new QIL_ID();
             int num = 0;
-            if (QilDll.QIL_ERR.QIL_NO_ERROR == QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, out num))
+            if (QilDll.QIL_ERR.Q_ERR_SUCCESS == QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, ref num))
             {
                 if (ContourID != (QIL_ID)0)
                 {//只拖动修改点
@@ -261,7 +261,7 @@ namespace PelviLio.Extend_Evnora
                         QIL_ID NewContour = new QIL_ID();
                         if (nDragNode == 0 || nDragNode == 1 || nDragNode == 3 || nDragNode == 5 || nDragNode == 7)
                         {
-                            QilDll.QIL_ContourGetCopy(ContourID, out NewContour);
+                            QilDll.QIL_ContourGetCopy(ContourID, ref NewContour);
                             double dx = ptDragTo.x - ptDragNode.x;
                             double dy = ptDragTo.y - ptDragNode.y;
 
@@ -346,7 +346,7 @@ namespace PelviLio.Extend_Evnora
 
             QilDll.QIL_POINTF ptCen_Part = new QilDll.QIL_POINTF();
             ptCen_Part = ptCen_Now;
-            if (QilDll.QIL_ERR.QIL_NO_ERROR != QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, out num)
+            if (QilDll.QIL_ERR.Q_ERR_SUCCESS != QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, ref num)
                 || ContourID == (QIL_ID)0 || 9 != num)
             {
                 ContourID = CreateShowTool(ptCen_Part, dRectWidth, dRectHeight, Color.Red, Color.LightGreen, m_WDS.SELECTSPACE, m_WDS.SELECTDIR);
@@ -399,7 +399,7 @@ namespace PelviLio.Extend_Evnora
         {
             #region 搜索区域标记
             QIL_ID ContourID = new QIL_ID();
-            QilDll.QIL_CreateContour(out ContourID, RectColor);
+            QilDll.QIL_CreateContour(ref ContourID, RectColor);
             QilDll.QIL_POINTF[] ptArray = new QilDll.QIL_POINTF[5];
             ptArray[0].x = ptCen.x - dWidth / 2;
             ptArray[0].y = ptCen.y - dHeight / 2;
@@ -474,8 +474,8 @@ namespace PelviLio.Extend_Evnora
             int[] NodeType = new int[9];
             QIL_ID ContourID = new QIL_ID();
             int num = 0;
-            QilDll.QIL_ERR TempS = QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, out num);
-            if (QilDll.QIL_ERR.QIL_NO_ERROR == TempS)
+            QilDll.QIL_ERR TempS = QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, ref num);
+            if (QilDll.QIL_ERR.Q_ERR_SUCCESS == TempS)
             {
                 if (ContourID != (QIL_ID)0)
                 {
@@ -491,7 +491,7 @@ namespace PelviLio.Extend_Evnora
 
             //读取选取区图像边缘点位置
             QIL_ID TempImage = new QIL_ID();
-            QilDll.QIL_GetSubImage(out TempImage, display_NowWork.Image, SelectRect);
+            QilDll.QIL_GetSubImage(ref TempImage, display_NowWork.Image, SelectRect);
             WDS.IMAGEDATA = TempImage;
 
             bool tempSurf = WDS.GetPointList();

@@ -5,7 +5,6 @@ using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using MILClassDLL;
 namespace PelviLio.Extend_Evnora
 {
     public class WImage

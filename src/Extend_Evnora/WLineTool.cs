@@ -157,7 +157,7 @@ namespace PelviLio.Extend_Evnora
             if (m_CurImageId != 0)
                 QilDll.QIL_FreeImage(m_CurImageId);
 
-            QilDll.QIL_GetImageCopy(imageInput, out m_CurImageId);
+            QilDll.QIL_GetImageCopy(imageInput, ref m_CurImageId);
             if (m_bOrderDirectX)
             {
                 m_dBaseLineLength = QilDll.QIL_GetImageWidth(m_CurImageId);
@@ -172,7 +172,7 @@ namespace PelviLio.Extend_Evnora
         {
             QIL_ID tempid = (QIL_ID)0;
             if (m_CurImageId != 0)
-                QilDll.QIL_GetImageCopy(m_CurImageId, out tempid);
+                QilDll.QIL_GetImageCopy(m_CurImageId, ref tempid);
             return tempid;
         }
 

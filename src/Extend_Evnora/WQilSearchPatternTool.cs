@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 using System.Drawing;
-using QilDll;
-using HikVision;
+using static PelviLio.QilDll;
 using PelviLio.MelnoRel;
 using LorroviaMath;
 using HikBase;
