@@ -1,0 +1,32 @@
+using System;
+using System.Reflection;
+using PelviLio;
+using Xunit;
+
+namespace PelviLio.Tests
+{
+    /// <summary>
+    /// Tests begin behind the licence check: QilDll.Open refuses here, so a test that needs a working
+    /// tool sets QilDll's private m_bEnable for its own run and resets it after (DESIGN.md, "Licence").
+    /// </summary>
+    public sealed class BehindLicence : IDisposable
+    {
+        private static readonly FieldInfo Enable = typeof(QilDll).GetField("m_bEnable", BindingFlags.NonPublic | BindingFlags.Static);
+
+        public BehindLicence()
+        {
+            Enable.SetValue(null, true);
+        }
+
+        public void Dispose()
+        {
+            Enable.SetValue(null, false);
+        }
+    }
+
+    // every test class that touches QilDll's static state runs in this one collection, one at a time
+    [CollectionDefinition("QIL", DisableParallelization = true)]
+    public class QilCollection
+    {
+    }
+}
