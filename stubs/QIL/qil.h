@@ -99,3 +99,16 @@ template <class T> bool qil_free(QID id)
 
 // Convenience: a new image handle holding a copy of img
 QID qil_new_image(const QilImage& img);
+
+// ---- links between the parts of the stand-in (each part in its own .cpp; weak where a part may be absent)
+// camera.cpp: mount a calibrate tool (0 = unmount) or a display (0 = unmount) on a camera
+bool qil_camera_set_cali(QID camera, QID tool) __attribute__((weak));
+bool qil_camera_set_display(QID camera, QID display) __attribute__((weak));
+// calibrate.cpp: correct an image in place with a calibrate tool (false when the tool is not calibrated)
+bool qil_cali_correct(QID tool, QilImage& img) __attribute__((weak));
+// display.cpp: hand the latest frame of a camera to a display mounted on it
+void qil_display_frame(QID display, const QilImage& img) __attribute__((weak));
+// search.cpp: every match of a synthetic model (QilPatternType Circle 0, Cross 1, Rectangle 2, with
+// p1..p4 as QilSearchPatternTool documents them) in roi of a grey image, best first, score 0-100
+int qil_find_geometric(const cv::Mat& grey, cv::Rect roi, int type, double p1, double p2, double p3, double p4,
+                       double minScore, int maxCount, std::vector<CQilSearchResult>& out) __attribute__((weak));
