@@ -1,0 +1,32 @@
+namespace HikBase
+{
+    /// <summary>
+    /// 海康算法封装的公共定义 (the code base's own wrapper over Hikvision algorithms, which are not here)
+    /// </summary>
+    public class HikBase
+    {
+        /// <summary>
+        /// 模板区域: 矩形(中心/左上角, 宽高), 圆(外径/内径), 十字(宽高, 横竖线宽)
+        /// </summary>
+        public struct ROI_Patten
+        {
+            public float m_fCenterX;
+            public float m_fCenterY;
+            public float m_fLeftX;
+            public float m_fLeftY;
+            public float m_fWidth;
+            public float m_fHeight;
+            public float m_fOuterRadius;
+            public float m_fInnerRadius;
+            public float m_fCrossWidth;
+            public float m_fCrossHeight;
+
+            public ROI_Patten(int nValue)
+            {
+                m_fCenterX = m_fCenterY = m_fLeftX = m_fLeftY = nValue;
+                m_fWidth = m_fHeight = m_fOuterRadius = m_fInnerRadius = nValue;
+                m_fCrossWidth = m_fCrossHeight = nValue;
+            }
+        }
+    }
+}
