@@ -26,9 +26,12 @@ namespace PelviLio
 
         public static implicit operator Int64(QIL_ID id)
         {
-            if (id == null)
+            if ((object)id == null)
                 return 0;
             return id.value;
         }
+
+        public static bool operator ==(QIL_ID a, QIL_ID b) { return (Int64)a == (Int64)b; }
+        public static bool operator !=(QIL_ID a, QIL_ID b) { return (Int64)a != (Int64)b; }
     }
 }
