@@ -253,8 +253,8 @@ QIL_API int QIL_SearchChessboardLine(QID imageid, QIL_RECT roi, int nMaxLineW, i
     cv::Mat g;
     grey.convertTo(g, CV_32F);
     cv::Mat gx, gy;
-    cv::Sobel(g, gx, CV_32F, 1, 0);
-    cv::Sobel(g, gy, CV_32F, 0, 1);
+    cv::Scharr(g, gx, CV_32F, 1, 0);
+    cv::Scharr(g, gy, CV_32F, 0, 1);
     int hw = nMaxLineW / 2, hh = nMaxLineH / 2;
     cv::Rect win2 = cv::Rect((int)std::lround(p.x) - hw, (int)std::lround(p.y) - hh, 2 * hw + 1, 2 * hh + 1) & cv::Rect(0, 0, g.cols, g.rows);
     double sc = 0, ss = 0;

@@ -180,7 +180,7 @@ namespace PelviLio.Tests
                 double ang = 0, score = 0;
                 Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_SearchChessboardLine(id, Roi(110, 75, 110, 90), 24, 24, ref cen, ref ang, ref score));
                 Assert.True(Dist(cen, 159.5, 119.5) < 0.8, cen.x + "," + cen.y);
-                Assert.InRange(ang, 9, 11);
+                Assert.InRange(ang, 9.5, 10.5);
                 Assert.InRange(score, 80, 100);
                 QilDll.QIL_FreeImage(id);
             }
