@@ -195,16 +195,16 @@ QIL_API int QIL_SearchGeometricObject(QID imageid, QIL_RECT roi, int nModeltype,
     if (!qil_find_geometric) return Q_ERR_INVALIDFUN;
     int maxCount = (nParam1 > 0 && nParam1 < nMaxCount) ? nParam1 : nMaxCount;
     std::vector<CQilSearchResult> found;
-    int n = qil_find_geometric(img->Grey(), r, nModeltype, dParam1, dParam2, dParam3, dParam4, dParam5, maxCount, found);
-    *nFindCount = n;
-    for (int i = 0; i < n && i < nMaxCount && i < (int)found.size(); ++i) pResults[i] = found[i];
-    return n > 0 ? Q_ERR_SUCCESS : Q_ERR_NOFINDGRAPH;
+    int rel = qil_find_geometric(img->Grey(), r, nModeltype, dParam1, dParam2, dParam3, dParam4, dParam5, maxCount, found);
+    *nFindCount = (int)found.size();
+    for (int i = 0; i < *nFindCount && i < nMaxCount; ++i) pResults[i] = found[i];
+    return rel;
 }
 
 // The crossing of a chessboard's lines nearest the ROI centre: the saddle point of the grey levels
 // (the strongest within a square's reach, nMaxLineW x nMaxLineH being the longest stretch of the
-// lines between two crossings), refined to sub-pixel; the lines' angle in degrees (-45, 45] from
-// the edges around it; and a 0-100 score, how well the square's quarter around the crossing
+// lines between two crossings), refined to sub-pixel; the lines' angle in degrees (-45, 45],
+// counter-clockwise on screen positive, from the edges around it; and a 0-100 score, how well the square's quarter around the crossing
 // matches an ideal chessboard crossing at that angle.
 QIL_API int QIL_SearchChessboardLine(QID imageid, QIL_RECT roi, int nMaxLineW, int nMaxLineH,
                                      QIL_POINTF* ptCen, double* fAng, double* dScore)
@@ -280,7 +280,7 @@ QIL_API int QIL_SearchChessboardLine(QID imageid, QIL_RECT roi, int nMaxLineW, i
         }
     double cov = sxt - sv * st / n, var = (svv - sv * sv / n) * (stt - st * st / n);
     double ncc = var > 0 ? std::fabs(cov) / std::sqrt(var) : 0;
-    double deg = ang * 180 / CV_PI;
+    double deg = -ang * 180 / CV_PI;   // counter-clockwise on screen positive, as the search tool's angles
     if (deg <= -45) deg += 90;
     ptCen->x = p.x;
     ptCen->y = p.y;

@@ -162,11 +162,39 @@ namespace PelviLio.Tests
         }
 
         [Fact]
+        public void SearchGeometricObject_FindsBothCrosses()
+        {
+            using (new BehindLicence())
+            {
+                // two crosses 40 x 40 with 8-pixel bars, centred at (80, 70) and (220, 140)
+                QIL_ID id = Draw(320, 220, g =>
+                {
+                    foreach (Point c in new[] { new Point(80, 70), new Point(220, 140) })
+                    {
+                        g.FillRectangle(Brushes.Black, c.X - 20, c.Y - 4, 40, 8);
+                        g.FillRectangle(Brushes.Black, c.X - 4, c.Y - 20, 8, 40);
+                    }
+                });
+                QilDll.CQilSearchResult[] res = new QilDll.CQilSearchResult[5];
+                int n = 0;
+                Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_SearchGeometricObject(id, Roi(10, 10, 300, 200), 1, 0, 40, 40, 8, 8, 60, res, ref n));
+                Assert.Equal(2, n);
+                foreach (Point c in new[] { new Point(80, 70), new Point(220, 140) })
+                    Assert.True(res.Take(n).Any(r => Math.Abs(r.fOriginX - c.X + 0.5) < 1.5 && Math.Abs(r.fOriginY - c.Y + 0.5) < 1.5 && r.fScore >= 60), "cross " + c);
+                // no more matches than the array holds
+                res = new QilDll.CQilSearchResult[1];
+                Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_SearchGeometricObject(id, Roi(10, 10, 300, 200), 1, 0, 40, 40, 8, 8, 60, res, ref n));
+                Assert.Equal(1, n);
+                QilDll.QIL_FreeImage(id);
+            }
+        }
+
+        [Fact]
         public void SearchChessboardLine_FindsCrossingNearestCentre()
         {
             using (new BehindLicence())
             {
-                // 24-pixel squares turned by 10 degrees, one crossing at (160, 120)
+                // 24-pixel squares turned 10 degrees clockwise on screen, one crossing at (160, 120)
                 QIL_ID id = Draw(320, 240, g =>
                 {
                     g.TranslateTransform(160, 120);
@@ -180,7 +208,7 @@ namespace PelviLio.Tests
                 double ang = 0, score = 0;
                 Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_SearchChessboardLine(id, Roi(110, 75, 110, 90), 24, 24, ref cen, ref ang, ref score));
                 Assert.True(Dist(cen, 159.5, 119.5) < 0.8, cen.x + "," + cen.y);
-                Assert.InRange(ang, 9.5, 10.5);
+                Assert.InRange(ang, -10.5, -9.5);
                 Assert.InRange(score, 80, 100);
                 QilDll.QIL_FreeImage(id);
             }
