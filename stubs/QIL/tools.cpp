@@ -414,42 +414,79 @@ static bool within(cv::Point2d d, cv::Point2d v, double tolDeg)
     return std::acos(c) * 180 / CV_PI <= tolDeg + 1e-9;
 }
 
-// join chain ends across gaps, nearest first
+// join chain ends across gaps, nearest first; ends are numbered 2*chain (first point) and 2*chain+1 (last)
 static void link_gaps(std::vector<EdgeChain>& ch, double gap, double tolDeg)
 {
-    for (;;)
+    int n = (int)ch.size();
+    auto endpt = [&](int e) -> const QIL_POINTF& { return e % 2 ? ch[e / 2].pts.back() : ch[e / 2].pts.front(); };
+    // the possible joins, found through a grid of gap-sized cells
+    double cell = std::max(gap, 1.0);
+    auto key = [&](double x, double y) { return std::make_pair((long)std::floor(x / cell), (long)std::floor(y / cell)); };
+    std::map<std::pair<long, long>, std::vector<int>> grid;
+    for (int e = 0; e < 2 * n; ++e)
+        if (!ch[e / 2].closed) grid[key(endpt(e).x, endpt(e).y)].push_back(e);
+    struct Join { double d; int a, b; };
+    std::vector<Join> joins;
+    for (int a = 0; a < 2 * n; ++a)
     {
-        int bi = -1, bj = -1, bei = 0, bej = 0;
-        double best = gap;
-        for (int i = 0; i < (int)ch.size(); ++i)
-        {
-            if (ch[i].closed) continue;
-            for (int j = i; j < (int)ch.size(); ++j)
+        if (ch[a / 2].closed) continue;
+        const QIL_POINTF& pa = endpt(a);
+        std::pair<long, long> k = key(pa.x, pa.y);
+        for (long gy = k.second - 1; gy <= k.second + 1; ++gy)
+            for (long gx = k.first - 1; gx <= k.first + 1; ++gx)
             {
-                if (ch[j].closed) continue;
-                for (int ei = 0; ei < 2; ++ei)
-                    for (int ej = 0; ej < 2; ++ej)
-                    {
-                        if (i == j && (ei != 1 || ej != 0 || ch[i].pts.size() < 3)) continue;
-                        const QIL_POINTF& a = ei ? ch[i].pts.back() : ch[i].pts.front();
-                        const QIL_POINTF& b = ej ? ch[j].pts.back() : ch[j].pts.front();
-                        cv::Point2d ab(b.x - a.x, b.y - a.y);
-                        double d = std::hypot(ab.x, ab.y);
-                        if (d > best || (bi >= 0 && d == best)) continue;
-                        if (!within(end_dir(ch[i].pts, ei), ab, tolDeg) || !within(end_dir(ch[j].pts, ej), -ab, tolDeg)) continue;
-                        best = d; bi = i; bj = j; bei = ei; bej = ej;
-                    }
+                auto it = grid.find(std::make_pair(gx, gy));
+                if (it == grid.end()) continue;
+                for (int b : it->second)
+                {
+                    if (b <= a || (a / 2 == b / 2 && ch[a / 2].pts.size() < 3)) continue;
+                    const QIL_POINTF& pb = endpt(b);
+                    cv::Point2d ab(pb.x - pa.x, pb.y - pa.y);
+                    double d = std::hypot(ab.x, ab.y);
+                    if (d > gap || !within(end_dir(ch[a / 2].pts, a % 2), ab, tolDeg) || !within(end_dir(ch[b / 2].pts, b % 2), -ab, tolDeg)) continue;
+                    joins.push_back(Join{ d, a, b });
+                }
             }
-        }
-        if (bi < 0) return;
-        if (bi == bj) { ch[bi].closed = true; continue; }
-        std::vector<QIL_POINTF>& a = ch[bi].pts;
-        std::vector<QIL_POINTF>& b = ch[bj].pts;
-        if (bei == 0) std::reverse(a.begin(), a.end());
-        if (bej == 1) std::reverse(b.begin(), b.end());
-        a.insert(a.end(), b.begin(), b.end());
-        ch.erase(ch.begin() + bj);
     }
+    std::stable_sort(joins.begin(), joins.end(), [](const Join& x, const Join& y) { return x.d < y.d; });
+    std::vector<int> link(2 * n, -1);
+    for (const Join& j : joins)
+        if (link[j.a] < 0 && link[j.b] < 0) { link[j.a] = j.b; link[j.b] = j.a; }
+
+    // the joined chains are paths or rings of the old ones; each is walked from a free end (or anywhere on a ring)
+    std::vector<EdgeChain> out;
+    std::vector<bool> used(n, false);
+    for (int c = 0; c < n; ++c)
+    {
+        if (used[c]) continue;
+        if (ch[c].closed) { used[c] = true; out.push_back(std::move(ch[c])); continue; }
+        int cur = c, outEnd = 0;
+        bool ring = false;
+        for (;;)
+        {
+            int nx = link[2 * cur + outEnd];
+            if (nx < 0) break;
+            cur = nx / 2;
+            outEnd = 1 - nx % 2;
+            if (cur == c) { ring = true; outEnd = 0; break; }
+        }
+        EdgeChain r;
+        r.closed = ring;
+        int e = outEnd;          // enter cur at its free end
+        for (;;)
+        {
+            used[cur] = true;
+            const std::vector<QIL_POINTF>& p = ch[cur].pts;
+            if (e == 0) r.pts.insert(r.pts.end(), p.begin(), p.end());
+            else r.pts.insert(r.pts.end(), p.rbegin(), p.rend());
+            int nx = link[2 * cur + 1 - e];
+            if (nx < 0 || used[nx / 2]) break;
+            cur = nx / 2;
+            e = nx % 2;
+        }
+        out.push_back(std::move(r));
+    }
+    ch.swap(out);
 }
 
 // is the inside of a closed chain darker than a 2-pixel ring around it?
