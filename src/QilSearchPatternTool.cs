@@ -590,22 +590,24 @@ namespace PelviLio
                 int nModelSetSmoothness = 50;
                 int nModelSetGapContinuty = 0;
                 int nModelSetGapDis = 0;
-                double fMinGrey = 0;
-                double fMaxGrey = 0;
-                double fMin1Grey = 0;
-                double fMax1Grey = 0;
-                double fMinLinearity = 0;
-                int nMinWidth = 0;
-                int nMinEdgeLength = 0;
+                int nMaxSearchCount = 0;
+                double fMinAngle = 0;
+                double fMaxAngle = 0;
+                double fMinScale = 0;
+                double fMaxScale = 0;
+                double fMinScore = 0;
+                int nSearchSpeed = 0;
+                int nSearchAcuracy = 0;
                 int nSearchOutTime = 0;
                 QilDll.QIL_ERR retVal = QilDll.QIL_SearchToolGetParam4(m_toolId,
-                                                                        ref nMinWidth,
-                                                                        ref fMinGrey,
-                                                                        ref fMaxGrey,
-                                                                        ref fMin1Grey,
-                                                                        ref fMax1Grey,
-                                                                        ref fMinLinearity,
-                                                                        ref nMinEdgeLength,
+                                                                        ref nMaxSearchCount,
+                                                                        ref fMinAngle,
+                                                                        ref fMaxAngle,
+                                                                        ref fMinScale,
+                                                                        ref fMaxScale,
+                                                                        ref fMinScore,
+                                                                        ref nSearchSpeed,
+                                                                        ref nSearchAcuracy,
                                                                         ref nSearchOutTime,
                                                                         ref nModelSetSmoothness,
                                                                         ref nModelSetGapContinuty,
@@ -617,35 +619,38 @@ namespace PelviLio
                 int nModelSetSmoothness = 50;
                 int nModelSetGapContinuty = 0;
                 int nModelSetGapDis = 0;
-                double fMinGrey = 0;
-                double fMaxGrey = 0;
-                double fMin1Grey = 0;
-                double fMax1Grey = 0;
-                double fMinLinearity = 0;
-                int nMinWidth = 0;
-                int nMinEdgeLength = 0;
+                int nMaxSearchCount = 0;
+                double fMinAngle = 0;
+                double fMaxAngle = 0;
+                double fMinScale = 0;
+                double fMaxScale = 0;
+                double fMinScore = 0;
+                int nSearchSpeed = 0;
+                int nSearchAcuracy = 0;
                 int nSearchOutTime = 0;
                 QilDll.QIL_ERR retVal = QilDll.QIL_SearchToolGetParam4(m_toolId,
-                                                                        ref nMinWidth,
-                                                                        ref fMinGrey,
-                                                                        ref fMaxGrey,
-                                                                        ref fMin1Grey,
-                                                                        ref fMax1Grey,
-                                                                        ref fMinLinearity,
-                                                                        ref nMinEdgeLength,
+                                                                        ref nMaxSearchCount,
+                                                                        ref fMinAngle,
+                                                                        ref fMaxAngle,
+                                                                        ref fMinScale,
+                                                                        ref fMaxScale,
+                                                                        ref fMinScore,
+                                                                        ref nSearchSpeed,
+                                                                        ref nSearchAcuracy,
                                                                         ref nSearchOutTime,
                                                                         ref nModelSetSmoothness,
                                                                         ref nModelSetGapContinuty,
                                                                         ref nModelSetGapDis);
                 nModelSetGapDis = value;
                 retVal = QilDll.QIL_SearchToolSetParam4(m_toolId,
-                                                                   nMinWidth,
-                                                                   fMinGrey,
-                                                                   fMaxGrey,
-                                                                   fMin1Grey,
-                                                                   fMax1Grey,
-                                                                   fMinLinearity,
-                                                                   nMinEdgeLength,
+                                                                   nMaxSearchCount,
+                                                                   fMinAngle,
+                                                                   fMaxAngle,
+                                                                   fMinScale,
+                                                                   fMaxScale,
+                                                                   fMinScore,
+                                                                   nSearchSpeed,
+                                                                   nSearchAcuracy,
                                                                    nSearchOutTime,
                                                                    nModelSetSmoothness,
                                                                    nModelSetGapContinuty,
@@ -1302,6 +1307,7 @@ namespace PelviLio
             else if (m_nImageLibraryType == 1)
             {
                 _FastPatten.GetPattenParam(ref nPatternType_int, ref dParam1, ref dParam2, ref dParam3, ref dParam4);
+                nPatternType_int = (int)(nPatternType_int == 1 ? QilPatternType.Circle : nPatternType_int == 2 ? QilPatternType.Cross : QilPatternType.Edge);
                 float refPtBase_x = 0;
                 float refPtBase_y = 0;
                 _FastPatten.GetDrawOrigin(ref refPtBase_x, ref refPtBase_y);

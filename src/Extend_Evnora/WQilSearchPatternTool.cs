@@ -960,7 +960,7 @@ namespace PelviLio.Extend_Evnora
                     if (m_CurPatternType == QilPatternType.Circle)
                     {
                         QIL_POINTF[] tRealCirclePoint = new QIL_POINTF[101];
-                        double dcR = m_SearchResultList[ResultIndex].fAngle;
+                        double dcR = dParam1 * m_SearchResultList[ResultIndex].fScale;
                         for (int j = 0; j < 101; j++)
                         {
                             tRealCirclePoint[j].x = m_SearchResultList[ResultIndex].fOriginX + dcR * (float)Math.Cos(j * 6.28f / 100f);
@@ -1425,7 +1425,6 @@ namespace PelviLio.Extend_Evnora
 
 
         #endregion
-        private HikBase.FastPatten _FastPatten;
         public WQilSearchPatternTool()
         {
             m_CurPatternType = QilPatternType.Edge;

@@ -60,21 +60,33 @@ void Pyramid(const cv::Mat& grey, int levels, std::vector<cv::Mat>& pyr)
     }
 }
 
-// unit gradient directions (0 where the gradient is weaker than thr)
-void UnitGradient(const cv::Mat& grey, double sigma, float thr, cv::Mat& gx, cv::Mat& gy)
+// gradient of the smoothed image (grey levels a pixel)
+void RawGradient(const cv::Mat& grey, double sigma, cv::Mat& gx, cv::Mat& gy)
 {
     cv::Mat s = grey;
     if (sigma > 0.05) cv::GaussianBlur(grey, s, cv::Size(), sigma);
-    cv::Sobel(s, gx, CV_32F, 1, 0, 3);
-    cv::Sobel(s, gy, CV_32F, 0, 1, 3);
+    cv::Sobel(s, gx, CV_32F, 1, 0, 3, 1.0 / 8);
+    cv::Sobel(s, gy, CV_32F, 0, 1, 3, 1.0 / 8);
+}
+
+// unit gradient directions (0 where the gradient is weaker than thr grey levels a pixel); with band,
+// also 0 off an edge's core: below half the strongest gradient within 2 pixels, so that a model point
+// scores only near an edge, not anywhere on its blurred flank
+void UnitGradient(const cv::Mat& grey, double sigma, float thr, cv::Mat& gx, cv::Mat& gy, bool band = false)
+{
+    RawGradient(grey, sigma, gx, gy);
+    cv::Mat mag, near;
+    cv::magnitude(gx, gy, mag);
+    if (band) cv::dilate(mag, near, cv::Mat::ones(5, 5, CV_8U));
     for (int y = 0; y < gx.rows; ++y)
     {
         float* px = gx.ptr<float>(y);
         float* py = gy.ptr<float>(y);
+        const float* pm = mag.ptr<float>(y);
         for (int x = 0; x < gx.cols; ++x)
         {
-            float m = std::sqrt(px[x] * px[x] + py[x] * py[x]);
-            if (m < thr) px[x] = py[x] = 0;
+            float m = pm[x];
+            if (m < thr || (band && m < 0.5f * near.at<float>(y, x))) px[x] = py[x] = 0;
             else { px[x] /= m; py[x] /= m; }
         }
     }
@@ -172,7 +184,7 @@ bool BuildModel(const cv::Mat& srcGrey, const std::vector<std::vector<cv::Point2
     for (int l = 0; l < 4; ++l)
     {
         cv::Mat gx, gy;
-        if (!srcGrey.empty()) UnitGradient(pyr[l], Sigma(p), 8, gx, gy);
+        if (!srcGrey.empty()) UnitGradient(pyr[l], Sigma(p), 1, gx, gy);
         cv::Point2d cl = ToLevel(centre, l);
         Level lv;
         std::map<std::pair<int, int>, bool> seen;
@@ -218,40 +230,25 @@ bool BuildModel(const cv::Mat& srcGrey, const std::vector<std::vector<cv::Point2
 // drawn models: Circle 0, Cross 1, Rectangle 2 (white on black, centred), as curves
 bool DrawModel(int type, double p1, double p2, double p3, double p4, const SearchParam& prm, Model& m)
 {
-    std::vector<cv::Point2d> poly;
-    double w = 0, h = 0;
-    if (type == 0)
-    {
-        w = h = 2 * p1;
-        if (p1 < 2) return false;
-    }
-    else if (type == 1)
-    {
-        w = p1; h = p2;
-        double a = p3 / 2, b = p4 / 2;
-        if (w < 4 || h < 4 || p3 <= 0 || p4 <= 0) return false;
-        poly = { {-w / 2, -b}, {-a, -b}, {-a, -h / 2}, {a, -h / 2}, {a, -b}, {w / 2, -b},
-                 {w / 2, b}, {a, b}, {a, h / 2}, {-a, h / 2}, {-a, b}, {-w / 2, b} };
-    }
-    else if (type == 2)
-    {
-        w = p1; h = p2;
-        if (w < 4 || h < 4) return false;
-        poly = { {-w / 2, -h / 2}, {w / 2, -h / 2}, {w / 2, h / 2}, {-w / 2, h / 2} };
-    }
-    else return false;
+    double w = type == 0 ? 2 * p1 : p1, h = type == 0 ? 2 * p1 : p2, a = p3 / 2, b = p4 / 2;
+    if ((type == 0 && p1 < 2) || (type == 1 && (w < 4 || h < 4 || p3 <= 0 || p4 <= 0)) || (type == 2 && (w < 4 || h < 4)) || type < 0 || type > 2)
+        return false;
+    auto inside = [&](double x, double y) {
+        if (type == 0) return x * x + y * y <= p1 * p1;
+        if (type == 1) return (std::fabs(x) <= w / 2 && std::fabs(y) <= b) || (std::fabs(x) <= a && std::fabs(y) <= h / 2);
+        return std::fabs(x) <= w / 2 && std::fabs(y) <= h / 2;
+    };
+    // the shape's cover of each pixel, 8 x 8 samples a pixel (pixel centres at integers)
     int pad = 8;
     cv::Mat img = cv::Mat::zeros((int)std::ceil(h) + 2 * pad, (int)std::ceil(w) + 2 * pad, CV_8UC1);
     cv::Point2d c((img.cols - 1) / 2.0, (img.rows - 1) / 2.0);
-    const int shift = 4;
-    if (type == 0)
-        cv::circle(img, cv::Point((int)std::lround(c.x * 16), (int)std::lround(c.y * 16)), (int)std::lround(p1 * 16), cv::Scalar(255), -1, cv::LINE_AA, shift);
-    else
-    {
-        std::vector<cv::Point> pp;
-        for (auto& q : poly) pp.push_back(cv::Point((int)std::lround((q.x + c.x) * 16), (int)std::lround((q.y + c.y) * 16)));
-        cv::fillPoly(img, std::vector<std::vector<cv::Point>>{ pp }, cv::Scalar(255), cv::LINE_AA, shift);
-    }
+    for (int y = 0; y < img.rows; ++y)
+        for (int x = 0; x < img.cols; ++x)
+        {
+            int n = 0;
+            for (int k = 0; k < 64; ++k) n += inside(x - c.x - 0.5 + (k % 8 + 0.5) / 8, y - c.y - 0.5 + (k / 8 + 0.5) / 8) ? 1 : 0;
+            img.at<uint8_t>(y, x) = (uint8_t)std::lround(n * 255.0 / 64);
+        }
     SearchParam p = prm;
     p.gapDis = 50;
     p.gapContinuty = 3;
@@ -269,7 +266,8 @@ struct Found { double x, y, ang, scale, score; };
 // the search image at one level: unit gradients inside the ROI, zero elsewhere, with a zero border
 struct SearchLevel
 {
-    cv::Mat gx, gy;   // padded
+    cv::Mat gx, gy;   // unit gradients, padded
+    cv::Mat rx, ry;   // gradients (grey levels a pixel), padded: where an edge is strongest, for the fine fit
     int pad = 0;
     cv::Rect roi;     // in level coordinates
 };
@@ -279,14 +277,15 @@ SearchLevel MakeSearchLevel(const cv::Mat& lvImg, cv::Rect roi, int pad, double 
     SearchLevel s;
     s.pad = pad;
     s.roi = roi & cv::Rect(0, 0, lvImg.cols, lvImg.rows);
-    cv::Mat gx, gy;
-    UnitGradient(lvImg, sigma, 8, gx, gy);
-    s.gx = cv::Mat::zeros(s.roi.height + 2 * pad, s.roi.width + 2 * pad, CV_32F);
-    s.gy = cv::Mat::zeros(s.gx.size(), CV_32F);
-    if (s.roi.area() > 0)
+    cv::Mat rx, ry, gx, gy;
+    RawGradient(lvImg, sigma, rx, ry);
+    UnitGradient(lvImg, sigma, 1, gx, gy, true);
+    cv::Mat* src[4] = { &gx, &gy, &rx, &ry };
+    cv::Mat* dst[4] = { &s.gx, &s.gy, &s.rx, &s.ry };
+    for (int i = 0; i < 4; ++i)
     {
-        gx(s.roi).copyTo(s.gx(cv::Rect(pad, pad, s.roi.width, s.roi.height)));
-        gy(s.roi).copyTo(s.gy(cv::Rect(pad, pad, s.roi.width, s.roi.height)));
+        *dst[i] = cv::Mat::zeros(s.roi.height + 2 * pad, s.roi.width + 2 * pad, CV_32F);
+        if (s.roi.area() > 0) (*src[i])(s.roi).copyTo((*dst[i])(cv::Rect(pad, pad, s.roi.width, s.roi.height)));
     }
     return s;
 }
@@ -331,9 +330,12 @@ float ScoreAt(const SearchLevel& s, const Pose& ps, int bx, int by, bool anyPol,
     return sum / n;
 }
 
-// score with sub-pixel position (bilinear), used for the final refinement at level 0
-double ScoreSub(const SearchLevel& s, const Level& lv, double bx, double by, double angDeg, double scale, bool anyPol)
+// score with sub-pixel position (bilinear), used at level 0: the mean cosine (raw = false), or the mean
+// gradient along the model's directions (raw = true), which peaks where the edges are strongest
+double ScoreSub(const SearchLevel& s, const Level& lv, double bx, double by, double angDeg, double scale, bool anyPol, bool raw = false)
 {
+    const cv::Mat& mx = raw ? s.rx : s.gx;
+    const cv::Mat& my = raw ? s.ry : s.gy;
     double a = angDeg * kPi / 180, c = std::cos(a), sn = std::sin(a), sum = 0;
     int W = s.gx.cols, H = s.gx.rows;
     for (auto& q : lv.pts)
@@ -348,7 +350,7 @@ double ScoreSub(const SearchLevel& s, const Level& lv, double bx, double by, dou
             return (1 - fy) * ((1 - fx) * m.at<float>(y0, x0) + fx * m.at<float>(y0, x0 + 1)) +
                    fy * ((1 - fx) * m.at<float>(y0 + 1, x0) + fx * m.at<float>(y0 + 1, x0 + 1));
         };
-        double d = bil(s.gx) * g.x + bil(s.gy) * g.y;
+        double d = bil(mx) * g.x + bil(my) * g.y;
         sum += anyPol ? std::fabs(d) : d;
     }
     return sum / lv.pts.size();
@@ -368,7 +370,7 @@ double Parabola(double a, double b, double c)   // offset of the peak of samples
 {
     double d = a - 2 * b + c;
     if (d >= 0) return 0;
-    return std::max(-0.5, std::min(0.5, 0.5 * (a - c) / d));
+    return std::max(-1.0, std::min(1.0, (a - c) / d));
 }
 
 // every match of the model in roi of grey, best first; centres in image coordinates
@@ -456,7 +458,8 @@ std::vector<Found> Search(const Model& m, const cv::Mat& grey, cv::Rect roi, con
         if (keep.size() >= limit) break;
     }
 
-    // down the pyramid: a small neighbourhood of position, angle and scale at each level
+    // down the pyramid: a small neighbourhood of position, angle and scale at each level; at level 0 the
+    // pose where the edges are strongest (the cosine alone is flat across an edge's width)
     for (auto& c : keep)
     {
         double aPrev = angStep(top), sPrev = sclStep(top);
@@ -467,7 +470,7 @@ std::vector<Found> Search(const Model& m, const cv::Mat& grey, cv::Rect roi, con
             double cx = (c.x + sl[l + 1].roi.x + 0.5) * 2 - 0.5 - s.roi.x, cy = (c.y + sl[l + 1].roi.y + 0.5) * 2 - 0.5 - s.roi.y;
             int ix = (int)std::lround(cx), iy = (int)std::lround(cy);
             Found b = c;
-            b.score = -1;
+            b.score = -1e30;
             std::vector<double> as = rotationFree ? std::vector<double>{ 0.0 } : Steps(std::max(aLo, c.ang - aPrev), std::min(aHi, c.ang + aPrev), angStep(l));
             std::vector<double> ss = Steps(std::max(sLo, c.scale - sPrev), std::min(sHi, c.scale + sPrev), sclStep(l));
             for (double a : as)
@@ -479,43 +482,36 @@ std::vector<Found> Search(const Model& m, const cv::Mat& grey, cv::Rect roi, con
                         {
                             int x = ix + dx, y = iy + dy;
                             if (x < 0 || y < 0 || x >= s.roi.width || y >= s.roi.height) continue;
-                            float v = ScoreAt(s, ps, x + s.pad, y + s.pad, m.anyPolarity, (float)std::max(0.0, b.score), 1.0f);
+                            double v = l > 0 ? ScoreAt(s, ps, x + s.pad, y + s.pad, m.anyPolarity, (float)std::max(0.0, b.score), 1.0f)
+                                             : ScoreSub(s, m.lv[0], x + s.pad, y + s.pad, a, sc, m.anyPolarity, true);
                             if (v > b.score) { b.score = v; b.x = x; b.y = y; b.ang = a; b.scale = sc; }
                         }
                 }
             c = b;
             aPrev = angStep(l);
             sPrev = sclStep(l);
-            if (c.score < 0) break;
+            if (c.score < 0 && l > 0) break;
         }
-        if (c.score < 0) continue;
-        // level 0: sub-pixel position, angle and scale by parabolas through the bilinear score
+        if (c.score < 0 && top > 0) continue;
+        // level 0: sub-pixel position, angle and scale, each by a parabola through the edge strength
         const SearchLevel& s0 = sl[0];
         double bx = c.x + s0.pad, by = c.y + s0.pad;
         if (p.accuracy > 0)
         {
-            double da = rotationFree ? 0 : angStep(0) / 2, ds = sHi > sLo ? sclStep(0) / 2 : 0;
-            for (int round = 0; round < 2; ++round)
+            double da = rotationFree ? 0 : angStep(0), ds = sHi > sLo ? sclStep(0) : 0;
+            auto f = [&](double x, double y, double a, double sc) { return ScoreSub(s0, m.lv[0], x, y, a, sc, m.anyPolarity, true); };
+            double x0 = bx, y0 = by, a0 = c.ang, s0_ = c.scale;
+            for (int round = 0; round < 3; ++round)
             {
-                double v0 = ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale, m.anyPolarity);
-                bx += Parabola(ScoreSub(s0, m.lv[0], bx - 1, by, c.ang, c.scale, m.anyPolarity), v0, ScoreSub(s0, m.lv[0], bx + 1, by, c.ang, c.scale, m.anyPolarity));
-                v0 = ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale, m.anyPolarity);
-                by += Parabola(ScoreSub(s0, m.lv[0], bx, by - 1, c.ang, c.scale, m.anyPolarity), v0, ScoreSub(s0, m.lv[0], bx, by + 1, c.ang, c.scale, m.anyPolarity));
+                bx = x0 + 0.5 * Parabola(f(x0 - 1, by, c.ang, c.scale), f(x0, by, c.ang, c.scale), f(x0 + 1, by, c.ang, c.scale));
+                by = y0 + 0.5 * Parabola(f(bx, y0 - 1, c.ang, c.scale), f(bx, y0, c.ang, c.scale), f(bx, y0 + 1, c.ang, c.scale));
                 if (da > 0)
-                {
-                    v0 = ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale, m.anyPolarity);
-                    c.ang += da * Parabola(ScoreSub(s0, m.lv[0], bx, by, c.ang - da, c.scale, m.anyPolarity), v0, ScoreSub(s0, m.lv[0], bx, by, c.ang + da, c.scale, m.anyPolarity));
-                    c.ang = std::max(aLo, std::min(aHi, c.ang));
-                }
+                    c.ang = std::max(aLo, std::min(aHi, a0 + 0.5 * da * Parabola(f(bx, by, a0 - da, c.scale), f(bx, by, a0, c.scale), f(bx, by, a0 + da, c.scale))));
                 if (ds > 0)
-                {
-                    v0 = ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale, m.anyPolarity);
-                    c.scale += ds * Parabola(ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale - ds, m.anyPolarity), v0, ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale + ds, m.anyPolarity));
-                    c.scale = std::max(sLo, std::min(sHi, c.scale));
-                }
+                    c.scale = std::max(sLo, std::min(sHi, s0_ + 0.5 * ds * Parabola(f(bx, by, c.ang, s0_ - ds), f(bx, by, c.ang, s0_), f(bx, by, c.ang, s0_ + ds))));
             }
-            c.score = ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale, m.anyPolarity);
         }
+        c.score = ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale, m.anyPolarity);
         c.x = bx - s0.pad + s0.roi.x;
         c.y = by - s0.pad + s0.roi.y;
         if (c.score >= minS - 1e-9) res.push_back(c);
