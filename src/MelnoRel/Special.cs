@@ -965,17 +965,23 @@ namespace PelviLio.MelnoRel
                 cfg.SetValueF(SectionName, "SPACINGY", dSpacingY);
 
                 string strTemp = "";
+                double dHorDist = 0, dVerDist = 0;
 
                 for (int i = 0; i < nRow; i++)
                 {
                     for (int j = 0; j < nCol; j++)
                     {
                         strTemp = "R" + i + "_C" + j + "_" + "X";
-                        cfg.SetValueF(SectionName, strTemp, NewDCenter[j + i * nCol][0]);
+                        cfg.SetValueF(SectionName, strTemp, NewDCenter[j * nRow + i][0]);
                         strTemp = "R" + i + "_C" + j + "_" + "Y";
-                        cfg.SetValueF(SectionName, strTemp, NewDCenter[j + i * nCol][1]);
+                        cfg.SetValueF(SectionName, strTemp, NewDCenter[j * nRow + i][1]);
+                        //相邻点的平均像素间距
+                        if (j > 0) dHorDist += Math.Sqrt(Math.Pow(NewDCenter[j * nRow + i][0] - NewDCenter[(j - 1) * nRow + i][0], 2) + Math.Pow(NewDCenter[j * nRow + i][1] - NewDCenter[(j - 1) * nRow + i][1], 2)) / (nRow * (nCol - 1));
+                        if (i > 0) dVerDist += Math.Sqrt(Math.Pow(NewDCenter[j * nRow + i][0] - NewDCenter[j * nRow + i - 1][0], 2) + Math.Pow(NewDCenter[j * nRow + i][1] - NewDCenter[j * nRow + i - 1][1], 2)) / ((nRow - 1) * nCol);
                     }
                 }
+                cfg.SetValueI(SectionName, "HorDist", (int)Math.Round(dHorDist));
+                cfg.SetValueI(SectionName, "VerDist", (int)Math.Round(dVerDist));
 
 
                 cfg.WriteFile();
