@@ -649,9 +649,9 @@ namespace PelviLio
         {
             if (IsCalibrate && m_ptGridBuf != null)
             {
-                QilDll.QIL_POINTF ptCen = m_ptGridBuf[m_nCol * m_nRow / 2];
-                QilDll.QIL_POINTF ptRight = m_ptGridBuf[m_nRow / 2];
-                QilDll.QIL_POINTF ptDown = m_ptGridBuf[m_nRow * (m_nCol / 2)];
+                QilDll.QIL_POINTF ptCen = m_ptGridBuf[(m_nRow / 2) * m_nCol + m_nCol / 2];
+                QilDll.QIL_POINTF ptRight = m_ptGridBuf[(m_nRow / 2) * m_nCol];
+                QilDll.QIL_POINTF ptDown = m_ptGridBuf[m_nCol / 2];
 
                 Calipoint(ref ptCen);
                 Calipoint(ref ptRight);
