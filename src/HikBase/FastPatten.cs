@@ -53,7 +53,7 @@ namespace HikBase
             public double X, Y, Ang, Scale, Score;
         }
 
-        // 搜索图像某一层: 搜索区域内的单位梯度, 四周补零
+        // 搜索图像某一层: 搜索区域内边沿中心带的单位梯度, 其余为零, 四周补零
         private sealed class SearchLevel
         {
             public float[] GX, GY;
@@ -751,7 +751,7 @@ namespace HikBase
                         continue;
                     }
                     int k = v * g.W + u, d = (y + pad) * s.Stride + x + pad;
-                    if (mag[k] >= m_nContrast / 8f)
+                    if (mag[k] >= m_nContrast / 8f && mag[k] >= 0.5f * NearMax(mag, g, u, v))
                     {
                         s.GX[d] = gx[k] / mag[k];
                         s.GY[d] = gy[k] / mag[k];
@@ -839,6 +839,20 @@ namespace HikBase
                 d = gx[k] * gy[k] > 0 ? g.W + 1 : g.W - 1;
             }
             return m >= mag[k - d] && m > mag[k + d];
+        }
+
+        // 5x5 邻域内的最大梯度: 只在边沿中心带内取方向, 边沿两侧的缓坡不算
+        private static float NearMax(float[] mag, Grey g, int x, int y)
+        {
+            float m = 0;
+            for (int v = Math.Max(0, y - 2); v <= Math.Min(g.H - 1, y + 2); v++)
+            {
+                for (int u = Math.Max(0, x - 2); u <= Math.Min(g.W - 1, x + 2); u++)
+                {
+                    m = Math.Max(m, mag[v * g.W + u]);
+                }
+            }
+            return m;
         }
 
         private static double Bilinear(float[] v, Grey g, double x, double y)
