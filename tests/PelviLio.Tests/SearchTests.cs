@@ -77,21 +77,34 @@ namespace PelviLio.Tests
             tool.SetPatternParam(QilSearchPatternTool.QilPatternType.Edge, new QilDll.QIL_POINTF { x = 70, y = 75 }, 80, 70, 0, 0);
             tool.MinSearchAngle = -180;
             tool.MaxSearchAngle = 180;
-            tool.MinSearchScale = 100;
-            tool.MaxSearchScale = 100;
             tool.MaxSearchCount = 5;
             tool.MinSearchScore = 70;
             Assert.True(tool.Train());
             Assert.True(tool.IsTrained());
         }
 
-        private static void AssertNear(QilDll.QIL_POINTF expected, double x, double y, double tol)
+        internal static QilDll.CQilSearchResult[] Results(QilSearchPatternTool tool)
+        {
+            return Enumerable.Range(0, tool.GetResultsCount()).Select(tool.GetResult).ToArray();
+        }
+
+        // curve i of a contour as (x, y) rows
+        internal static double[,] Curve(QIL_ID contour, int i)
+        {
+            int n = 0;
+            QilDll.QIL_ContourGetCurvePtNum(contour, i, ref n);
+            double[,] pts = new double[n, 2];
+            QilDll.QIL_ContourGetCurvePtBuf(contour, i, pts, n);
+            return pts;
+        }
+
+        internal static void AssertNear(QilDll.QIL_POINTF expected, double x, double y, double tol)
         {
             Assert.True(Math.Abs(expected.x - x) < tol && Math.Abs(expected.y - y) < tol, $"({x:F2}, {y:F2}) instead of ({expected.x:F2}, {expected.y:F2})");
         }
 
         [Fact]
-        public void EdgeModelFoundTurnedAndShownOnADisplay()
+        public void EdgeModelFoundTurnedShownOnADisplayAndNotWithoutTheShape()
         {
             using (QilSearchPatternTool tool = new QilSearchPatternTool())
             using (QilDisplay display = new QilDisplay())
@@ -100,7 +113,7 @@ namespace PelviLio.Tests
                 tool.SetInputImage(Draw(400, 300, L(250, 140, 25), L(90, 200, -60)));
                 tool.Run();
                 Assert.Equal(2, tool.GetResultsCount());
-                var found = Enumerable.Range(0, 2).Select(tool.GetResult).OrderBy(r => r.fOriginX).ToArray();
+                var found = Results(tool).OrderBy(r => r.fOriginX).ToArray();
                 AssertNear(Place(90, 200, -60, -30, -25), found[0].fOriginX, found[0].fOriginY, 1);
                 AssertNear(Place(250, 140, 25, -30, -25), found[1].fOriginX, found[1].fOriginY, 1);
                 Assert.InRange(found[0].fAngle, -61, -59);
@@ -112,26 +125,17 @@ namespace PelviLio.Tests
                 tool.ShowResultInDisplay(display, best);
                 QIL_ID shown = new QIL_ID();
                 QilDll.QIL_DisplayStaticGraphicsCopyToContour(display.DisplayID, ref shown);
-                int curves = 0, n = 0;
+                int curves = 0;
                 QilDll.QIL_ContourGetCurveCount(shown, ref curves);
                 Assert.Equal(3, curves);
-                QilDll.QIL_ContourGetCurvePtNum(shown, 0, ref n);
-                double[,] rect = new double[n, 2];
-                QilDll.QIL_ContourGetCurvePtBuf(shown, 0, rect, n);
-                double[][] corners = { new double[] { 60, 65 }, new double[] { 140, 65 }, new double[] { 140, 135 }, new double[] { 60, 135 } };
+                double[,] rect = Curve(shown, 0);
+                double[,] corners = { { -40, -35 }, { 40, -35 }, { 40, 35 }, { -40, 35 } };
                 for (int i = 0; i < 4; i++)
                 {
-                    AssertNear(Place(250, 140, 25, corners[i][0] - 100, corners[i][1] - 100), rect[i, 0], rect[i, 1], 1.5);
+                    AssertNear(Place(250, 140, 25, corners[i, 0], corners[i, 1]), rect[i, 0], rect[i, 1], 1.5);
                 }
-            }
-        }
 
-        [Fact]
-        public void ShapeAbsentFindsNothing()
-        {
-            using (QilSearchPatternTool tool = new QilSearchPatternTool())
-            {
-                TrainL(tool);
+                // without the shape: nothing
                 tool.SetInputImage(Draw(300, 200, Disc(80, 100, 30), Cross(200, 100, 0)));
                 tool.Run();
                 Assert.Equal(0, tool.GetResultsCount());
@@ -151,7 +155,7 @@ namespace PelviLio.Tests
                 tool.SetPatternParam(QilSearchPatternTool.QilPatternType.Circle, new QilDll.QIL_POINTF(), 20, 0, 0, 0);
                 Assert.True(tool.Train());
                 tool.Run();
-                var circles = Enumerable.Range(0, tool.GetResultsCount()).Select(tool.GetResult).OrderBy(r => r.fOriginX).ToArray();
+                var circles = Results(tool).OrderBy(r => r.fOriginX).ToArray();
                 Assert.Equal(2, circles.Length);
                 AssertNear(new QilDll.QIL_POINTF { x = 80, y = 70 }, circles[0].fOriginX, circles[0].fOriginY, 0.5);
                 AssertNear(new QilDll.QIL_POINTF { x = 230, y = 150 }, circles[1].fOriginX, circles[1].fOriginY, 0.5);
@@ -185,7 +189,7 @@ namespace PelviLio.Tests
                 tool.MinSearchScore = 50;
                 Assert.True(tool.Train());
                 tool.Run();
-                double[] scores = Enumerable.Range(0, tool.GetResultsCount()).Select(i => tool.GetResult(i).fScore).ToArray();
+                double[] scores = Results(tool).Select(r => r.fScore).ToArray();
                 Assert.Equal(4, scores.Length);
                 Assert.Equal(scores.OrderByDescending(s => s), scores);
                 Assert.InRange(tool.GetResult(3).fOriginX, 349, 351);
@@ -268,11 +272,8 @@ namespace PelviLio.Tests
                 int[] sides = new int[4];
                 for (int i = 0; i < curves; i++)
                 {
-                    int n = 0;
-                    QilDll.QIL_ContourGetCurvePtNum(contour, i, ref n);
-                    double[,] pts = new double[n, 2];
-                    QilDll.QIL_ContourGetCurvePtBuf(contour, i, pts, n);
-                    for (int j = 0; j < n; j++)
+                    double[,] pts = Curve(contour, i);
+                    for (int j = 0; j < pts.GetLength(0); j++)
                     {
                         // train-rect coordinates: the sides at x = 9.5, 69.5 and y = 9.5, 49.5
                         double[] d = { Math.Abs(pts[j, 0] - 9.5), Math.Abs(pts[j, 0] - 69.5), Math.Abs(pts[j, 1] - 9.5), Math.Abs(pts[j, 1] - 49.5) };
