@@ -129,8 +129,8 @@ namespace Matrox.MatroxImagingLibrary
         private const long CONTROL_DOT_SPACE = 0x8009;
         private const long FOREGROUND_WHITE = 128;
         private const long FOREGROUND_BLACK = 256;
-        // McodeGetResult: result items (the low 32 bits; the high bits give the value's type)
-        private const long RESULT_STATUS = 2;
+        // McodeGetResult: result items
+        private const long RESULT_STATUS = 549755846658L;
         private const long RESULT_STRING = 3;
         // read status
         private const long STATUS_READ_OK = 0;
@@ -354,7 +354,7 @@ namespace Matrox.MatroxImagingLibrary
         public static void McodeGetResult(MIL_ID CodeResultId, long ResultType, ref MIL_INT ResultArrayPtr)
         {
             CodeResult res = Get<CodeResult>(CodeResultId);
-            if ((ResultType & 0xFFFFFFFFL) != RESULT_STATUS)
+            if (ResultType != RESULT_STATUS)
             {
                 throw new ArgumentException("MIL: McodeGetResult number result " + ResultType);
             }
@@ -364,7 +364,7 @@ namespace Matrox.MatroxImagingLibrary
         public static void McodeGetResult(MIL_ID CodeResultId, long ResultType, StringBuilder ResultArrayPtr)
         {
             CodeResult res = Get<CodeResult>(CodeResultId);
-            if ((ResultType & 0xFFFFFFFFL) != RESULT_STRING)
+            if (ResultType != RESULT_STRING)
             {
                 throw new ArgumentException("MIL: McodeGetResult string result " + ResultType);
             }
