@@ -125,8 +125,7 @@ namespace Matrox.MatroxImagingLibrary
         private const long CONTROL_FOREGROUND = 4;
         private const long CONTROL_ANGLE_DELTA_NEG = 512;
         private const long CONTROL_ANGLE_DELTA_POS = 1024;
-        private const long CONTROL_DOT_WIDTH = 0x8008;
-        private const long CONTROL_DOT_SPACE = 0x8009;
+        private const long CONTROL_DOT_SPACE = 0x8009;   // (0x8008, the dot width, is kept with the other controls)
         private const long FOREGROUND_WHITE = 128;
         private const long FOREGROUND_BLACK = 256;
         // McodeGetResult: result items
