@@ -146,10 +146,10 @@ void BuildModel(CaliTool& t)
     md->lin.on = t.linOn && !t.linPix.empty();
     if (md->lin.on)
     {
-        std::vector<std::pair<double, double>> tab;
-        for (size_t i = 0; i < t.linPix.size(); ++i) tab.push_back({(double)t.linPix[i], t.linVal[i]});
-        std::sort(tab.begin(), tab.end());
-        for (auto& e : tab) { md->lin.pix.push_back(e.first); md->lin.val.push_back(e.second); }
+        std::vector<size_t> order(t.linPix.size());
+        for (size_t i = 0; i < order.size(); ++i) order[i] = i;
+        std::sort(order.begin(), order.end(), [&](size_t a, size_t b) { return t.linPix[a] < t.linPix[b]; });
+        for (size_t i : order) { md->lin.pix.push_back(t.linPix[i]); md->lin.val.push_back(t.linVal[i]); }
     }
     if (t.cali)
     {
@@ -623,8 +623,9 @@ QIL_API int QIL_CalibrateToolUnMountToCamera(QID toolid, QID idCamera)
     return qil_camera_set_cali(idCamera, 0) ? Q_ERR_SUCCESS : Q_ERR_INVALIDPARAM;
 }
 
-// ---- cross mark: centre (image coordinates) and angle (degrees, of the bar nearer the X axis,
-// atan2 in image coordinates, in (-45, 45]) of two crossing bars in roi
+// ---- cross mark: centre (image coordinates) and angle (degrees, of the bar nearer the X axis, in
+// (-45, 45], counter-clockwise on screen as QIL_VectorRotate and QIL_GetVectorAngle turn) of two
+// crossing bars in roi
 QIL_API int QIL_SearchCrossLine(QID imageid, QIL_RECT roi, int nMaxLineWidth, int nMaxLineLength, BOOL bWhiteOnBlack, QIL_POINTF* ptCen, double* fAng)
 {
     QilImage* img = qil_get<QilImage>(imageid);
@@ -687,7 +688,7 @@ QIL_API int QIL_SearchCrossLine(QID imageid, QIL_RECT roi, int nMaxLineWidth, in
         }
     }
     // the bar nearer the X axis gives the angle
-    double g1 = std::atan2(d1.y, d1.x) * 180 / CV_PI, g2 = std::atan2(d2.y, d2.x) * 180 / CV_PI;
+    double g1 = std::atan2(-d1.y, d1.x) * 180 / CV_PI, g2 = std::atan2(-d2.y, d2.x) * 180 / CV_PI;
     auto fold = [](double a) { while (a > 90) a -= 180; while (a <= -90) a += 180; return a; };
     g1 = fold(g1); g2 = fold(g2);
     double ang = std::fabs(g1) <= std::fabs(g2) ? g1 : g2;
