@@ -528,6 +528,7 @@ QIL_API int QIL_CalibrateToolRun(QID toolid)
 
 QIL_API int QIL_CalibrateToolIsCalibrated(QID toolid, BOOL* isCalibrated)
 {
+    std::lock_guard<std::recursive_mutex> lk(qil_mutex());
     auto t = GetTool(toolid);
     *isCalibrated = t && t->cali;
     return t ? Q_ERR_SUCCESS : Q_ERR_INVALIDPARAM;
