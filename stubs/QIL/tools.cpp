@@ -489,19 +489,21 @@ static void link_gaps(std::vector<EdgeChain>& ch, double gap, double tolDeg)
     ch.swap(out);
 }
 
-// is the inside of a closed chain darker than a 2-pixel ring around it?
+// is the inside of a closed chain darker than a 2-pixel ring around it? (worked out in the chain's box)
 static bool dark_inside(const cv::Mat& grey, const std::vector<QIL_POINTF>& pts)
 {
     std::vector<cv::Point> poly;
     for (const QIL_POINTF& p : pts) poly.push_back(cv::Point((int)std::lround(p.x), (int)std::lround(p.y)));
-    cv::Mat in = cv::Mat::zeros(grey.size(), CV_8U), ring;
+    cv::Rect box = cv::boundingRect(poly);
+    box = cv::Rect(box.x - 3, box.y - 3, box.width + 6, box.height + 6) & cv::Rect(0, 0, grey.cols, grey.rows);
+    for (cv::Point& p : poly) p -= box.tl();
+    cv::Mat in = cv::Mat::zeros(box.size(), CV_8U), ring, inner;
     cv::fillPoly(in, std::vector<std::vector<cv::Point>>{ poly }, cv::Scalar(255));
     cv::dilate(in, ring, cv::Mat(), cv::Point(-1, -1), 2);
     ring -= in;
-    cv::Mat inner;
     cv::erode(in, inner, cv::Mat(), cv::Point(-1, -1), 2);
     if (cv::countNonZero(inner) == 0 || cv::countNonZero(ring) == 0) return false;
-    return cv::mean(grey, inner)[0] < cv::mean(grey, ring)[0];
+    return cv::mean(grey(box), inner)[0] < cv::mean(grey(box), ring)[0];
 }
 
 static void features(EdgeChain& c, int mask)
