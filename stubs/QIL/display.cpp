@@ -407,11 +407,16 @@ QIL_API int QIL_CreateDisplay(QID* id, int w, int h)
 
 QIL_API int QIL_FreeDisplay(QID id)
 {
-    DISPLAY(id);
-    if (d->camera && qil_camera_set_display) qil_camera_set_display(d->camera, 0);
-    DropImage(*d);
-    ClearShapes(*d);
-    qil_free<Display>(id);
+    QID camera = 0;
+    {
+        DISPLAY(id);
+        camera = d->camera;
+        DropImage(*d);
+        ClearShapes(*d);
+        qil_free<Display>(id);
+    }
+    // the camera is told outside the handle lock (it takes its own lock, and a frame in flight takes both)
+    if (camera && qil_camera_set_display) qil_camera_set_display(camera, 0);
     return Q_ERR_SUCCESS;
 }
 
@@ -474,19 +479,25 @@ void qil_display_frame(QID display, const QilImage& frame)
 
 QIL_API int QIL_CameraMountToDisplay(QID camera, QID display)
 {
-    DISPLAY(display);
-    if (!qil_camera_set_display || !qil_camera_set_display(camera, display)) return Q_ERR_INVALIDPARAM;
-    if (d->camera && d->camera != camera) qil_camera_set_display(d->camera, 0);
-    d->camera = camera;
+    if (!Get(display) || !qil_camera_set_display || !qil_camera_set_display(camera, display)) return Q_ERR_INVALIDPARAM;
+    QID old = 0;
+    {
+        DISPLAY(display);
+        old = d->camera;
+        d->camera = camera;
+    }
+    if (old && old != camera) qil_camera_set_display(old, 0);
     return Q_ERR_SUCCESS;
 }
 
 QIL_API int QIL_CameraUnMountToDisplay(QID camera, QID display)
 {
-    DISPLAY(display);
-    if (d->camera != camera || !qil_camera_set_display) return Q_ERR_INVALIDPARAM;
+    {
+        DISPLAY(display);
+        if (d->camera != camera || !qil_camera_set_display) return Q_ERR_INVALIDPARAM;
+        d->camera = 0;
+    }
     qil_camera_set_display(camera, 0);
-    d->camera = 0;
     return Q_ERR_SUCCESS;
 }
 
