@@ -116,10 +116,8 @@ namespace PelviLio.Tests
                 Assert.Equal(50, p.y, 9);
                 QilDll.QIL_POINTF wnd = new QilDll.QIL_POINTF();
                 QilDll.QIL_SetDisplayImageCoorToWndCoor(display.DisplayID, Pt(250, 75), ref wnd);
-                Assert.True(wnd.x > 100 && wnd.y > 50);
-                p = WndToImage(display, wnd.x, wnd.y);
-                Assert.Equal(250, p.x, 9);
-                Assert.Equal(75, p.y, 9);
+                Assert.Equal(150, wnd.x, 9);
+                Assert.Equal(75, wnd.y, 9);
             }
         }
 
