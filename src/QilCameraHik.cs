@@ -355,6 +355,31 @@ namespace PelviLio
             return true;
         }
 
+        // 取图回调: 把帧数据交给 QIL 相机
+        private void OnImageGrabbed(IntPtr pData, ref MV_FRAME_OUT_INFO pFrameInfo, IntPtr pUser)
+        {
+            try
+            {
+                if (pData != IntPtr.Zero && pFrameInfo.nFrameLen > 0)
+                {
+                    unsafe
+                    {
+                        if (QilDll.IsEnable())
+                        {
+                            if ((Int64)this.m_cameraId != 0)
+                            {
+                                QilDll.QIL_SetCameraImageBits(this.m_cameraId, (byte*)pData);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+        }
+
         #region QILCAMERA虚函数重定义
         public override void SaveParam(JIniFile ini, string strKey)
         {

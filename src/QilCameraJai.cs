@@ -107,6 +107,31 @@ namespace PelviLio
             return true;
         }
 
+        // 取图回调: 把帧数据交给 QIL 相机
+        private void OnImageGrabbed(ref Jai_FactoryWrapper.ImageInfo ImageInfo)
+        {
+            try
+            {
+                if (ImageInfo.ImageBuffer != IntPtr.Zero && ImageInfo.ImageSize > 0)
+                {
+                    unsafe
+                    {
+                        if (QilDll.IsEnable())
+                        {
+                            if ((Int64)this.m_cameraId != 0)
+                            {
+                                QilDll.QIL_SetCameraImageBits(this.m_cameraId, (byte*)ImageInfo.ImageBuffer);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+        }
+
         #region QILCAMERA虚函数重定义
         public override int Exposure
         {
