@@ -253,7 +253,7 @@ namespace PelviLio
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if(m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return bInvert;
             }
             set
@@ -267,9 +267,9 @@ namespace PelviLio
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                     bInvert = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMax, nScaleMin);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -284,7 +284,7 @@ namespace PelviLio
                 int nScaleMax=0;
                 int nScaleMin=0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return bMirrorY;
             }
             set 
@@ -298,9 +298,9 @@ namespace PelviLio
                     int nScaleMax = 0;
                     int nScaleMin = 0;
                     
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                     bMirrorY = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMax, nScaleMin);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -315,7 +315,7 @@ namespace PelviLio
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return bStretch;
             }
             set 
@@ -329,9 +329,9 @@ namespace PelviLio
                     int nScaleMax = 0;
                     int nScaleMin = 0;
                     
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                     bStretch = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMax, nScaleMin);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -501,7 +501,7 @@ namespace PelviLio
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return light;
             }
             set
@@ -515,9 +515,9 @@ namespace PelviLio
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                     light = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMax, nScaleMin);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
                 }
             }
 
@@ -533,7 +533,7 @@ namespace PelviLio
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return nScaleMin;
             }
             set
@@ -547,9 +547,9 @@ namespace PelviLio
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                     nScaleMin = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMax, nScaleMin);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -564,7 +564,7 @@ namespace PelviLio
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return nScaleMax;
             }
             set
@@ -578,9 +578,9 @@ namespace PelviLio
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMax, ref nScaleMin);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
                     nScaleMax = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMax, nScaleMin);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }

@@ -11,7 +11,7 @@ namespace PelviLio
         private Byte[][] ImageData;
         private Thread m_ThreadImageUpdata;
         private Boolean m_bStopUpdata = false;
-        private Int32 m_nUpdataTimes = 1;
+        private Int32 m_nUpdataTimes = 50;
         private int m_nImageCount = 4;
         private QIL_ID m_CurImageID = 0;
 
