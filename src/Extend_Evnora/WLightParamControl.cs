@@ -130,8 +130,8 @@ namespace PelviLio.Extend_Evnora
             data[2] = m_nCurrentExposure;
             data[3] = m_nCurrentCh1;
             data[4] = m_nCurrentCh2;
-            data[5] = m_nCurrentCh3;
-            data[6] = m_nCurrentCh4;
+            data[5] = CH3;
+            data[6] = CH4;
             SaveParamGroup(GroupName, data);
         }
         public void DeleteParamGroup(string GroupName)
@@ -342,8 +342,8 @@ namespace PelviLio.Extend_Evnora
                 m_nCurrentExposure = m_Camera.Exposure;
                 m_nCurrentCh1 = (int)ParamList["CH1"];
                 m_nCurrentCh2 = (int)ParamList["CH2"];
-                m_nCurrentCh3 = (int)ParamList["CH3"];
-                m_nCurrentCh4 = (int)ParamList["CH4"];
+                CH3 = (int)ParamList["CH3"];
+                CH4 = (int)ParamList["CH4"];
                 LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
                 LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
                 LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr);
@@ -375,8 +375,8 @@ namespace PelviLio.Extend_Evnora
                 m_Camera.Contrast = (int)ParamList["CONTRAST"];
                 m_nCurrentCh1 = (int)ParamList["CH1"];
                 m_nCurrentCh2 = (int)ParamList["CH2"];
-                m_nCurrentCh3 = (int)ParamList["CH3"];
-                m_nCurrentCh4 = (int)ParamList["CH4"];
+                CH3 = (int)ParamList["CH3"];
+                CH4 = (int)ParamList["CH4"];
                 m_nCurrentBrightness = m_Camera.Light;
                 m_nCurrentContrast = m_Camera.Contrast;
                 m_nCurrentExposure = m_Camera.Exposure;
