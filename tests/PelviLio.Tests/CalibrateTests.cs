@@ -9,20 +9,8 @@ using Xunit;
 namespace PelviLio.Tests
 {
     [Collection("QIL")]
-    public class CalibrateTests : IDisposable
+    public class CalibrateTests : TempFolderTest
     {
-        private readonly string m_strDir = Path.Combine(Path.GetTempPath(), "pelvilio-cali-" + Guid.NewGuid().ToString("N"));
-
-        public CalibrateTests()
-        {
-            Directory.CreateDirectory(m_strDir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_strDir, true);
-        }
-
         // an 8-bit image (rows padded to 4 bytes) of dark round dots on white, pixel (x, y) centred at (x, y),
         // edges anti-aliased by 4x4 sub-samples; dot (row r, col c) at cen + rotated((c - cm) * sp, (r - rm) * sp)
         internal static QIL_ID DrawGrid(int w, int h, int nRow, int nCol, double sp, double radius, double angDeg, out QilDll.QIL_POINTF[,] pts)

@@ -12,20 +12,8 @@ using Xunit;
 namespace PelviLio.Tests
 {
     [Collection("QIL")]
-    public class CameraTests : IDisposable
+    public class CameraTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "CameraTests" + Guid.NewGuid().ToString("N"));
-
-        public CameraTests()
-        {
-            Directory.CreateDirectory(m_dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_dir, true);
-        }
-
         // runs make while closing every form it shows (message boxes, dialogs) from a timer; their texts
         private static List<string> Closing(Action make)
         {
@@ -281,7 +269,7 @@ namespace PelviLio.Tests
         [Fact]
         public void SavedSettingsComeBackThroughCameraParamFile()
         {
-            string file = Path.Combine(m_dir, "camera.ini");
+            string file = Path.Combine(m_strDir, "camera.ini");
             using (new BehindLicence())
             using (QilCamera cam = new QilCamera("USERDEF", 0))
             using (QilCamera back = new QilCamera("USERDEF", 0))
@@ -343,7 +331,7 @@ namespace PelviLio.Tests
         [Fact]
         public void CameraParamDialogCancelRestoresAndOkSaves()
         {
-            string file = Path.Combine(m_dir, "dialog.ini");
+            string file = Path.Combine(m_strDir, "dialog.ini");
             using (new BehindLicence())
             using (QilCamera cam = new QilCamera("USERDEF", 0))
             {

@@ -10,13 +10,7 @@ namespace PelviLio.Tests
     {
         private static QIL_ID Image(int w, int h, Func<int, int, int> grey)
         {
-            byte[] px = new byte[w * h];
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                    px[y * w + x] = (byte)grey(x, y);
-            QIL_ID id = 0;
-            QilDll.QIL_CreateImage(w, h, 8, px, ref id);
-            return id;
+            return QilDllTests.MakeImage(w, h, 8, (x, y, c) => grey(x, y));
         }
 
         private static bool InDisc(int x, int y, int cx, int cy, int r)

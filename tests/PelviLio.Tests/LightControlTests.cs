@@ -72,20 +72,13 @@ namespace PelviLio.Tests
     }
 
     [Collection("QIL")]
-    public class LightControlTests : IDisposable
+    public class LightControlTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "LightControlTests" + Guid.NewGuid().ToString("N"));
         private readonly string m_file;
 
         public LightControlTests()
         {
-            Directory.CreateDirectory(m_dir);
-            m_file = Path.Combine(m_dir, "VisionParam.ini");
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_dir, true);
+            m_file = Path.Combine(m_strDir, "VisionParam.ini");
         }
 
         private static int[] CameraParams(QilCamera camera)
@@ -182,7 +175,7 @@ namespace PelviLio.Tests
         [Fact]
         public void EiSendsAllFourChannels()
         {
-            using (PtyPair line = new PtyPair(m_dir))
+            using (PtyPair line = new PtyPair(m_strDir))
             {
                 WLightParamControl control = new WLightParamControl(line.CodeEnd, "EI", m_file);
                 Assert.True(control.ControlIsOpen);
@@ -212,7 +205,7 @@ namespace PelviLio.Tests
         [Fact]
         public void VlSendsFrameWithXorCheck()
         {
-            using (PtyPair line = new PtyPair(m_dir))
+            using (PtyPair line = new PtyPair(m_strDir))
             {
                 WLightParamControl control = new WLightParamControl(line.CodeEnd, "VL", m_file);
                 Assert.True(control.ControlIsOpen);
@@ -228,7 +221,7 @@ namespace PelviLio.Tests
         [Fact]
         public void OptSetsThroughSdkAndReportsUnopenedPort()
         {
-            using (PtyPair line = new PtyPair(m_dir))
+            using (PtyPair line = new PtyPair(m_strDir))
             {
                 OPT_WLightControl opt = new OPT_WLightControl(line.CodeEnd);
                 string err = null;
@@ -242,7 +235,7 @@ namespace PelviLio.Tests
                 Assert.False(opt.CloseLightControl(ref err));
                 Assert.Equal("COM:" + line.CodeEnd + "Close OPT fail,Err Code：1", err);
             }
-            string missing = Path.Combine(m_dir, "ttyNone");
+            string missing = Path.Combine(m_strDir, "ttyNone");
             WLightParamControl control = new WLightParamControl(missing, "OPT", m_file);
             Assert.False(control.ControlIsOpen);
             control.CH1 = 120;

@@ -16,20 +16,8 @@ namespace PelviLio.Tests
 {
     // jobs of the first commit that run without the native library
     [Collection("QIL")]
-    public class PlainJobTests : IDisposable
+    public class PlainJobTests : TempFolderTest
     {
-        private readonly string m_strDir = Path.Combine(Path.GetTempPath(), "pelvilio-" + Guid.NewGuid().ToString("N"));
-
-        public PlainJobTests()
-        {
-            Directory.CreateDirectory(m_strDir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_strDir, true);
-        }
-
         private static QIL_POINTF Pt(double x, double y)
         {
             QIL_POINTF p = new QIL_POINTF();

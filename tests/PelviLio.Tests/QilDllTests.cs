@@ -9,20 +9,8 @@ using Xunit;
 namespace PelviLio.Tests
 {
     [Collection("QIL")]
-    public class QilDllTests : IDisposable
+    public class QilDllTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "QilDllTests" + Guid.NewGuid().ToString("N"));
-
-        public QilDllTests()
-        {
-            Directory.CreateDirectory(m_dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_dir, true);
-        }
-
         // a w x h image of bitCount bits whose byte at (x, y, channel c) is pixel(x, y, c), rows padded to 4 bytes
         internal static QIL_ID MakeImage(int w, int h, int bitCount, Func<int, int, int, int> pixel)
         {
@@ -60,7 +48,7 @@ namespace PelviLio.Tests
                 }
             };
             timer.Start();
-            QilDll.Open(m_dir, 0);
+            QilDll.Open(m_strDir, 0);
             timer.Stop();
             Assert.Equal("Software Licence Is Invalid!", shown);
             Assert.False(QilDll.IsEnable());
@@ -80,7 +68,7 @@ namespace PelviLio.Tests
             using (new BehindLicence())
             {
                 QIL_ID img = MakeImage(5, 3, 24, (x, y, c) => x * 40 + y * 7 + c);
-                string file = Path.Combine(m_dir, "img.dat");
+                string file = Path.Combine(m_strDir, "img.dat");
                 using (FileStream fs = new FileStream(file, FileMode.Create))
                 {
                     Assert.True(QilDll.QIL_SaveImageToFile(img, fs));
@@ -107,7 +95,7 @@ namespace PelviLio.Tests
                 QilDll.QIL_POINTF[] b = { Pt(10, 20), Pt(30, 40) };
                 QilDll.QIL_ContourAddCurve(contour, a, Color.Red);
                 QilDll.QIL_ContourAddCurve(contour, b, Color.Blue);
-                string file = Path.Combine(m_dir, "contour.dat");
+                string file = Path.Combine(m_strDir, "contour.dat");
                 using (FileStream fs = new FileStream(file, FileMode.Create))
                 {
                     Assert.True(QilDll.QIL_SaveContourToFile(contour, fs));
@@ -177,7 +165,7 @@ namespace PelviLio.Tests
         {
             using (new BehindLicence())
             {
-                string file = Path.Combine(m_dir, "grey.bmp");
+                string file = Path.Combine(m_strDir, "grey.bmp");
                 QIL_ID img = MakeImage(7, 5, 8, (x, y, c) => x * 30 + y);
                 Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_SaveImageToBmpFile(img, file));
                 using (Bitmap bmp = new Bitmap(file))
@@ -187,7 +175,7 @@ namespace PelviLio.Tests
                 QIL_ID back = new QIL_ID();
                 Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_CreateImageFromFile(file, ref back));
                 Assert.Equal(QilDll.QIL_GetImageBitsBuf(img), QilDll.QIL_GetImageBitsBuf(back));
-                Assert.Equal(QilDll.QIL_ERR.Q_ERR_RWFILE, QilDll.QIL_CreateImageFromFile(Path.Combine(m_dir, "none.bmp"), ref back));
+                Assert.Equal(QilDll.QIL_ERR.Q_ERR_RWFILE, QilDll.QIL_CreateImageFromFile(Path.Combine(m_strDir, "none.bmp"), ref back));
             }
         }
     }

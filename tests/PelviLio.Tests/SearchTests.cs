@@ -8,20 +8,14 @@ namespace PelviLio.Tests
 {
     // QilSearchPatternTool with the QIL search tool, on shapes the tests draw
     [Collection("QIL")]
-    public class SearchTests : IDisposable
+    public class SearchTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "PelviLioSearch" + Guid.NewGuid().ToString("N"));
         private readonly BehindLicence m_licence = new BehindLicence();
 
-        public SearchTests()
-        {
-            Directory.CreateDirectory(m_dir);
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             m_licence.Dispose();
-            Directory.Delete(m_dir, true);
+            base.Dispose();
         }
 
         // 8-bit image: grey 200, 40 inside the shape (4x4 samples a pixel, pixel centres at integers)
@@ -215,7 +209,7 @@ namespace PelviLio.Tests
         [Fact]
         public void RecipeRoundTrip()
         {
-            string file = Path.Combine(m_dir, "L.spt");
+            string file = Path.Combine(m_strDir, "L.spt");
             QIL_ID input = Draw(400, 300, L(250, 140, 25));
             QilDll.CQilSearchResult first;
             using (QilSearchPatternTool tool = new QilSearchPatternTool())

@@ -11,20 +11,8 @@ using Xunit;
 namespace PelviLio.Tests
 {
     [Collection("QIL")]
-    public class SpecialTests : IDisposable
+    public class SpecialTests : TempFolderTest
     {
-        private readonly string m_strDir = Path.Combine(Path.GetTempPath(), "pelvilio_special_" + Guid.NewGuid().ToString("N"));
-
-        public SpecialTests()
-        {
-            Directory.CreateDirectory(m_strDir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_strDir, true);
-        }
-
         // a QIL image of the drawing: 8-bit grey or 24-bit (B=G=R), rows padded to 4 bytes
         private static QIL_ID MakeImage(int w, int h, int bits, Action<Graphics> draw)
         {
@@ -35,21 +23,7 @@ namespace PelviLio.Tests
                     g.Clear(Color.Black);
                     draw(g);
                 }
-                int nPix = bits / 8, nScan = (w * nPix + 3) & ~3;
-                byte[] buf = new byte[nScan * h];
-                for (int y = 0; y < h; y++)
-                {
-                    for (int x = 0; x < w; x++)
-                    {
-                        for (int c = 0; c < nPix; c++)
-                        {
-                            buf[y * nScan + x * nPix + c] = bmp.GetPixel(x, y).R;
-                        }
-                    }
-                }
-                QIL_ID id = new QIL_ID();
-                Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_CreateImage(w, h, bits, buf, ref id));
-                return id;
+                return QilDllTests.MakeImage(w, h, bits, (x, y, c) => bmp.GetPixel(x, y).R);
             }
         }
 

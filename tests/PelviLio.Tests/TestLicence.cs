@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Reflection;
 using PelviLio;
 using Xunit;
@@ -21,6 +22,24 @@ namespace PelviLio.Tests
         public void Dispose()
         {
             Enable.SetValue(null, false);
+        }
+    }
+
+    /// <summary>
+    /// A test class with its own temp folder, made before each test and deleted after it.
+    /// </summary>
+    public abstract class TempFolderTest : IDisposable
+    {
+        protected readonly string m_strDir = Path.Combine(Path.GetTempPath(), "pelvilio-" + Guid.NewGuid().ToString("N"));
+
+        protected TempFolderTest()
+        {
+            Directory.CreateDirectory(m_strDir);
+        }
+
+        public virtual void Dispose()
+        {
+            Directory.Delete(m_strDir, true);
         }
     }
 

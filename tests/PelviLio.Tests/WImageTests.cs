@@ -11,20 +11,8 @@ using static PelviLio.Tests.QilDllTests;
 namespace PelviLio.Tests
 {
     [Collection("QIL")]
-    public class WImageTests : IDisposable
+    public class WImageTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "WImageTests" + Guid.NewGuid().ToString("N"));
-
-        public WImageTests()
-        {
-            Directory.CreateDirectory(m_dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(m_dir, true);
-        }
-
         [Fact]
         public void GetImageFromBmpAndPngFiles()
         {
@@ -34,7 +22,7 @@ namespace PelviLio.Tests
                 bmp.SetPixel(5, 3, Color.FromArgb(10, 20, 30));
                 foreach (ImageFormat format in new[] { ImageFormat.Bmp, ImageFormat.Png })
                 {
-                    string file = Path.Combine(m_dir, "a." + format.ToString().ToLower());
+                    string file = Path.Combine(m_strDir, "a." + format.ToString().ToLower());
                     bmp.Save(file, format);
                     QIL_ID id = new QIL_ID();
                     Assert.True(WImage.GetImageFromFile(file, ref id));
@@ -42,9 +30,9 @@ namespace PelviLio.Tests
                     Assert.Equal(new byte[] { 30, 20, 10 }, new[] { Pixel(id, 5, 3, 0), Pixel(id, 5, 3, 1), Pixel(id, 5, 3, 2) });
                 }
                 QIL_ID none = new QIL_ID();
-                Assert.False(WImage.GetImageFromFile(Path.Combine(m_dir, "missing.bmp"), ref none));
-                File.WriteAllText(Path.Combine(m_dir, "bad.bmp"), "not a bitmap");
-                Assert.False(WImage.GetImageFromFile(Path.Combine(m_dir, "bad.bmp"), ref none));
+                Assert.False(WImage.GetImageFromFile(Path.Combine(m_strDir, "missing.bmp"), ref none));
+                File.WriteAllText(Path.Combine(m_strDir, "bad.bmp"), "not a bitmap");
+                Assert.False(WImage.GetImageFromFile(Path.Combine(m_strDir, "bad.bmp"), ref none));
             }
         }
 
@@ -130,7 +118,7 @@ namespace PelviLio.Tests
             using (new BehindLicence())
             {
                 QIL_ID img = MakeImage(32, 16, 24, (x, y, c) => x < 16 ? 40 : 220);
-                string file = Path.Combine(m_dir, "a.jpg"), err = null;
+                string file = Path.Combine(m_strDir, "a.jpg"), err = null;
                 Assert.True(WImage.ImageSaveToJpgFile(img, file, ref err));
                 using (Bitmap bmp = new Bitmap(file))
                 {

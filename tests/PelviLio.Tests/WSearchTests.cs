@@ -12,20 +12,18 @@ namespace PelviLio.Tests
 {
     // WQilSearchPatternTool.Run_Extend in each mode, on shapes the tests draw
     [Collection("QIL")]
-    public class WSearchTests : IDisposable
+    public class WSearchTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "PelviLioWSearch" + Guid.NewGuid().ToString("N"));
         private readonly string m_cwd = Environment.CurrentDirectory;
         private readonly BehindLicence m_licence = new BehindLicence();
 
         public WSearchTests()
         {
             // the cut-line check writes its strips to "D:\Line.bmp" ...: here files of the working folder
-            Directory.CreateDirectory(m_dir);
-            Environment.CurrentDirectory = m_dir;
+            Environment.CurrentDirectory = m_strDir;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Environment.CurrentDirectory = m_cwd;
             if (QilDll.InitFlag == 1)
@@ -35,7 +33,7 @@ namespace PelviLio.Tests
             }
             QilDll.InitFlag = 0;
             m_licence.Dispose();
-            Directory.Delete(m_dir, true);
+            base.Dispose();
         }
 
         private static WQilSearchPatternTool LineTool(int mode, QilDll.QIL_RECTF rect, double ang, QIL_ID image)
@@ -205,7 +203,7 @@ namespace PelviLio.Tests
             // the foot of the perpendicular on the base line, kept in fScale / fScore
             Assert.InRange(r.fScale, r.fOriginX - 0.5, r.fOriginX + 0.5);
             Assert.InRange(r.fScore, 99, 101);
-            Assert.True(File.Exists(Path.Combine(m_dir, "D:\\Line.bmp")));
+            Assert.True(File.Exists(Path.Combine(m_strDir, "D:\\Line.bmp")));
         }
     }
 }
