@@ -67,6 +67,11 @@ namespace LorroviaTool
             }
         }
 
+        public string[] SectionNames()
+        {
+            return m_SectionList.ToArray();
+        }
+
         public string Get(string strSection, string strKey)
         {
             List<KeyValuePair<string, string>> keys;

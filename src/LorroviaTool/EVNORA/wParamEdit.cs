@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
-using System.IO;
-using System.Text;
 
 namespace LorroviaTool.EVNORA
 {
@@ -46,45 +43,27 @@ namespace LorroviaTool.EVNORA
         }
 
         /// <summary>
-        /// 读取参数文件, 文件不存在或读取失败返回false
+        /// 读取参数文件, 文件不存在返回false
         /// </summary>
         public bool LoadParamFile(string strFileName)
         {
-            if (!File.Exists(strFileName))
+            JIniFile ini = new JIniFile(strFileName);
+            if (!ini.ReadFile())
                 return false;
-            try
+            m_GroupList = new List<string>(ini.SectionNames());
+            m_Groups.Clear();
+            foreach (string strGroup in m_GroupList)
             {
-                List<string> GroupList = new List<string>();
-                Dictionary<string, double[]> Groups = new Dictionary<string, double[]>();
-                double[] data = null;
-                foreach (string line in File.ReadAllLines(strFileName, Encoding.UTF8))
+                double[] data = (double[])m_dInitialValue.Clone();
+                for (int i = 0; i < m_strTypeList.Length; i++)
                 {
-                    string s = line.Trim();
-                    if (s.StartsWith("[") && s.EndsWith("]"))
-                    {
-                        string strGroup = s.Substring(1, s.Length - 2);
-                        data = (double[])m_dInitialValue.Clone();
-                        if (!Groups.ContainsKey(strGroup))
-                            GroupList.Add(strGroup);
-                        Groups[strGroup] = data;
-                        continue;
-                    }
-                    int n = s.IndexOf('=');
-                    if (data == null || n <= 0)
-                        continue;
-                    int nIndex = Array.IndexOf(m_strTypeList, s.Substring(0, n).Trim());
-                    if (nIndex >= 0)
-                        data[nIndex] = double.Parse(s.Substring(n + 1), CultureInfo.InvariantCulture);
+                    if (!string.IsNullOrEmpty(ini.Get(strGroup, m_strTypeList[i])))
+                        data[i] = ini.GetValueF(strGroup, m_strTypeList[i]);
                 }
-                m_GroupList = GroupList;
-                m_Groups = Groups;
-                m_strFileName = strFileName;
-                return true;
+                m_Groups[strGroup] = data;
             }
-            catch (Exception)
-            {
-                return false;
-            }
+            m_strFileName = strFileName;
+            return true;
         }
 
         /// <summary>
@@ -92,23 +71,13 @@ namespace LorroviaTool.EVNORA
         /// </summary>
         public bool SaveParamFile()
         {
-            try
+            JIniFile ini = new JIniFile(m_strFileName);
+            foreach (string strGroup in m_GroupList)
             {
-                StringBuilder sb = new StringBuilder();
-                foreach (string strGroup in m_GroupList)
-                {
-                    sb.Append("[").Append(strGroup).AppendLine("]");
-                    double[] data = m_Groups[strGroup];
-                    for (int i = 0; i < m_strTypeList.Length; i++)
-                        sb.Append(m_strTypeList[i]).Append("=").AppendLine(data[i].ToString("R", CultureInfo.InvariantCulture));
-                }
-                File.WriteAllText(m_strFileName, sb.ToString(), Encoding.UTF8);
-                return true;
+                for (int i = 0; i < m_strTypeList.Length; i++)
+                    ini.SetValueF(strGroup, m_strTypeList[i], m_Groups[strGroup][i]);
             }
-            catch (Exception)
-            {
-                return false;
-            }
+            return ini.WriteFile();
         }
 
         /// <summary>
