@@ -319,16 +319,8 @@ namespace PelviLio.Tests
         {
             using (new BehindLicence())
             {
-                WCameraRotateCali cali = new WCameraRotateCali();
-                cali.CameraPixel_W = 800;
-                cali.CameraPixel_H = 600;
-                cali.CameraRotateAngle = 10;
-                cali.CameraPixelSize = 0.01;
-                cali.LensRatio = 2;
-                string strErr = "";
-                Assert.True(cali.ComputerPointData(ref strErr));
                 string strFile = Path.Combine(m_strDir, "rotate.ini");
-                Assert.True(cali.SaveParamToIniFile(new JIniFile(strFile)));
+                PlainJobTests.SaveRotateCaliIni(strFile, 10);
 
                 JIniFile ini = new JIniFile(strFile);
                 ini.ReadFile();

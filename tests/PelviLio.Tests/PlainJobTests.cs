@@ -26,19 +26,25 @@ namespace PelviLio.Tests
             return p;
         }
 
-        [Fact]
-        public void CameraRotateCaliGridIsSavedAndReadBack()
+        // an 800x600 camera's synthetic grid (pixel 0.01 mm, lens x2) turned by dAngle, saved to strFile
+        internal static void SaveRotateCaliIni(string strFile, double dAngle)
         {
             WCameraRotateCali cali = new WCameraRotateCali();
             cali.CameraPixel_W = 800;
             cali.CameraPixel_H = 600;
-            cali.CameraRotateAngle = 90;
+            cali.CameraRotateAngle = dAngle;
             cali.CameraPixelSize = 0.01;
             cali.LensRatio = 2;
             string strErr = "";
             Assert.True(cali.ComputerPointData(ref strErr));
-            string strFile = Path.Combine(m_strDir, "cali.ini");
             Assert.True(cali.SaveParamToIniFile(new JIniFile(strFile)));
+        }
+
+        [Fact]
+        public void CameraRotateCaliGridIsSavedAndReadBack()
+        {
+            string strFile = Path.Combine(m_strDir, "cali.ini");
+            SaveRotateCaliIni(strFile, 90);
 
             JIniFile ini = new JIniFile(strFile);
             Assert.True(ini.ReadFile());
