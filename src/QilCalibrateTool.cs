@@ -71,7 +71,7 @@ namespace PelviLio
 
             QilCalibrateTool tool = new QilCalibrateTool();
             QilDll.QIL_CalibrateToolCopy(tool.ToolId, ToolId);
-            tool.UpdateParam();
+            QilDll.QIL_CalibrateToolGetParam(tool.m_toolId, ref tool.m_bWhite, ref tool.m_nRow, ref tool.m_nCol, ref tool.m_nMinsize, ref tool.m_nMaxsize, ref tool.m_nMinspace, ref tool.m_nMaxspace);
 
             tool.m_dCenX = m_dCenX;
             tool.m_dCenY = m_dCenY;
@@ -97,7 +97,7 @@ namespace PelviLio
         public void CopyFrom(QilCalibrateTool old)
         {
             QilDll.QIL_CalibrateToolCopy(ToolId, old.ToolId);
-            UpdateParam();
+            QilDll.QIL_CalibrateToolGetParam(m_toolId, ref m_bWhite, ref m_nRow, ref m_nCol, ref m_nMinsize, ref m_nMaxsize, ref m_nMinspace, ref m_nMaxspace);
 
             m_dCenX = old.m_dCenX;
             m_dCenY = old.m_dCenY;

@@ -64,7 +64,7 @@ namespace PelviLio.Extend_Evnora
                     {
                         for (int j = 0; j < patas.Length; j++)
                         {
-                            if (temp[j] == ftemp.m_strText)
+                            if (temp[j] == ftemp.m_strText.ToLower())
                             {
                                 bnewname = true;
                                 break;

@@ -246,7 +246,7 @@ namespace PelviLio.Extend_Evnora
                 {
                     for (int i = 0; i < m_nCaliPoint_row; i++)
                     {
-                        int n = i + j * m_nCaliPoint_row;
+                        int n = i * m_nCaliPoint_col + j;
                         QIL_POINTF pPos = m_PointfList_GridBuf[j, i];
                         int   u = n % m_nCaliPoint_col;
                         int   v = n / m_nCaliPoint_col;
@@ -285,7 +285,7 @@ namespace PelviLio.Extend_Evnora
                 {
                     for (int i = 0; i < m_nCaliPoint_row; i++)
                     {
-                        int n = i + j * m_nCaliPoint_row;
+                        int n = i * m_nCaliPoint_col + j;
                         QIL_POINTF pPos = m_PointfList_GridBuf[j, i];
                         int u = n % m_nCaliPoint_col;
                         int v = n / m_nCaliPoint_col;

@@ -252,8 +252,8 @@ namespace PelviLio.Extend_Evnora
                                 {
                                     maxIndex[i, 0] = currX;
                                     maxIndex[i, 1] = currXAddY;
+                                    break;
                                 }
-                                break;
                             }
 
                             if (maxIndex[i, 0] != -1)

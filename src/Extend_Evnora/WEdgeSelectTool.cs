@@ -111,6 +111,7 @@ namespace PelviLio.Extend_Evnora
         }
         public WEdgeSelectTool(string sToolName, QilDll.QIL_RECTF Searchrectf)
         {
+            m_WDS = new WEdgeImage();
             sEdgeSelectToolName = sToolName;
             ptCen_Now = new QilDll.QIL_POINTF();
             ptCen_Now.x = Searchrectf.x + Searchrectf.w / 2;

@@ -172,11 +172,20 @@ namespace PelviLio.Tests
                 QilCalibrateTool into = new QilCalibrateTool();
                 into.CopyFrom(tool);
                 QilDll.QIL_POINTF want = tool.PixelPtToLogPt(Cali(tool, Pt(33, 250)));
+                string strFile = Path.Combine(m_strDir, "copy.ini");
                 foreach (QilCalibrateTool t in new[] { copy, into })
                 {
                     Assert.True(t.IsCalibrate);
+                    Assert.Equal(6, t.Row);
+                    Assert.Equal(8, t.Column);
                     Near(want, t.PixelPtToLogPt(Cali(t, Pt(33, 250))), 1e-9);
                     Assert.Equal(400, QilDll.QIL_GetImageWidth(t.GetInputImage()));
+                    // the copy's saved file loads into a tool that converts alike
+                    Assert.True(t.SaveParamToFile(strFile));
+                    QilCalibrateTool load = new QilCalibrateTool();
+                    Assert.True(load.LoadParamFromFile(strFile));
+                    Near(want, load.PixelPtToLogPt(Cali(load, Pt(33, 250))), 1e-6);
+                    load.Dispose();
                 }
                 // the copy is the copy's own: the original stays calibrated after the copy is gone
                 copy.Dispose();
@@ -327,12 +336,20 @@ namespace PelviLio.Tests
                 QilCalibrateTool tool = new QilCalibrateTool();
                 Assert.True(tool.LoadParamFromIniFile(ini, "PARAM"));
                 Assert.True(tool.IsCalibrate);
-                // 5 x 5 grid 150 pixels apart = 0.75 mm; the point saved as R0_C0 goes to the top left of the upright grid
-                Assert.Equal(0.75, tool.PixelLenToLogLenX(150), 6);
-                Assert.Equal(0.75, tool.PixelLenToLogLenY(150), 6);
-                QilDll.QIL_POINTF p = Cali(tool, Pt(ini.GetValueF("PARAM", "R0_C0_X"), ini.GetValueF("PARAM", "R0_C0_Y")));
-                Near(Pt(400 - 300, 300 - 300), p, 1e-6);
-                Near(Pt(-1.5, 1.5), tool.PixelPtToLogPt(p), 1e-6);
+                // 9 rows x 11 columns 102 pixels apart = 0.51 mm; each point saved as R{row}_C{col} goes to its place in the upright grid
+                Assert.Equal(0.51, tool.PixelLenToLogLenX(102), 6);
+                Assert.Equal(0.51, tool.PixelLenToLogLenY(102), 6);
+                for (int r = 0; r < 9; r++)
+                {
+                    for (int c = 0; c < 11; c++)
+                    {
+                        string strKey = "R" + r + "_C" + c;
+                        QilDll.QIL_POINTF p = Cali(tool, Pt(ini.GetValueF("PARAM", strKey + "_X"), ini.GetValueF("PARAM", strKey + "_Y")));
+                        Near(Pt(640 + (c - 5) * 102, 512 + (r - 4) * 102), p, 1e-6);
+                    }
+                }
+                QilDll.QIL_POINTF p00 = Cali(tool, Pt(ini.GetValueF("PARAM", "R0_C0_X"), ini.GetValueF("PARAM", "R0_C0_Y")));
+                Near(Pt(-5 * 0.51, 4 * 0.51), tool.PixelPtToLogPt(p00), 1e-6);
                 tool.Dispose();
             }
         }

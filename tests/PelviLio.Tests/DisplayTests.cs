@@ -172,6 +172,18 @@ namespace PelviLio.Tests
                 int num = 0;
                 Assert.Equal(QilDll.QIL_ERR.Q_ERR_NOFINDGRAPH, QilDll.QIL_GetDisplayInteractiveContourByName(display.DisplayID, "edge",
                     ref contour, 9, new QilDll.QIL_POINTF[9], new int[9], ref num));
+
+                // made from a rectangle, aiming at the middle alone: each row passes the white and gives its first dark pixel
+                WEdgeSelectTool byRect = new WEdgeSelectTool("edge2", new QilDll.QIL_RECTF { x = 80, y = 40, w = 40, h = 40 });
+                byRect.AimPosisMidle = true;
+                byRect.AddEdgeShowSelectTool(display);
+                points = byRect.GetEdgeSelectResult(ref rect, false);
+                Assert.NotNull(points);
+                Assert.Equal(3, points.GetLength(0));
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.Equal(100, points[i, 0] + rect.x);
+                }
             }
         }
 

@@ -26,12 +26,12 @@ namespace PelviLio.Tests
             return p;
         }
 
-        // an 800x600 camera's synthetic grid (pixel 0.01 mm, lens x2) turned by dAngle, saved to strFile
+        // a 1280x1024 camera's synthetic grid (9 rows, 11 columns; pixel 0.01 mm, lens x2) turned by dAngle, saved to strFile
         internal static void SaveRotateCaliIni(string strFile, double dAngle)
         {
             WCameraRotateCali cali = new WCameraRotateCali();
-            cali.CameraPixel_W = 800;
-            cali.CameraPixel_H = 600;
+            cali.CameraPixel_W = 1280;
+            cali.CameraPixel_H = 1024;
             cali.CameraRotateAngle = dAngle;
             cali.CameraPixelSize = 0.01;
             cali.LensRatio = 2;
@@ -48,14 +48,15 @@ namespace PelviLio.Tests
 
             JIniFile ini = new JIniFile(strFile);
             Assert.True(ini.ReadFile());
-            // 5x5 grid, spacing min(800/4, 600/4) = 150 pixels, 150 * 0.01 / 2 = 0.75 mm
-            Assert.Equal(5, ini.GetValueI("PARAM", "row"));
-            Assert.Equal(150, ini.GetValueI("PARAM", "HorDist"));
-            Assert.Equal(0.75, ini.GetValueF("PARAM", "SPACINGX"), 9);
+            // 9x11 grid, spacing min(1280/8, 1024/10) = 102 pixels, 102 * 0.01 / 2 = 0.51 mm
+            Assert.Equal(9, ini.GetValueI("PARAM", "row"));
+            Assert.Equal(11, ini.GetValueI("PARAM", "col"));
+            Assert.Equal(102, ini.GetValueI("PARAM", "HorDist"));
+            Assert.Equal(0.51, ini.GetValueF("PARAM", "SPACINGX"), 9);
             Assert.True(ini.GetValueB("PARAM", "bIsCalibrate"));
-            // grid point (col 4, row 2) lies 2 steps right of the centre; turned by 90 degrees it lies below it
-            Assert.Equal(400, ini.GetValueF("PARAM", "R4_C2_X"), 6);
-            Assert.Equal(300 + 2 * 150, ini.GetValueF("PARAM", "R4_C2_Y"), 6);
+            // the point of row 2, col 7 lies 2 steps right of and 2 above the centre; turned by 90 degrees, right of and below it
+            Assert.Equal(640 + 2 * 102, ini.GetValueF("PARAM", "R2_C7_X"), 6);
+            Assert.Equal(512 + 2 * 102, ini.GetValueF("PARAM", "R2_C7_Y"), 6);
         }
 
         [Fact]
@@ -156,21 +157,24 @@ namespace PelviLio.Tests
             Assert.Equal("", FindGetNextImage(Path.Combine(m_strDir, "other5.bmp")));
         }
 
-        // answers each FormInputOne with strText, and each other dialog (the message box) with answer
-        private static System.Windows.Forms.Timer AnswerDialogs(string strText, DialogResult answer)
+        // answers the FormInputOnes with strTexts in turn (the last one from then on), and each other dialog (the message box) with answer
+        private static System.Windows.Forms.Timer AnswerDialogs(DialogResult answer, params string[] strTexts)
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            int nAnswered = 0;
+            FormInputOne last = null;
             timer.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
                 {
                     FormInputOne input = f as FormInputOne;
-                    if (input != null)
+                    if (input != null && input != last)
                     {
-                        input.Controls.OfType<TextBox>().First().Text = strText;
+                        last = input;
+                        input.Controls.OfType<TextBox>().First().Text = strTexts[Math.Min(nAnswered++, strTexts.Length - 1)];
                         input.DialogResult = DialogResult.OK;
                     }
-                    else
+                    else if (input == null)
                     {
                         f.DialogResult = answer;
                     }
@@ -185,17 +189,24 @@ namespace PelviLio.Tests
         {
             File.WriteAllText(Path.Combine(m_strDir, "pattern1.pat"), "");
             string strName = "";
-            using (AnswerDialogs("newpart", DialogResult.None))
+            using (AnswerDialogs(DialogResult.None, "newpart"))
             {
                 ImageTool.GetNewModelName(m_strDir, "pat", ref strName);
             }
             Assert.Equal("newpart", strName);
             // a name that already exists: the overwrite question answered Yes keeps it
-            using (AnswerDialogs("pattern1", DialogResult.Yes))
+            using (AnswerDialogs(DialogResult.Yes, "pattern1"))
             {
                 ImageTool.GetNewModelName(m_strDir, "pat", ref strName);
             }
             Assert.Equal("pattern1", strName);
+            // the names are compared without case: "Alpha" with Alpha.pat there is asked about, answered No, and typed again
+            File.WriteAllText(Path.Combine(m_strDir, "Alpha.pat"), "");
+            using (AnswerDialogs(DialogResult.No, "Alpha", "beta"))
+            {
+                ImageTool.GetNewModelName(m_strDir, "pat", ref strName);
+            }
+            Assert.Equal("beta", strName);
         }
     }
 }

@@ -91,7 +91,7 @@ namespace PelviLio.Tests
             {
                 PointF a0 = new PointF(40, 40), a1 = new PointF(160, 70);
                 PointF b0 = new PointF(60, 150), b1 = new PointF(90, 60);
-                QIL_ID image = MakeImage(200, 180, 24, g =>
+                QIL_ID image = MakeImage(201, 180, 24, g =>
                 {
                     using (Pen pen = new Pen(Color.White, 2))
                     {
@@ -159,7 +159,7 @@ namespace PelviLio.Tests
             using (new BehindLicence())
             {
                 // inside (60,50), across the ROI's right border (140,100), masked (80,100), outside (180,30)
-                QIL_ID image = MakeImage(200, 160, 8, g =>
+                QIL_ID image = MakeImage(201, 160, 8, g =>
                 {
                     g.FillEllipse(Brushes.White, 48, 38, 25, 25);
                     g.FillEllipse(Brushes.White, 128, 88, 25, 25);
@@ -185,6 +185,10 @@ namespace PelviLio.Tests
                     Assert.Equal(100, res[1].fCenteroid.Y, 0);
                     Assert.True(res[1].bBlobCrossTheBorder);
                     Assert.Equal(new RectangleF(128, 88, 25, 25), res[1].fRectInfo);
+
+                    // the next run, without masks, finds the disc that was masked
+                    Assert.True(Special.HikBlobRun(display, blobFind, roi, 0, null, true, ref err));
+                    Assert.Equal(3, blobFind.m_BlobFindResult.Count);
                 }
             }
         }
