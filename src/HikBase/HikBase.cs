@@ -28,5 +28,19 @@ namespace HikBase
                 m_fCrossWidth = m_fCrossHeight = nValue;
             }
         }
+
+        /// <summary>
+        /// 8位图像缓冲区按行拷贝, 去掉每行的填充字节(行宽取 缓冲区长度/高)
+        /// </summary>
+        internal static byte[] GetUnpaddedImage(byte[] bImage, int nWidth, int nHeight)
+        {
+            byte[] bResult = new byte[nWidth * nHeight];
+            int nStride = bImage.Length / nHeight;
+            for (int y = 0; y < nHeight; y++)
+            {
+                System.Array.Copy(bImage, y * nStride, bResult, y * nWidth, nWidth);
+            }
+            return bResult;
+        }
     }
 }

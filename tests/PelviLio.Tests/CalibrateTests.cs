@@ -336,7 +336,7 @@ namespace PelviLio.Tests
                 QilCalibrateTool tool = new QilCalibrateTool();
                 Assert.True(tool.LoadParamFromIniFile(ini, "PARAM"));
                 Assert.True(tool.IsCalibrate);
-                // 9 rows x 11 columns 102 pixels apart = 0.51 mm; each point saved as R{row}_C{col} goes to its place in the upright grid
+                // 9 rows x 11 columns 102 pixels apart = 0.51 mm; each point saved as R{row}_C{col} goes to its place in the upright grid, Y up
                 Assert.Equal(0.51, tool.PixelLenToLogLenX(102), 6);
                 Assert.Equal(0.51, tool.PixelLenToLogLenY(102), 6);
                 for (int r = 0; r < 9; r++)
@@ -346,10 +346,9 @@ namespace PelviLio.Tests
                         string strKey = "R" + r + "_C" + c;
                         QilDll.QIL_POINTF p = Cali(tool, Pt(ini.GetValueF("PARAM", strKey + "_X"), ini.GetValueF("PARAM", strKey + "_Y")));
                         Near(Pt(640 + (c - 5) * 102, 512 + (r - 4) * 102), p, 1e-6);
+                        Near(Pt((c - 5) * 0.51, (4 - r) * 0.51), tool.PixelPtToLogPt(p), 1e-6);
                     }
                 }
-                QilDll.QIL_POINTF p00 = Cali(tool, Pt(ini.GetValueF("PARAM", "R0_C0_X"), ini.GetValueF("PARAM", "R0_C0_Y")));
-                Near(Pt(-5 * 0.51, 4 * 0.51), tool.PixelPtToLogPt(p00), 1e-6);
                 tool.Dispose();
             }
         }
