@@ -71,10 +71,11 @@ void RawGradient(const cv::Mat& grey, double sigma, cv::Mat& gx, cv::Mat& gy)
 
 // unit gradient directions (0 where the gradient is weaker than thr grey levels a pixel); with band,
 // also 0 off an edge's core: below half the strongest gradient within 2 pixels, so that a model point
-// scores only near an edge, not anywhere on its blurred flank
-void UnitGradient(const cv::Mat& grey, double sigma, float thr, cv::Mat& gx, cv::Mat& gy, bool band = false)
+// scores only near an edge, not anywhere on its blurred flank; rx, ry, when given, get the gradients themselves
+void UnitGradient(const cv::Mat& grey, double sigma, float thr, cv::Mat& gx, cv::Mat& gy, bool band = false, cv::Mat* rx = nullptr, cv::Mat* ry = nullptr)
 {
     RawGradient(grey, sigma, gx, gy);
+    if (rx) { *rx = gx.clone(); *ry = gy.clone(); }
     cv::Mat mag, near;
     cv::magnitude(gx, gy, mag);
     if (band) cv::dilate(mag, near, cv::Mat::ones(5, 5, CV_8U));
@@ -278,8 +279,7 @@ SearchLevel MakeSearchLevel(const cv::Mat& lvImg, cv::Rect roi, int pad, double 
     s.pad = pad;
     s.roi = roi & cv::Rect(0, 0, lvImg.cols, lvImg.rows);
     cv::Mat rx, ry, gx, gy;
-    RawGradient(lvImg, sigma, rx, ry);
-    UnitGradient(lvImg, sigma, 1, gx, gy, true);
+    UnitGradient(lvImg, sigma, 1, gx, gy, true, &rx, &ry);
     cv::Mat* src[4] = { &gx, &gy, &rx, &ry };
     cv::Mat* dst[4] = { &s.gx, &s.gy, &s.rx, &s.ry };
     for (int i = 0; i < 4; ++i)

@@ -39,6 +39,12 @@ struct ToolInput
         return Q_ERR_SUCCESS;
     }
     QilImage* Get() const { return qil_get<QilImage>(id); }
+    int Get(QID* img) const
+    {
+        if (!Get()) return Q_ERR_INVALIDPARAM;
+        *img = id;
+        return Q_ERR_SUCCESS;
+    }
 };
 
 // copy up to *n points (all of them when the buffers are null: only the count is asked) and give the count back
@@ -82,9 +88,7 @@ QIL_API int QIL_BinaryToolSetInputImage(QID tool, QID img)
 QIL_API int QIL_BinaryToolGetInputImage(QID tool, QID* img)
 {
     BinaryTool* t = qil_get<BinaryTool>(tool);
-    if (!t || !t->in.Get()) return Q_ERR_INVALIDPARAM;
-    *img = t->in.id;
-    return Q_ERR_SUCCESS;
+    return t ? t->in.Get(img) : Q_ERR_INVALIDPARAM;
 }
 
 QIL_API int QIL_BinaryToolSetParam(QID tool, BOOL bAuto, int nThreshold)
@@ -159,9 +163,7 @@ QIL_API int QIL_BlobToolSetInputImage(QID tool, QID img, BOOL bCopy)
 QIL_API int QIL_BlobToolGetInputImage(QID tool, QID* img)
 {
     BlobTool* t = qil_get<BlobTool>(tool);
-    if (!t || !t->in.Get()) return Q_ERR_INVALIDPARAM;
-    *img = t->in.id;
-    return Q_ERR_SUCCESS;
+    return t ? t->in.Get(img) : Q_ERR_INVALIDPARAM;
 }
 
 QIL_API int QIL_BlobToolSetParam(QID tool, BOOL bWhiteOnBlack, int nMinArea, int nMaxArea, int nThreshold, int nMask)
@@ -322,9 +324,7 @@ QIL_API int QIL_EdgeToolSetInputImage(QID tool, QID img, BOOL bCopy)
 QIL_API int QIL_EdgeToolGetInputImage(QID tool, QID* img)
 {
     EdgeTool* t = qil_get<EdgeTool>(tool);
-    if (!t || !t->in.Get()) return Q_ERR_INVALIDPARAM;
-    *img = t->in.id;
-    return Q_ERR_SUCCESS;
+    return t ? t->in.Get(img) : Q_ERR_INVALIDPARAM;
 }
 
 QIL_API int QIL_EdgeToolSetParam(QID tool, int nMask, int nRes)
