@@ -9,12 +9,7 @@ namespace PelviLio.Tests
         // 40x8 grey image: left half 60, right half 180
         private static QIL_ID TwoLevels()
         {
-            byte[] px = new byte[40 * 8];
-            for (int i = 0; i < px.Length; i++)
-                px[i] = (byte)(i % 40 < 20 ? 60 : 180);
-            QIL_ID id = 0;
-            QilDll.QIL_CreateImage(40, 8, 8, px, ref id);
-            return id;
+            return QilDllTests.MakeImage(40, 8, 8, (x, y, c) => x < 20 ? 60 : 180);
         }
 
         private static void AssertSplit(QIL_ID output, byte left, byte right)

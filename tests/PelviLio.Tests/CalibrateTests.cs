@@ -15,9 +15,7 @@ namespace PelviLio.Tests
         // edges anti-aliased by 4x4 sub-samples; dot (row r, col c) at cen + rotated((c - cm) * sp, (r - rm) * sp)
         internal static QIL_ID DrawGrid(int w, int h, int nRow, int nCol, double sp, double radius, double angDeg, out QilDll.QIL_POINTF[,] pts)
         {
-            int scan = (w + 3) & ~3;
-            byte[] bits = new byte[scan * h];
-            pts = new QilDll.QIL_POINTF[nRow, nCol];
+            QilDll.QIL_POINTF[,] grid = pts = new QilDll.QIL_POINTF[nRow, nCol];
             double a = angDeg * Math.PI / 180, cs = Math.Cos(a), sn = Math.Sin(a);
             for (int r = 0; r < nRow; r++)
             {
@@ -28,28 +26,22 @@ namespace PelviLio.Tests
                     pts[r, c].y = h / 2.0 + dx * sn + dy * cs;
                 }
             }
-            for (int y = 0; y < h; y++)
+            return QilDllTests.MakeImage(w, h, 8, (x, y, ch) =>
             {
-                for (int x = 0; x < w; x++)
+                int inside = 0;
+                foreach (QilDll.QIL_POINTF p in grid)
                 {
-                    int inside = 0;
-                    foreach (QilDll.QIL_POINTF p in pts)
+                    if (Math.Abs(p.x - x) > radius + 1 || Math.Abs(p.y - y) > radius + 1)
+                        continue;
+                    for (int k = 0; k < 16; k++)
                     {
-                        if (Math.Abs(p.x - x) > radius + 1 || Math.Abs(p.y - y) > radius + 1)
-                            continue;
-                        for (int k = 0; k < 16; k++)
-                        {
-                            double sx = x - 0.375 + (k % 4) * 0.25 - p.x, sy = y - 0.375 + (k / 4) * 0.25 - p.y;
-                            if (sx * sx + sy * sy <= radius * radius)
-                                inside++;
-                        }
+                        double sx = x - 0.375 + (k % 4) * 0.25 - p.x, sy = y - 0.375 + (k / 4) * 0.25 - p.y;
+                        if (sx * sx + sy * sy <= radius * radius)
+                            inside++;
                     }
-                    bits[y * scan + x] = (byte)(250 - 230 * inside / 16);
                 }
-            }
-            QIL_ID id = new QIL_ID();
-            QilDll.QIL_CreateImage(w, h, 8, bits, ref id);
-            return id;
+                return 250 - 230 * inside / 16;
+            });
         }
 
         // a 6 x 8 grid (even, not square), 40 pixels apart, turned by 3 degrees, found and set to 5 mm spacing

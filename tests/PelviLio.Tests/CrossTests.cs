@@ -12,30 +12,22 @@ namespace PelviLio.Tests
         // angDeg counter-clockwise on screen; pixel (x, y) centred at (x, y), edges by 4x4 sub-samples
         private static QIL_ID DrawCross(int w, int h, double cx, double cy, double width, double length, double angDeg, bool white, bool bOneBar = false)
         {
-            int scan = (w + 3) & ~3;
-            byte[] bits = new byte[scan * h];
             double a = angDeg * Math.PI / 180, cs = Math.Cos(a), sn = Math.Sin(a);
-            for (int y = 0; y < h; y++)
+            return QilDllTests.MakeImage(w, h, 8, (x, y, c) =>
             {
-                for (int x = 0; x < w; x++)
+                int inside = 0;
+                for (int k = 0; k < 16; k++)
                 {
-                    int inside = 0;
-                    for (int k = 0; k < 16; k++)
-                    {
-                        double dx = x - 0.375 + (k % 4) * 0.25 - cx, dy = y - 0.375 + (k / 4) * 0.25 - cy;
-                        double t = dx * cs - dy * sn, n = dx * sn + dy * cs;
-                        bool bar1 = Math.Abs(n) <= width / 2 && Math.Abs(t) <= length / 2;
-                        bool bar2 = Math.Abs(t) <= width / 2 && Math.Abs(n) <= length / 2;
-                        if (bar1 || (bar2 && !bOneBar))
-                            inside++;
-                    }
-                    int v = 20 + 220 * inside / 16;
-                    bits[y * scan + x] = (byte)(white ? v : 260 - v);
+                    double dx = x - 0.375 + (k % 4) * 0.25 - cx, dy = y - 0.375 + (k / 4) * 0.25 - cy;
+                    double t = dx * cs - dy * sn, n = dx * sn + dy * cs;
+                    bool bar1 = Math.Abs(n) <= width / 2 && Math.Abs(t) <= length / 2;
+                    bool bar2 = Math.Abs(t) <= width / 2 && Math.Abs(n) <= length / 2;
+                    if (bar1 || (bar2 && !bOneBar))
+                        inside++;
                 }
-            }
-            QIL_ID id = new QIL_ID();
-            QilDll.QIL_CreateImage(w, h, 8, bits, ref id);
-            return id;
+                int v = 20 + 220 * inside / 16;
+                return white ? v : 260 - v;
+            });
         }
 
         [Fact]
@@ -81,8 +73,7 @@ namespace PelviLio.Tests
             // a single bar is no cross, nor is a plain image
             QIL_ID bar = DrawCross(160, 140, 81.6, 66.2, 6, 90, 12, false, true);
             Assert.Equal(QilDll.QIL_ERR.Q_ERR_NOFINDGRAPH, QilDll.QIL_SearchCrossLine(bar, roi, 6, 100, false, ref ptCen, ref dAng));
-            QIL_ID plain = new QIL_ID();
-            QilDll.QIL_CreateImage(160, 140, 8, new byte[160 * 140], ref plain);
+            QIL_ID plain = QilDllTests.MakeImage(160, 140, 8, (x, y, c) => 0);
             Assert.Equal(QilDll.QIL_ERR.Q_ERR_NOFINDGRAPH, QilDll.QIL_SearchCrossLine(plain, roi, 6, 100, false, ref ptCen, ref dAng));
             QilDll.QIL_FreeImage(image);
             QilDll.QIL_FreeImage(bar);

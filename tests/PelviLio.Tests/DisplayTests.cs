@@ -98,8 +98,7 @@ namespace PelviLio.Tests
             using (QilDisplay display = new QilDisplay())
             {
                 display.Size = new Size(200, 100);
-                QIL_ID image = new QIL_ID();
-                QilDll.QIL_CreateImage(400, 100, 8, new byte[400 * 100], ref image);
+                QIL_ID image = QilDllTests.MakeImage(400, 100, 8, (x, y, c) => 0);
                 QilDll.QIL_SetDisplayImage(display.DisplayID, image, true);
                 QilDll.QIL_FreeImage(image);
 
@@ -128,12 +127,7 @@ namespace PelviLio.Tests
             using (MouseDisplay display = new MouseDisplay())
             {
                 // white on the left, black from x = 100 on
-                byte[] bits = new byte[200 * 120];
-                for (int y = 0; y < 120; y++)
-                    for (int x = 0; x < 100; x++)
-                        bits[y * 200 + x] = 255;
-                QIL_ID image = new QIL_ID();
-                QilDll.QIL_CreateImage(200, 120, 8, bits, ref image);
+                QIL_ID image = QilDllTests.MakeImage(200, 120, 8, (x, y, c) => x < 100 ? 255 : 0);
                 QilDll.QIL_SetDisplayImage(display.DisplayID, image, true);
                 QilDll.QIL_FreeImage(image);
                 display.Size = new Size(400, 300);

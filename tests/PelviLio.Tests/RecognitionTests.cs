@@ -18,21 +18,15 @@ namespace PelviLio.Tests
         // an 8-bit QIL image of a bitmap's grey levels (rows padded to 4 bytes)
         private static QIL_ID Image(Bitmap bmp)
         {
-            int scan = (bmp.Width + 3) & ~3;
-            byte[] bits = new byte[scan * bmp.Height];
             BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             byte[] argb = new byte[data.Stride * bmp.Height];
             Marshal.Copy(data.Scan0, argb, 0, argb.Length);
             bmp.UnlockBits(data);
-            for (int y = 0; y < bmp.Height; y++)
-                for (int x = 0; x < bmp.Width; x++)
-                {
-                    int i = y * data.Stride + x * 4;
-                    bits[y * scan + x] = (byte)((argb[i] * 29 + argb[i + 1] * 150 + argb[i + 2] * 77) >> 8);
-                }
-            QIL_ID id = new QIL_ID();
-            Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_CreateImage(bmp.Width, bmp.Height, 8, bits, ref id));
-            return id;
+            return QilDllTests.MakeImage(bmp.Width, bmp.Height, 8, (x, y, c) =>
+            {
+                int i = y * data.Stride + x * 4;
+                return (argb[i] * 29 + argb[i + 1] * 150 + argb[i + 2] * 77) >> 8;
+            });
         }
 
         private static QIL_ID Draw(int w, int h, Action<Graphics> draw)
