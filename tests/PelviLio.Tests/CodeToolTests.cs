@@ -10,7 +10,7 @@ using ZXing.Common;
 namespace PelviLio.Tests
 {
     [Collection("QIL")]
-    public class CodeToolTests
+    public class CodeToolTests : TempFolderTest
     {
         // a W x H QIL image (8 or 24 bits) of background grey, with each code drawn (ZXing's writer) at its x, y
         private static QIL_ID Image(int W, int H, int bits, bool whiteOnBlack, params Tuple<BarcodeFormat, string, int, int, int>[] codes)
@@ -135,37 +135,30 @@ namespace PelviLio.Tests
         [Fact]
         public void IniKeepsEverySetting()
         {
-            string file = Path.Combine(Path.GetTempPath(), "codetool_" + Guid.NewGuid().ToString("N") + ".ini");
-            try
-            {
-                WCodeTool tool = new WCodeTool();
-                tool.RECT = Rect(11, 22, 333, 44);
-                tool.CODETYPE = MILCODE_TYPE.DATAMATRIX;
-                tool.FOREGROUND = MILCODE_FOREGROUNDCOLOR.WHITE;
-                tool.PointMode = true;
-                tool.PointSize = 3;
-                tool.PointDis = 7;
-                tool.ExtendLightParamFileName = "light.dat";
-                string strErr;
-                Assert.True(tool.SaveParamToIniFile(new JIniFile(file), "CODE1", out strErr));
+            string file = Path.Combine(m_strDir, "codetool.ini");
+            WCodeTool tool = new WCodeTool();
+            tool.RECT = Rect(11, 22, 333, 44);
+            tool.CODETYPE = MILCODE_TYPE.DATAMATRIX;
+            tool.FOREGROUND = MILCODE_FOREGROUNDCOLOR.WHITE;
+            tool.PointMode = true;
+            tool.PointSize = 3;
+            tool.PointDis = 7;
+            tool.ExtendLightParamFileName = "light.dat";
+            string strErr;
+            Assert.True(tool.SaveParamToIniFile(new JIniFile(file), "CODE1", out strErr));
 
-                WCodeTool back = new WCodeTool();
-                Assert.True(back.LoadParamToIniFile(new JIniFile(file), "CODE1", out strErr));
-                Assert.Equal(tool.RECT, back.RECT);
-                Assert.Equal(MILCODE_TYPE.DATAMATRIX, back.CODETYPE);
-                Assert.Equal(MILCODE_FOREGROUNDCOLOR.WHITE, back.FOREGROUND);
-                Assert.True(back.PointMode);
-                Assert.Equal(3, back.PointSize);
-                Assert.Equal(7, back.PointDis);
-                Assert.Equal("light.dat", back.ExtendLightParamFileName);
+            WCodeTool back = new WCodeTool();
+            Assert.True(back.LoadParamToIniFile(new JIniFile(file), "CODE1", out strErr));
+            Assert.Equal(tool.RECT, back.RECT);
+            Assert.Equal(MILCODE_TYPE.DATAMATRIX, back.CODETYPE);
+            Assert.Equal(MILCODE_FOREGROUNDCOLOR.WHITE, back.FOREGROUND);
+            Assert.True(back.PointMode);
+            Assert.Equal(3, back.PointSize);
+            Assert.Equal(7, back.PointDis);
+            Assert.Equal("light.dat", back.ExtendLightParamFileName);
 
-                Assert.False(back.LoadParamToIniFile(new JIniFile(file + ".none"), "CODE1", out strErr));
-                Assert.Equal("READ FILE FAIL", strErr);
-            }
-            finally
-            {
-                File.Delete(file);
-            }
+            Assert.False(back.LoadParamToIniFile(new JIniFile(file + ".none"), "CODE1", out strErr));
+            Assert.Equal("READ FILE FAIL", strErr);
         }
     }
 }
