@@ -5,6 +5,7 @@ using LorroviaTool;
 using PelviLio;
 using PelviLio.Extend_Evnora;
 using Xunit;
+using static PelviLio.Tests.QilDllTests;
 
 namespace PelviLio.Tests
 {
@@ -71,14 +72,6 @@ namespace PelviLio.Tests
         {
             Assert.True(Math.Abs(want.x - got.x) <= tol && Math.Abs(want.y - got.y) <= tol,
                 "want (" + want.x + ", " + want.y + ") got (" + got.x + ", " + got.y + ")");
-        }
-
-        private static QilDll.QIL_POINTF Pt(double x, double y)
-        {
-            QilDll.QIL_POINTF p = new QilDll.QIL_POINTF();
-            p.x = x;
-            p.y = y;
-            return p;
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using PelviLio;
 using PelviLio.Extend_Evnora;
 using Xunit;
+using static PelviLio.Tests.QilDllTests;
 
 namespace PelviLio.Tests
 {
@@ -19,14 +20,6 @@ namespace PelviLio.Tests
                 OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, (int)x2, (int)y2, 0));
                 OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, (int)x2, (int)y2, 0));
             }
-        }
-
-        private static QilDll.QIL_POINTF Pt(double x, double y)
-        {
-            QilDll.QIL_POINTF p = new QilDll.QIL_POINTF();
-            p.x = x;
-            p.y = y;
-            return p;
         }
 
         private static QilDll.QIL_POINTF[][] StaticCurves(QilDisplay display)

@@ -11,6 +11,7 @@ using PelviLio.MelnoRel;
 using PelviLio.MelnoRel.GeometryMath;
 using Xunit;
 using static PelviLio.QilDll;
+using static PelviLio.Tests.QilDllTests;
 
 namespace PelviLio.Tests
 {
@@ -18,14 +19,6 @@ namespace PelviLio.Tests
     [Collection("QIL")]
     public class PlainJobTests : TempFolderTest
     {
-        private static QIL_POINTF Pt(double x, double y)
-        {
-            QIL_POINTF p = new QIL_POINTF();
-            p.x = x;
-            p.y = y;
-            return p;
-        }
-
         // a 1280x1024 camera's synthetic grid (9 rows, 11 columns; pixel 0.01 mm, lens x2) turned by dAngle, saved to strFile
         internal static void SaveRotateCaliIni(string strFile, double dAngle)
         {

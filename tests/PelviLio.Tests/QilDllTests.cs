@@ -111,7 +111,7 @@ namespace PelviLio.Tests
             }
         }
 
-        private static QilDll.QIL_POINTF Pt(double x, double y)
+        internal static QilDll.QIL_POINTF Pt(double x, double y)
         {
             QilDll.QIL_POINTF p;
             p.x = x;
