@@ -25,6 +25,25 @@ namespace PelviLio.Tests
             return id;
         }
 
+        // a mark in the native handle sequence (every QIL object takes the next id), for LiveImagesSince
+        internal static long HandleMark()
+        {
+            QIL_ID id = MakeImage(1, 1, 8, (x, y, c) => 0);
+            QilDll.QIL_FreeImage(id);
+            return id;
+        }
+
+        // how many native images made after the mark are still alive: a leak check
+        internal static int LiveImagesSince(long mark)
+        {
+            long end = HandleMark();
+            int n = 0;
+            for (long id = mark + 1; id < end; id++)
+                if (QilDll.QIL_GetImageWidth(id) > 0)
+                    n++;
+            return n;
+        }
+
         internal static byte Pixel(QIL_ID id, int x, int y, int c = 0)
         {
             byte[] bits = QilDll.QIL_GetImageBitsBuf(id);
