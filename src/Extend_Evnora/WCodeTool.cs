@@ -217,6 +217,7 @@ namespace PelviLio.Extend_Evnora
                 if (string.IsNullOrEmpty(strErr) == false)
                 {
                     m_strErr = "image:" + strErr;
+                    QilDll.QIL_FreeImage(tempSOURCE);
                     return;
                 }
 
@@ -238,6 +239,7 @@ namespace PelviLio.Extend_Evnora
         private MIL_ID GetMilImageID(MIL_ID sysID, QIL_ID SourceImage, out string strErr)
         {
             strErr = null;
+            QIL_ID InputImage = SourceImage;
             if (SourceImage == 0)
             {
                 strErr = "Image is Null";
@@ -257,6 +259,10 @@ namespace PelviLio.Extend_Evnora
             Int32 scanW = QilDll.QIL_GetImageScanWidth(SourceImage);
             Int32 nBit = 8;
             byte[] bits = QilDll.QIL_GetImageBitsBuf(SourceImage);
+            if (SourceImage != InputImage)
+            {
+                QilDll.QIL_FreeImage(SourceImage);
+            }
             MIL_ID milimage = MIL.MbufAlloc2d(sysID, (MIL_INT)nW, (MIL_INT)nH, (MIL_INT)nBit, (MIL_INT)(MIL.M_IMAGE | MIL.M_PROC), (IntPtr)MIL.M_NULL);
             if (nW % 4 == 0)
             {

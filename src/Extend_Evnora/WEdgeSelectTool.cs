@@ -102,6 +102,7 @@ namespace PelviLio.Extend_Evnora
                 m_WDS = new WEdgeImage();
             }
             m_WDS.SELECTMODE = nShowMode;
+            GetWorkMode();
             m_WDS.SELECTSPACE = nShowSpace;
             m_WDS.SELECTDIR = nShowDirect;
             sEdgeSelectToolName = sToolName;

@@ -23,8 +23,8 @@ namespace PelviLio.Extend_Evnora
         private double m_dMaxElongation = 0.05;  // 椭圆度
         private double m_dMaxConvexPerimeter = 5000;// 凸包周长限制
         private double m_dMinConvexPerimeter = 10;
-        private double m_dMinScale = 0.8;
-        private double m_dMaxScale = 2.0;
+        private double m_dMinScale = 80;
+        private double m_dMaxScale = 200;
 
         private double m_dBaseLineLength = 1280;
         private double m_dBaseAngle = 90;
@@ -161,10 +161,12 @@ namespace PelviLio.Extend_Evnora
             if (m_bOrderDirectX)
             {
                 m_dBaseLineLength = QilDll.QIL_GetImageWidth(m_CurImageId);
+                m_dBaseAngle = 0;
             }
             else
             {
                 m_dBaseLineLength = QilDll.QIL_GetImageHeight(m_CurImageId);
+                m_dBaseAngle = 90;
             }
         }
 
@@ -183,6 +185,11 @@ namespace PelviLio.Extend_Evnora
             {
                 QilDll.QIL_FreeEdgeTool(m_toolId);
                 m_toolId = 0;
+            }
+            if (m_CurImageId != 0)
+            {
+                QilDll.QIL_FreeImage(m_CurImageId);
+                m_CurImageId = 0;
             }
         }
         //析构函数
@@ -320,6 +327,11 @@ namespace PelviLio.Extend_Evnora
 
                 m_nOrderList = GetLimitLineResult(m_bOrderDirectX, m_bOrderInverted);
             }
+            else
+            {
+                LineResultList = null;
+                m_nOrderList = null;
+            }
         }
         public void Run()
         {
@@ -439,6 +451,7 @@ namespace PelviLio.Extend_Evnora
                 if (sump <= 0)
                 {
                     strErr = "结果数据为空";
+                    EdgeTool.Dispose();
                     return false;
                 }
                 ResultList = new QilDll.CQilEdgeResult[sump];

@@ -60,6 +60,7 @@ namespace PelviLio.Extend_Evnora
 
                 string ErrHik = "";
                 _FastPatten.LoadImageByBuffer(pData, pWidthActual, pHeightActual, ref ErrHik);
+                QIL_FreeImage(GrayImage);
 
             }
 
@@ -245,7 +246,7 @@ namespace PelviLio.Extend_Evnora
             else if (FindLineMode && (ModelIsExtend == false) && (OnlyOneMode == false))//找线例行寻找多条线
             {
                 WLineTool tWline = new WLineTool();
-                m_strExtend_Circle_Err = "";
+                m_strExtend_Line_Err = "";
                 try
                 {
                     QIL_ID procImage = 0;
@@ -287,6 +288,10 @@ namespace PelviLio.Extend_Evnora
                         {
                             Extend_Line_ResultList[i] = tWline.GetLineResult(i);
                         }
+                    }
+                    else
+                    {
+                        m_Extend_Line_ResultList = null;
                     }
 
                     if (nFindLineCount >= MaxSearchCount)
@@ -510,6 +515,7 @@ namespace PelviLio.Extend_Evnora
                         m_Extend_Line_ResultList[0].a = la;
                         m_Extend_Line_ResultList[0].b = lb;
                         m_Extend_Line_ResultList[0].c = lc;
+                        m_Extend_Line_ResultList[0].angle = dNewAngle;
                         m_Extend_Line_ResultList[0].pt1 = ptA;
                         m_Extend_Line_ResultList[0].pt2 = ptB;
                         m_Extend_Line_ResultList[0].ptCen = new Pt2d((ptA.X + ptB.X) / 2, (ptA.Y + ptB.Y) / 2);
@@ -1155,6 +1161,11 @@ namespace PelviLio.Extend_Evnora
                                 {
                                     index = MaxSearchCount - 1;
                                 }
+                                else
+                                {//单条线的结果已是图像坐标
+                                    angle = 0;
+                                    pca = pcb;
+                                }
                                 WLineResult m_TempLine = m_Extend_Line_ResultList[index];
                                 double pw = m_TempLine.angle + angle;
                                 Pt2d pf = GeometryComputer.GetPtNewCoordinate(m_TempLine.ptCen, pcb, pca, -1 * angle / 180 * 3.14159265359);//线的中心点
@@ -1373,7 +1384,7 @@ namespace PelviLio.Extend_Evnora
 
         public bool GetResultFindCurveInBaseImage(int ResultIndex, ref QIL_POINTF[][] OneResultCurveList, ref string strErr)
         {
-            PointF[][] tC = new PointF[OneResultCurveList.GetLength(0)][];
+            PointF[][] tC = null;
             bool bOk = GetResultFindCurveInBaseImage(ResultIndex, ref tC, ref strErr);
 
             if (bOk)

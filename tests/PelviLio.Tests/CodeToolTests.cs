@@ -64,7 +64,9 @@ namespace PelviLio.Tests
                     Tuple.Create(format, "LEFT-7", 10, 20, 180),
                     Tuple.Create(format, "PELVI-42", 220, 30, 180));
                 WCodeTool tool = Tool(img, Rect(210, 10, 202, 130), type, fg);
+                long mark = QilDllTests.HandleMark();
                 tool.Run();
+                Assert.Equal(0, QilDllTests.LiveImagesSince(mark));
                 Assert.Null(tool.ERR);
                 Assert.Equal("PELVI-42", tool.CODEDATA);
 

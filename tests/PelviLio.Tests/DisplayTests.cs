@@ -129,6 +129,7 @@ namespace PelviLio.Tests
                 // rows 10 px apart, each giving its first white-to-black crossing
                 WEdgeSelectTool tool = new WEdgeSelectTool("edge", Pt(50, 60), 40, 40, 10,
                     WEdgeSelectTool.SELECTEDGE_MODE_EDGEGREE | WEdgeSelectTool.SELECTEDGE_MODE_AIMPOSISMIDDLE, 0);
+                tool.AimNearWhite = false;   // one flag set keeps the mode's other bits
                 tool.AddEdgeShowSelectTool(display);
                 QilDll.QIL_RECTF rect = new QilDll.QIL_RECTF();
                 Assert.Null(tool.GetEdgeSelectResult(ref rect, false));   // no edge under the box yet

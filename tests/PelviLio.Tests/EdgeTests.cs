@@ -175,5 +175,29 @@ namespace PelviLio.Tests
                 tool.Dispose();
             }
         }
+
+        [Fact]
+        public void LineToolWithDefaultsFindsLinesAlongXAndForgetsThemWhenNoneAreFound()
+        {
+            using (new BehindLicence())
+            {
+                // a bright band y 40-79 over the full width: two lines along X, set before the image
+                QIL_ID image = Image(200, 120, (x, y) => y >= 40 && y < 80 ? 200 : 30);
+                QIL_ID blank = Image(200, 120, (x, y) => 90);
+                WLineTool tool = new WLineTool();
+                tool.ParamModeData = 1;
+                tool.SetInputImage(image, true);
+                tool.Run();
+                Assert.Equal(2, tool.GetResultCount());
+                Assert.Equal(0, tool.GetLineResult(0).angle, 6);
+
+                tool.SetInputImage(blank, true);
+                tool.Run();
+                Assert.Equal(0, tool.GetResultCount());
+                tool.Dispose();
+                QilDll.QIL_FreeImage(image);
+                QilDll.QIL_FreeImage(blank);
+            }
+        }
     }
 }

@@ -67,7 +67,10 @@ namespace PelviLio.Tests
             WQilSearchPatternTool tool = new WQilSearchPatternTool();
             TrainL(tool);
             Assert.Equal(QilSearchPatternTool.QilPatternType.Edge, tool.PatternType);
-            tool.SetInputImage(Draw(400, 300, L(250, 140, 25)));
+            QIL_ID image = Draw(400, 300, L(250, 140, 25));
+            long mark = QilDllTests.HandleMark();
+            tool.SetInputImage(image);
+            Assert.Equal(0, QilDllTests.LiveImagesSince(mark));
             tool.GetPatternParam_Extend();
             Assert.True(tool.Run_Extend(false, null));
             Assert.Equal(1, tool.SearchResultCount);
@@ -159,6 +162,11 @@ namespace PelviLio.Tests
             Assert.True(tool.GetResultFindCurveInBaseImage(0, ref outline, ref err));
             Assert.All(outline[0].Concat(outline[2]), p => Assert.InRange(U(120, 100, 10, p), 19, 21));
             Assert.True(Math.Abs(outline[0][0].Y - outline[0][1].Y) > 70);
+
+            // no band: no lines, not the last run's
+            tool.SetInputImage(Draw(240, 200, (x, y) => false));
+            tool.Run_Extend(false, null);
+            Assert.Null(tool.Extend_Line_ResultList);
         }
 
         [Fact]
@@ -179,6 +187,17 @@ namespace PelviLio.Tests
             WLineResult line = tool.Extend_Line_ResultList[0];
             Assert.InRange(line.pt1.X, 54, 57);
             Assert.InRange(line.pt2.X, 183, 186);
+            // drawn where the line is: its ends, and a stroke across its centre at a right angle
+            PointF[][] curves = null;
+            string err = "";
+            Assert.True(tool.GetResultFindCurveInBaseImage(0, ref curves, ref err));
+            PointF a = curves[0][0], b = curves[0][1], c = curves[1][0], d = curves[1][1];
+            Assert.Equal(line.pt1.X, a.X, 2);
+            Assert.Equal(line.pt2.Y, b.Y, 2);
+            Assert.InRange(((b.X - a.X) * (d.X - c.X) + (b.Y - a.Y) * (d.Y - c.Y)) / 10 / Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y)), -0.01, 0.01);
+            QilDll.QIL_POINTF[][] points = null;
+            Assert.True(tool.GetResultFindCurveInBaseImage(0, ref points, ref err));
+            Assert.Equal(c.Y, points[1][0].y, 2);
 
             // no line in the left strip
             tool.SetInputImage(Draw(240, 200, (x, y) => x > 100 && y >= 100));
