@@ -105,6 +105,7 @@ namespace PelviLio.MelnoRel
 
             if (CameraImage != 0)
             {
+                QilDll.QIL_FreeImage(mImage);
                 mImage = CameraImage;
             }
 
@@ -125,6 +126,10 @@ namespace PelviLio.MelnoRel
                     QilDll.QIL_ImageDilationFilter(MorphCopyID, nMorphCount, bOnlySetSearchArea);
                 }
 
+                if (mImage != CameraImage)
+                {
+                    QilDll.QIL_FreeImage(mImage);
+                }
                 mImage = MorphCopyID;
 
             }
@@ -150,6 +155,10 @@ namespace PelviLio.MelnoRel
             rib_QilSearchPatternTool.ModelSetGapContinuty = ModelSetGapContinuty;
 
             bool bResult = rib_QilSearchPatternTool.Train();
+            if (mImage != CameraImage)
+            {
+                QilDll.QIL_FreeImage(mImage);
+            }
             int nCurveCount = 0;
 
             if (bResult)
@@ -221,7 +230,9 @@ namespace PelviLio.MelnoRel
             //如果是彩色图则转换为灰度图像！
             if (nTempBitCount != 8)
             {
-                QilDll.QIL_CetImageCopyTo8Grey(ref CameraImage, CameraImage);
+                QIL_ID ColorImage = CameraImage;
+                QilDll.QIL_CetImageCopyTo8Grey(ref CameraImage, ColorImage);
+                QilDll.QIL_FreeImage(ColorImage);
             }
 
             nTempBitCount = QilDll.QIL_GetImageBitCount(CameraImage);
@@ -236,6 +247,7 @@ namespace PelviLio.MelnoRel
             uint unWidth = (uint)QilDll.QIL_GetImageWidth(CameraImage);
             uint unHeight = (uint)QilDll.QIL_GetImageHeight(CameraImage);
             uint unBitCount = (uint)QilDll.QIL_GetImageBitCount(CameraImage);
+            QilDll.QIL_FreeImage(CameraImage);
 
             bRet = LineFindTool.LoadImageByBuffer(bCameraImage, unWidth, unHeight, ref strErr);
 
@@ -365,7 +377,7 @@ namespace PelviLio.MelnoRel
             }
             catch
             {
-
+                throw;
             }
 
         }
@@ -399,7 +411,9 @@ namespace PelviLio.MelnoRel
             //如果是彩色图则转换为灰度图像！
             if (nTempBitCount != 8)
             {
-                QilDll.QIL_CetImageCopyTo8Grey(ref CameraImage, CameraImage);
+                QIL_ID ColorImage = CameraImage;
+                QilDll.QIL_CetImageCopyTo8Grey(ref CameraImage, ColorImage);
+                QilDll.QIL_FreeImage(ColorImage);
             }
 
             nTempBitCount = QilDll.QIL_GetImageBitCount(CameraImage);
@@ -414,6 +428,7 @@ namespace PelviLio.MelnoRel
             uint unWidth = (uint)QilDll.QIL_GetImageWidth(CameraImage);
             uint unHeight = (uint)QilDll.QIL_GetImageHeight(CameraImage);
             uint unBitCount = (uint)QilDll.QIL_GetImageBitCount(CameraImage);
+            QilDll.QIL_FreeImage(CameraImage);
 
             bRet = blobFind.LoadImageByBuffer(bCameraImage, unWidth, unHeight, ref strErr);
 
@@ -814,6 +829,7 @@ namespace PelviLio.MelnoRel
                 RectROI.y = 10;
                 RectROI.w = 1000;
                 RectROI.h = 1000;
+                throw;
             }
 
 
@@ -848,7 +864,10 @@ namespace PelviLio.MelnoRel
 
                 QImage Image = new QImage(Image8GreyList[i]);
 
-                byte[,] array = Image.GetCopy().ArrayBits;
+                QImage ImageCopy = Image.GetCopy();
+                byte[,] array = ImageCopy.ArrayBits;
+                QilDll.QIL_FreeImage(ImageCopy.ID);
+                QilDll.QIL_FreeImage(Image.ID);
 
                 ImageItemList.Add(array);
             }
@@ -880,14 +899,17 @@ namespace PelviLio.MelnoRel
 
             byte[] bUserBuf = new byte[AllRowCount * AllColCount];
 
+            System.Runtime.InteropServices.GCHandle hArray = System.Runtime.InteropServices.GCHandle.Alloc(bArray, System.Runtime.InteropServices.GCHandleType.Pinned);
             IntPtr ptr = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(bArray, 0);
             System.Runtime.InteropServices.Marshal.Copy(ptr, bUserBuf, 0, AllRowCount * AllColCount);
+            hArray.Free();
 
             QImage MatrixImage = new QImage(AllColCount, AllRowCount, 8, bUserBuf);
 
             QilDll.QIL_ERR ErrCode;
 
             ErrCode = QilDll.QIL_SaveImageToBmpFile(MatrixImage.ID, path);
+            QilDll.QIL_FreeImage(MatrixImage.ID);
 
             if (ErrCode == QilDll.QIL_ERR.Q_ERR_SUCCESS)
             {

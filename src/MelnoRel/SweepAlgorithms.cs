@@ -33,7 +33,9 @@ namespace PelviLio.MelnoRel
 
 
             ET eT = new ET(AetE2); //这行已经对AetE，进行了排序
-            arrayBit = qImage.GetCopy().ArrayBits;
+            QImage qImageCopy = qImage.GetCopy();
+            arrayBit = qImageCopy.ArrayBits;
+            QilDll.QIL_FreeImage(qImageCopy.ID);
             int width = arrayBit.GetLength(1);
             int height = arrayBit.GetLength(0);
             byteArray = new byte[width * height];
@@ -227,9 +229,9 @@ namespace PelviLio.MelnoRel
 
             if (bFillOutside)
             {//按边缘点填充
-                for (int x = xs; x <= xe; x++)
+                for (int x = 0; x < ArrayBit.GetLength(1); x++)
                 {
-                    if (x >= 0 && x < xs || x <= width && x >= ArrayBit.GetLength(1))
+                    if (x < xs || x > xe)
                     {
                         ArrayBit[ys, x] = SetGray;
 

@@ -64,6 +64,16 @@ namespace PelviLio.Tests
             Assert.Equal(0, result[9 * 10 + 4]);
             int nFilled = result.Count(b => b == 200);
             Assert.InRange(nFilled, 25, 36);
+            // filling outside instead: the square's rows left and right of it, not inside
+            result = SweepAlgorithms.doProcess(square, new byte[10, 10], 200, true);
+            Assert.Equal(200, result[4 * 10 + 0]);
+            Assert.Equal(200, result[4 * 10 + 9]);
+            Assert.Equal(0, result[4 * 10 + 4]);
+            // the image overload leaves alive only the image it gives back
+            QImage image = new QImage(MakeImage(10, 10, 8, (x, y, c) => 0));
+            long mark = HandleMark();
+            Assert.Equal(200, SweepAlgorithms.doProcess(square, image, 200).ArrayBits[4, 4]);
+            Assert.Equal(1, LiveImagesSince(mark));
         }
 
         [Fact]

@@ -55,6 +55,7 @@ namespace PelviLio.Tests
                 {
                     QilDll.QIL_RECTF roi = new QilDll.QIL_RECTF { x = 20, y = 15, w = 160, h = 125 };
                     QIL_ID contour = 0;
+                    long mark = QilDllTests.HandleMark();
                     List<double[,]> all = Special.GetEngeContour(display, 0, roi, ref contour);
                     Assert.True(all.Count >= 2);
                     Assert.NotEqual(0L, (long)contour);
@@ -80,6 +81,16 @@ namespace PelviLio.Tests
                     double[] ext2 = Extent(grown[0]);
                     Assert.InRange(ext2[2] - ext2[0] - (ext[2] - ext[0]), 3, 5);
                     Assert.InRange(ext2[3] - ext2[1] - (ext[3] - ext[1]), 3, 5);
+                    // the display's copy and the opening's copy are freed: only the tools' own train copies live on, until the tools go
+                    long end = QilDllTests.HandleMark();
+                    int nToolCopies = 0;
+                    for (long id = mark + 1; id < end; id++)
+                    {
+                        QIL_ID train = 0;
+                        if (QilDll.QIL_SearchToolGetTrainImage(id, ref train) == QilDll.QIL_ERR.Q_ERR_SUCCESS && QilDll.QIL_GetImageWidth(train) > 0)
+                            nToolCopies++;
+                    }
+                    Assert.Equal(nToolCopies, QilDllTests.LiveImagesSince(mark));
                 }
             }
         }
@@ -113,6 +124,7 @@ namespace PelviLio.Tests
                     }
                     List<PointF[]> found = null;
                     string err = "";
+                    long mark = QilDllTests.HandleMark();
                     Assert.True(Special.HikLineFindRun(display, new HikBase.LineFind(), rois, angles, ref found, ref err));
 
                     Assert.Equal(2, found.Count);
@@ -133,6 +145,8 @@ namespace PelviLio.Tests
                     // nothing to find at all
                     Assert.False(Special.HikLineFindRun(display, new HikBase.LineFind(), rois.Skip(2).ToList(), angles.Skip(2).ToList(), ref found, ref err));
                     Assert.Empty(found);
+                    // the display's copy and its grey copy are freed
+                    Assert.Equal(0, QilDllTests.LiveImagesSince(mark));
                 }
             }
         }
@@ -172,6 +186,7 @@ namespace PelviLio.Tests
                     string err = "";
                     RectangleF roi = new RectangleF(20, 20, 120, 110);
                     RectangleF[] masks = { new RectangleF(64, 84, 34, 34) };
+                    long mark = QilDllTests.HandleMark();
                     Assert.True(Special.HikBlobRun(display, blobFind, roi, 0, masks, true, ref err));
 
                     List<HikBase.BlobFind.BlobResult> res = blobFind.m_BlobFindResult;
@@ -189,6 +204,7 @@ namespace PelviLio.Tests
                     // the next run, without masks, finds the disc that was masked
                     Assert.True(Special.HikBlobRun(display, blobFind, roi, 0, null, true, ref err));
                     Assert.Equal(3, blobFind.m_BlobFindResult.Count);
+                    Assert.Equal(0, QilDllTests.LiveImagesSince(mark));
                 }
             }
         }
@@ -271,7 +287,10 @@ namespace PelviLio.Tests
                     }));
                 }
                 string path = Path.Combine(m_strDir, "mosaic.bmp");
+                long mark = QilDllTests.HandleMark();
                 Assert.True(Special.OutPutImage(path, 2, 2, 2, 3, tiles));
+                // the grey copies and the mosaic are freed
+                Assert.Equal(0, QilDllTests.LiveImagesSince(mark));
 
                 QIL_ID id = new QIL_ID();
                 Assert.Equal(QilDll.QIL_ERR.Q_ERR_SUCCESS, QilDll.QIL_CreateImageFromFile(path, ref id));
