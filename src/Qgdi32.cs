@@ -45,6 +45,7 @@ namespace PelviLio
         private IntPtr gdiPen;
         private IntPtr oldPen;
         private int oldRopMode;
+        private int ropMode;
         private int oldBkMode;
         private BrushStyles brushStyle;
         private PenStyles penStyle;
@@ -94,6 +95,7 @@ namespace PelviLio
             this.lineWidth = 1;
             this.brushStyle = BrushStyles.BS_NULL;
             this.penStyle = PenStyles.PS_SOLID;
+            this.ropMode = (int)DrawMode.R2_COPYPEN;
         }
 
         [DllImport("gdi32.dll")]
@@ -103,7 +105,7 @@ namespace PelviLio
         private int GetRGBFromColor(Color fromColor)
         {
             int result;
-            result = fromColor.ToArgb() & 0x00FFFFFF;
+            result = ColorTranslator.ToWin32(fromColor);
 
             return result;
         }
@@ -166,7 +168,7 @@ namespace PelviLio
         {
             this.hdc = g.GetHdc();
             this.gdiPen = CreatePen(this.penStyle, this.lineWidth, GetRGBFromColor(this.PenColor));
-            this.oldRopMode = SetROP2(this.hdc, (int)DrawMode.R2_COPYPEN);
+            this.oldRopMode = SetROP2(this.hdc, this.ropMode);
             this.oldBkMode = SetBkMode(this.hdc, (int)BackgroundMode.TRANSPARENT);
             this.oldPen = SelectObject(this.hdc, this.gdiPen);
         }
@@ -175,6 +177,8 @@ namespace PelviLio
         {
             SelectObject(this.hdc, this.oldPen);
             DeleteObject(this.gdiPen);
+            SetBkMode(this.hdc, this.oldBkMode);
+            SetROP2(this.hdc, this.oldRopMode);
             g.ReleaseHdc(this.hdc);
         }
 
@@ -185,7 +189,7 @@ namespace PelviLio
                 this.penStyle = ps;
                 this.borderColor = clr;
                 this.gdiPen = CreatePen(this.penStyle, this.lineWidth, GetRGBFromColor(this.PenColor));
-                SelectObject(this.hdc, this.gdiPen);
+                DeleteObject(SelectObject(this.hdc, this.gdiPen));
             }
         }
 
@@ -197,12 +201,9 @@ namespace PelviLio
             qGdi32.PenColor = penColor;
             if (!bFill)
                 qGdi32.PenStyle = PenStyles.PS_SOLID;
-            int oldDrawMode = SetROP2(qGdi32.HDC, (int)DrawMode.R2_XORPEN);
-            int oldBgMode = SetBkMode(qGdi32.HDC, (int)BackgroundMode.TRANSPARENT);
+            qGdi32.ropMode = (int)DrawMode.R2_XORPEN;
 
             qGdi32.DrawRectangle(g, pt1, pt2, bFill);
-            SetBkMode(qGdi32.HDC, oldBgMode);
-            SetROP2(qGdi32.HDC, oldDrawMode);
         }
 
 
@@ -215,11 +216,8 @@ namespace PelviLio
             qGdi32.PenStyle = PenStyles.PS_DOT;
 
 
-            int oldDrawMode = SetROP2(qGdi32.HDC, (int)DrawMode.R2_XORPEN);
-            int oldBgMode = SetBkMode(qGdi32.HDC, (int)BackgroundMode.TRANSPARENT);
+            qGdi32.ropMode = (int)DrawMode.R2_XORPEN;
             qGdi32.DrawLine(g, pt1, pt2);
-            SetBkMode(qGdi32.HDC, oldBgMode);
-            SetROP2(qGdi32.HDC, oldDrawMode);
         }
     }
 

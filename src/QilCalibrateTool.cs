@@ -80,6 +80,12 @@ namespace PelviLio
             tool.m_dScaleX = m_dScaleX;
             tool.m_dScaleY = m_dScaleY;
             tool.m_ptPixelCen = m_ptPixelCen;
+            tool.m_nCaliImageW = m_nCaliImageW;
+            tool.m_nCaliImageH = m_nCaliImageH;
+            tool.m_nCaliPointDisX = m_nCaliPointDisX;
+            tool.m_nCaliPointDisY = m_nCaliPointDisY;
+            tool.m_bSavePointAsUserSet = m_bSavePointAsUserSet;
+            tool.m_CaliPtListUserSet = m_CaliPtListUserSet;
 
             if (m_ptGridBuf == null)
             {
@@ -106,6 +112,12 @@ namespace PelviLio
             m_dScaleX = old.m_dScaleX;
             m_dScaleY = old.m_dScaleY;
             m_ptPixelCen = old.m_ptPixelCen;
+            m_nCaliImageW = old.m_nCaliImageW;
+            m_nCaliImageH = old.m_nCaliImageH;
+            m_nCaliPointDisX = old.m_nCaliPointDisX;
+            m_nCaliPointDisY = old.m_nCaliPointDisY;
+            m_bSavePointAsUserSet = old.m_bSavePointAsUserSet;
+            m_CaliPtListUserSet = old.m_CaliPtListUserSet;
 
             if (old.m_ptGridBuf == null)
             {

@@ -1202,7 +1202,7 @@ namespace PelviLio
                     if (strIndex.Length > 0)
                     {
                         int nIndex = int.Parse(strIndex);
-                        strFileName = string.Format("{0}{1}{2}", strAllName, nIndex + 1, strExt);
+                        strFileName = string.Format("{0}{1}{2}", strAllName, (nIndex + 1).ToString().PadLeft(strIndex.Length, '0'), strExt);
                         if (!File.Exists(strFileName))
                         {
                             strFileName = string.Format("{0}{1}{2}", strAllName, 0, strExt);
@@ -1425,6 +1425,10 @@ namespace PelviLio
                     byte[] bits = new byte[head.nHeight * head.nScanWidth];
 
                     int nRead = fs.Read(bits, 0, bits.Length);
+                    if (nRead != bits.Length)
+                    {
+                        return false;
+                    }
 
                     QIL_ERR rel = QIL_CreateImage(head.nWidth, head.nHeight, head.nBitCount, bits, ref imageID);
                     return (rel == QIL_ERR.Q_ERR_SUCCESS);

@@ -1529,6 +1529,7 @@ namespace PelviLio
                     pixelData = QilDll.QIL_GetImageBitsBuf(imageTrain8);
                     nBitCount = 8;
                     _FastPatten.SetTrainImageByBuffer(pixelData, nWidth, nHeight, nBitCount,ref strErr);
+                    QilDll.QIL_FreeImage(imageTrain8);
                 }
                 else if (nBitCount == 8)
                 {
@@ -1537,7 +1538,7 @@ namespace PelviLio
                 }
                 else
                 {
-                    SaveImageToFile(imageTrain, 0);
+                    QilDll.QIL_SaveImageToBmpFile(imageTrain, Application.StartupPath + "\\Train.bmp");
                     _FastPatten.LoadTrainImage(Application.StartupPath + "\\Train.bmp",ref strErr);
                 }
                 SaveImageToFile(imageTrain, 0);
@@ -1619,6 +1620,7 @@ namespace PelviLio
                 return false;
             }
 
+            FileStream aFile = null;
             try
             {
                 SearchToolParamFileHead paramHead = new SearchToolParamFileHead(SearchToolParamFileHead.TOOL_PARAM_FILE_VERSION_1000);
@@ -1746,13 +1748,17 @@ namespace PelviLio
                     paramHead.nOffsetTrainImage = 0;
                 }
                 byte[] buff = JConvertTool.StructToBytes(paramHead);
-                FileStream aFile = File.Open(strFile, FileMode.OpenOrCreate);
+                aFile = File.Open(strFile, FileMode.Create);
                 aFile.Write(buff, 0, buff.Length);
                 buff = JConvertTool.StructToBytes(patternParam);
                 aFile.Write(buff, 0, buff.Length);
                 if (imageIden != 0)
                 {
                     QilDll.QIL_SaveImageToFile(imageIden, aFile);
+                    if (m_nImageLibraryType == 1)
+                    {
+                        QilDll.QIL_FreeImage(imageIden);
+                    }
                 }
                 //保存训练轮廓
                 if (GetTrainEdgeContour() != 0 & bNeedTrain == true)
@@ -1770,6 +1776,10 @@ namespace PelviLio
             }
             catch (Exception ex)
             {
+                if (aFile != null)
+                {
+                    aFile.Close();
+                }
                 MessageBox.Show(ex.ToString());
                 return false;
             }
@@ -1785,13 +1795,14 @@ namespace PelviLio
                 return false;
             }
 
+            FileStream aFile = null;
             try
             {
                 SearchToolParamFileHead paramHead = new SearchToolParamFileHead(SearchToolParamFileHead.TOOL_PARAM_FILE_VERSION_1000);
                 byte[] buff = new byte[Marshal.SizeOf(paramHead)];
                 //升级时权限导致打开文件错误
                 //通过打开时设置权限，可能导致写的时候出现异常
-                FileStream aFile = File.Open(strFile, FileMode.Open,FileAccess.Read,FileShare.Read);
+                aFile = File.Open(strFile, FileMode.Open,FileAccess.Read,FileShare.Read);
                 aFile.Read(buff, 0, buff.Length);
                 paramHead = (SearchToolParamFileHead)JConvertTool.BytesToStruct(buff, typeof(SearchToolParamFileHead));
 
@@ -1899,6 +1910,7 @@ namespace PelviLio
                     rect.y = paramHead.fSearchRegionRectY;
                     rect.w = paramHead.fSearchRegionRectW;
                     rect.h = paramHead.fSearchRegionRectH;
+                    SetSearchRect(rect);
                 }
 
                 //工具特征描述值
@@ -1989,6 +2001,10 @@ namespace PelviLio
             }
             catch (Exception ex)
             {
+                if (aFile != null)
+                {
+                    aFile.Close();
+                }
                 MessageBox.Show(ex.ToString());
                 return false;
             }
@@ -2000,6 +2016,7 @@ namespace PelviLio
                 return false;
             }
 
+            FileStream aFile = null;
             try
             {
                 if(m_strCurParamFile== strFile)
@@ -2012,7 +2029,7 @@ namespace PelviLio
                     
                 SearchToolParamFileHead paramHead = new SearchToolParamFileHead(SearchToolParamFileHead.TOOL_PARAM_FILE_VERSION_1000);
                 byte[] buff = new byte[Marshal.SizeOf(paramHead)];
-                FileStream aFile = File.Open(strFile, FileMode.Open);
+                aFile = File.Open(strFile, FileMode.Open);
                 aFile.Read(buff, 0, buff.Length);
                 paramHead = (SearchToolParamFileHead)JConvertTool.BytesToStruct(buff, typeof(SearchToolParamFileHead));
 
@@ -2149,6 +2166,10 @@ namespace PelviLio
             }
             catch (Exception ex)
             {
+                if (aFile != null)
+                {
+                    aFile.Close();
+                }
                 MessageBox.Show("LoadParamFromFile->EX,"+ex.ToString());
                 return false;
             }

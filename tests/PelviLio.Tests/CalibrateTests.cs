@@ -204,23 +204,60 @@ namespace PelviLio.Tests
             }
         }
 
+        // nRow x nCol points seen 50 pixels apart, turned by -4 degrees about (300, 200)
+        private static Pt2d[,] UserGrid(int nRow, int nCol)
+        {
+            Pt2d[,] list = new Pt2d[nRow, nCol];
+            for (int i = 0; i < nRow; i++)
+            {
+                for (int j = 0; j < nCol; j++)
+                {
+                    Pt2d p = new Pt2d((j - nCol / 2) * 50, (i - nRow / 2) * 50);
+                    p.Rotate(-4 * Math.PI / 180);
+                    list[i, j] = new Pt2d(300 + p.X, 200 + p.Y);
+                }
+            }
+            return list;
+        }
+
+        [Fact]
+        public void CopiesOfAUserSetGridSaveLikeTheOriginal()
+        {
+            using (new BehindLicence())
+            {
+                QilDll.QIL_POINTF[,] pts;
+                QIL_ID image;
+                QilCalibrateTool found = RunOnGrid(out pts, out image);
+                QilCalibrateTool user = new QilCalibrateTool();
+                Assert.True(user.SetGridParam(0, 0, 2, 2, 5, 7, 600, 400, 50, 50, UserGrid(5, 7)));
+                // into was user-set before, with another grid
+                QilCalibrateTool into = new QilCalibrateTool();
+                Assert.True(into.SetGridParam(1, 1, 3, 3, 7, 9, 640, 480, 45, 45, UserGrid(7, 9)));
+                foreach (QilCalibrateTool src in new[] { user, found })
+                {
+                    into.CopyFrom(src);
+                    QilCalibrateTool copy = src.GetToolCopy();
+                    foreach (QilCalibrateTool t in new[] { copy, into })
+                    {
+                        Assert.True(src.SaveParamToFile(Path.Combine(m_strDir, "src.ini")));
+                        Assert.True(t.SaveParamToFile(Path.Combine(m_strDir, "copy.ini")));
+                        Assert.Equal(File.ReadAllText(Path.Combine(m_strDir, "src.ini")), File.ReadAllText(Path.Combine(m_strDir, "copy.ini")));
+                    }
+                    copy.Dispose();
+                }
+                found.Dispose();
+                user.Dispose();
+                into.Dispose();
+            }
+        }
+
         [Fact]
         public void SetGridParamCalibratesFromUserPoints()
         {
             using (new BehindLicence())
             {
                 // 5 rows x 7 columns seen 50 pixels apart, turned by -4 degrees about (300, 200)
-                Pt2d[,] list = new Pt2d[5, 7];
-                double a = -4 * Math.PI / 180;
-                for (int i = 0; i < 5; i++)
-                {
-                    for (int j = 0; j < 7; j++)
-                    {
-                        Pt2d p = new Pt2d((j - 3) * 50, (i - 2) * 50);
-                        p.Rotate(a);
-                        list[i, j] = new Pt2d(300 + p.X, 200 + p.Y);
-                    }
-                }
+                Pt2d[,] list = UserGrid(5, 7);
                 QilCalibrateTool tool = new QilCalibrateTool();
                 Assert.True(tool.SetGridParam(0, 0, 2, 2, 5, 7, 600, 400, 50, 50, list));
                 Assert.True(tool.IsCalibrate);

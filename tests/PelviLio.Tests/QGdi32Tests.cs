@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using PelviLio;
 using Xunit;
 
@@ -24,6 +25,14 @@ namespace PelviLio.Tests
                 g.FillRectangle(Brushes.Lime, 0, 0, 4, 4);
                 Assert.Equal(Color.Lime.ToArgb(), bitmap.GetPixel(1, 1).ToArgb());
             }
+        }
+
+        [Fact]
+        public void PenColourGoesToGdiAsAColorref()
+        {
+            // COLORREF is 0x00BBGGRR
+            MethodInfo rgb = typeof(QGdi32).GetMethod("GetRGBFromColor", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Equal(0x563412, rgb.Invoke(new QGdi32(), new object[] { Color.FromArgb(0x12, 0x34, 0x56) }));
         }
     }
 }

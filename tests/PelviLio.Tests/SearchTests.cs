@@ -249,6 +249,32 @@ namespace PelviLio.Tests
         }
 
         [Fact]
+        public void HikRecipeKeepsTheSearchRect()
+        {
+            string file = Path.Combine(m_strDir, "hik.spt");
+            try
+            {
+                using (QilSearchPatternTool tool = new QilSearchPatternTool { m_nImageLibraryType = 1, _FastPatten = new HikBase.FastPatten() })
+                {
+                    TrainL(tool);
+                    tool.SetSearchRect(new QilDll.QIL_RECTF { x = 150, y = 40, w = 200, h = 120 });
+                    Assert.True(tool.SaveParamToFile(file));
+                }
+                using (QilSearchPatternTool tool = new QilSearchPatternTool { m_nImageLibraryType = 1, _FastPatten = new HikBase.FastPatten() })
+                {
+                    Assert.True(tool.LoadParamFromFile(file));
+                    QilDll.QIL_RECTF rect = tool.GetSearchRect();
+                    Assert.Equal(new double[] { 150, 40, 200, 120 }, new double[] { rect.x, rect.y, rect.w, rect.h });
+                }
+            }
+            finally
+            {
+                // the Hikvision path keeps its train image in StartupPath\Train.bmp
+                File.Delete(System.Windows.Forms.Application.StartupPath + "\\Train.bmp");
+            }
+        }
+
+        [Fact]
         public void TrainEdgeContourFollowsTheShape()
         {
             using (QilSearchPatternTool tool = new QilSearchPatternTool())
