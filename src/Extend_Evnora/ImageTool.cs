@@ -57,7 +57,9 @@ namespace PelviLio.Extend_Evnora
                 ftemp.StartPosition = FormStartPosition.CenterScreen;
                 ftemp.m_strText = strNewName;
                 ftemp.StartPosition = FormStartPosition.CenterScreen;
-                if (ftemp.ShowDialog() == DialogResult.OK)
+                DialogResult tResult = ftemp.ShowDialog();
+                ftemp.Dispose();
+                if (tResult == DialogResult.OK)
                 {
                     bool bnewname = false;
                     if (patas != null)

@@ -155,6 +155,7 @@ namespace PelviLio.Extend_Evnora
                     int position = scanWidth * y + channel * x;
                     switch (channel)
                     {
+                        case 4:
                         case 3:
                             data[x, y] = (buffer[position] + buffer[position + 1] + buffer[position + 2]) / 3;
                             break;

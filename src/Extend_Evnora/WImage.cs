@@ -132,11 +132,13 @@ namespace PelviLio.Extend_Evnora
 
             if (BackgroundWidth < SourceWidth)
             {
+                QilDll.QIL_FreeImage(nTempImageId1);
                 strErr = "ImageWidth Different";
                 return false;
             }
             if (BackgroundHeight < SourceHeight)
             {
+                QilDll.QIL_FreeImage(nTempImageId1);
                 strErr = "ImageHeight Different";
                 return false;
             }
@@ -159,6 +161,7 @@ namespace PelviLio.Extend_Evnora
 
             byte[] PartA = QilDll.QIL_GetImageBitsBuf(SourceImage);
             byte[] PartB = QilDll.QIL_GetImageBitsBuf(nTempImageId2);
+            QilDll.QIL_FreeImage(nTempImageId2);
 
             byte[] PartC = GetCompoundMap(PartA, PartB);
 
@@ -203,7 +206,7 @@ namespace PelviLio.Extend_Evnora
                     case PixelFormat.Canonical:
                         tBitCount = 32; break;
                 }
-                if (tBitCount == 0) return false;
+                if (tBitCount == 0) { tBitmap.Dispose(); return false; }
                 PixelFormat DstFormt = PixelFormat.Format8bppIndexed;
                 switch (tBitCount)
                 {
@@ -220,8 +223,8 @@ namespace PelviLio.Extend_Evnora
                 System.Runtime.InteropServices.Marshal.Copy(_pBitmapInfo.Scan0, _Imagebytes, 0, _pBitmapInfo.Height * _pBitmapInfo.Stride);
                 tBitmap.UnlockBits(_pBitmapInfo);
                 QilDll.QIL_ERR errCreateBmp = QilDll.QIL_CreateImage(tBitmap.Width, tBitmap.Height, tBitCount, _Imagebytes, ref nDstImageId);
-                if (errCreateBmp != QilDll.QIL_ERR.Q_ERR_SUCCESS) return false;
                 tBitmap.Dispose();
+                if (errCreateBmp != QilDll.QIL_ERR.Q_ERR_SUCCESS) return false;
             }
             ImageId = nDstImageId;
             return true;
@@ -359,9 +362,9 @@ namespace PelviLio.Extend_Evnora
                 Y2 = Height - 2;
             }
             byte NowValue;
-            for (int i = X1; i < X2; i++)
+            for (int i = X1; i <= X2; i++)
             {
-                for (int j = Y1; j < Y2; j++)
+                for (int j = Y1; j <= Y2; j++)
                 {
                     NowValue = SourceData[i, j];
                     if (ChangeBig)
@@ -369,22 +372,22 @@ namespace PelviLio.Extend_Evnora
                         //取极值箭头指的点
                         if( i >0 && NowValue>SourceData[i-1,j]){ NowValue = SourceData[i-1,j]; }
                         if (i < Width-1 && NowValue > SourceData[i + 1, j]) { NowValue = SourceData[i + 1, j]; }
-                        if (i > 1 &&j>1 && NowValue > SourceData[i - 1, j-1]) { NowValue = SourceData[i - 1, j - 1]; }
-                        if (i < Width-1 &&j>1 && NowValue > SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
-                        if (i >1 && j < Height-1 && NowValue > SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
+                        if (i > 0 &&j>0 && NowValue > SourceData[i - 1, j-1]) { NowValue = SourceData[i - 1, j - 1]; }
+                        if (i < Width-1 &&j>0 && NowValue > SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
+                        if (i >0 && j < Height-1 && NowValue > SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
                         if (i < Width-1 && j < Height-1 && NowValue > SourceData[i + 1, j + 1]) { NowValue = SourceData[i + 1, j + 1]; }
-                        if (j >1 && NowValue > SourceData[ i, j - 1]) { NowValue = SourceData[i, j - 1]; }
+                        if (j >0 && NowValue > SourceData[ i, j - 1]) { NowValue = SourceData[i, j - 1]; }
                         if (j<Height-1 && NowValue > SourceData[i, j + 1]) { NowValue = SourceData[i, j + 1]; }
                     }
                     else
                     {
-                        if (i >1 && NowValue < SourceData[i - 1, j]) { NowValue = SourceData[i - 1, j]; }
+                        if (i >0 && NowValue < SourceData[i - 1, j]) { NowValue = SourceData[i - 1, j]; }
                         if (i < Width - 1 && NowValue < SourceData[i + 1, j]) { NowValue = SourceData[i + 1, j]; }
-                        if (j >1 && i > 1 && NowValue < SourceData[i - 1, j - 1]) { NowValue = SourceData[i - 1, j - 1]; }
-                        if (i < Width - 1 && j>1 && NowValue < SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
-                        if ( j < Height - 1&&i>1 && NowValue < SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
+                        if (j >0 && i > 0 && NowValue < SourceData[i - 1, j - 1]) { NowValue = SourceData[i - 1, j - 1]; }
+                        if (i < Width - 1 && j>0 && NowValue < SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
+                        if ( j < Height - 1&&i>0 && NowValue < SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
                         if (i < Width - 1 && j < Height - 1 && NowValue < SourceData[i + 1, j + 1]) { NowValue = SourceData[i + 1, j + 1]; }
-                        if (j > 1 && NowValue < SourceData[i, j - 1]) { NowValue = SourceData[i, j - 1]; }
+                        if (j > 0 && NowValue < SourceData[i, j - 1]) { NowValue = SourceData[i, j - 1]; }
                         if (j < Height - 1 && NowValue < SourceData[i, j + 1]) { NowValue = SourceData[i, j + 1]; }
 
                     }
@@ -418,9 +421,9 @@ namespace PelviLio.Extend_Evnora
                 Y2 = Height - 2;
             }
             byte NowValue;
-            for (int i = X1; i < X2; i++)
+            for (int i = X1; i <= X2; i++)
             {
-                for (int j = Y1; j < Y2; j++)
+                for (int j = Y1; j <= Y2; j++)
                 {
                     NowValue = SourceData[i, j];
                     if (ChangeBig)//膨胀
@@ -430,11 +433,11 @@ namespace PelviLio.Extend_Evnora
                             //取极值箭头指的点
                             if (i >0 && JudgeValue > SourceData[i - 1, j]) { NowValue = SourceData[i - 1, j]; }
                             else if (i < Width-1 && JudgeValue > SourceData[i + 1, j]) { NowValue = SourceData[i + 1, j]; }
-                            else if (i >1 && j>1 && JudgeValue > SourceData[i - 1, j - 1]) { NowValue = SourceData[i - 1, j - 1]; }
-                            else if (i < Width-1 && j > 1 && JudgeValue > SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
-                            else if (i >1 && j < Height-1 && JudgeValue > SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
+                            else if (i >0 && j>0 && JudgeValue > SourceData[i - 1, j - 1]) { NowValue = SourceData[i - 1, j - 1]; }
+                            else if (i < Width-1 && j > 0 && JudgeValue > SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
+                            else if (i >0 && j < Height-1 && JudgeValue > SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
                             else if (i < Width-1 && j < Height-1 && JudgeValue > SourceData[i + 1, j + 1]) { NowValue = SourceData[i + 1, j + 1]; }
-                            else if (j > 1 && JudgeValue > SourceData[i, j - 1]) { NowValue = SourceData[i, j - 1]; }
+                            else if (j > 0 && JudgeValue > SourceData[i, j - 1]) { NowValue = SourceData[i, j - 1]; }
                             else if (j < Height-1 && JudgeValue > SourceData[i, j + 1]) { NowValue = SourceData[i, j + 1]; }
                         }
                     }
@@ -442,13 +445,13 @@ namespace PelviLio.Extend_Evnora
                     {
                         if (NowValue <= JudgeValue)
                         {
-                            if (i >1 && JudgeValue < SourceData[i - 1, j]) { NowValue = SourceData[i - 1, j]; }
+                            if (i >0 && JudgeValue < SourceData[i - 1, j]) { NowValue = SourceData[i - 1, j]; }
                             else if (i < Width - 1 && JudgeValue < SourceData[i + 1, j]) { NowValue = SourceData[i + 1, j]; }
-                            else if (j > 1 && i >1 && JudgeValue < SourceData[i - 1, j - 1]) { NowValue = SourceData[i - 1, j - 1]; }
-                            else if (i < Width - 1 && j > 1 && JudgeValue < SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
-                            else if (j < Height - 1 &&i>1 && JudgeValue < SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
+                            else if (j > 0 && i >0 && JudgeValue < SourceData[i - 1, j - 1]) { NowValue = SourceData[i - 1, j - 1]; }
+                            else if (i < Width - 1 && j > 0 && JudgeValue < SourceData[i + 1, j - 1]) { NowValue = SourceData[i + 1, j - 1]; }
+                            else if (j < Height - 1 &&i>0 && JudgeValue < SourceData[i - 1, j + 1]) { NowValue = SourceData[i - 1, j + 1]; }
                             else if (i < Width - 1 && j < Height - 1 && JudgeValue < SourceData[i + 1, j + 1]) { NowValue = SourceData[i + 1, j + 1]; }
-                            else if (j > 1 && JudgeValue < SourceData[i, j - 1]) { NowValue = SourceData[i, j - 1]; }
+                            else if (j > 0 && JudgeValue < SourceData[i, j - 1]) { NowValue = SourceData[i, j - 1]; }
                             else if (j < Height - 1 && JudgeValue < SourceData[i, j + 1]) { NowValue = SourceData[i, j + 1]; }
                         }
 
@@ -477,7 +480,7 @@ namespace PelviLio.Extend_Evnora
                 {
                     for (int i = 0; i < nTempTimes; i++)
                     {
-                        err1 = QilDll.QIL_ImageDilationFilter(tTempImage, nTempTimes, bIgrayMax);
+                        err1 = QilDll.QIL_ImageDilationFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
                         {
                             strErr = "IO:IDF_ERR," + err1.ToString();
@@ -489,7 +492,7 @@ namespace PelviLio.Extend_Evnora
                 {
                     for (int i = 0; i < nTempTimes; i++)
                     {
-                        err1 = QilDll.QIL_ImageErosionFilter(tTempImage, nTempTimes, bIgrayMax);
+                        err1 = QilDll.QIL_ImageErosionFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
                         {
                             strErr = "IO:IEF_ERR," + err1.ToString();
@@ -501,7 +504,7 @@ namespace PelviLio.Extend_Evnora
                 {
                     for (int i = 0; i < nTempTimes; i++)
                     {
-                        err1 = QilDll.QIL_ImageDilationFilter(tTempImage, nTempTimes, bIgrayMax);
+                        err1 = QilDll.QIL_ImageDilationFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
                         {
                             strErr = "IO:IDF_ERR," + err1.ToString();
@@ -510,7 +513,7 @@ namespace PelviLio.Extend_Evnora
                     }
                     for (int i = 0; i < nTempTimes; i++)
                     {
-                        err1 = QilDll.QIL_ImageErosionFilter(tTempImage, nTempTimes, bIgrayMax);
+                        err1 = QilDll.QIL_ImageErosionFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
                         {
                             strErr = "IO:IEF_ERR," + err1.ToString();
@@ -523,7 +526,7 @@ namespace PelviLio.Extend_Evnora
 
                     for (int i = 0; i < nTempTimes; i++)
                     {
-                        err1 = QilDll.QIL_ImageErosionFilter(tTempImage, nTempTimes, bIgrayMax);
+                        err1 = QilDll.QIL_ImageErosionFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
                         {
                             strErr = "IO:IEF_ERR," + err1.ToString();
@@ -532,7 +535,7 @@ namespace PelviLio.Extend_Evnora
                     }
                     for (int i = 0; i < nTempTimes; i++)
                     {
-                        err1 = QilDll.QIL_ImageDilationFilter(tTempImage, nTempTimes, bIgrayMax);
+                        err1 = QilDll.QIL_ImageDilationFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
                         {
                             strErr = "IO:IDF_ERR," + err1.ToString();
@@ -825,6 +828,7 @@ namespace PelviLio.Extend_Evnora
                 }
                 ptCen.x = ptCen1.x+ (int)ptCen0.x- nTotalLineLength / 2 + (int)SearchRect.x;
                 ptCen.y = ptCen1.y+ (int)ptCen0.y- nTotalLineLength / 2 + (int)SearchRect.y;
+                ResultScore = ResultScore1;
                 QilDll.QIL_FreeImage(tSubImage1);
                 return true;
             }
@@ -948,8 +952,8 @@ namespace PelviLio.Extend_Evnora
                 ms.Position = sourceFileLen;
                 ms.Write(ch1, 0, ch1.Length);
                 ms.Flush();
+                tBmp.Dispose();
                 tBmp = new Bitmap(ms);
-                ms.Dispose();
                 if (File.Exists(JpgFileName))
                 {
                     File.Delete(JpgFileName);
@@ -957,8 +961,10 @@ namespace PelviLio.Extend_Evnora
                 Bitmap NewBmp = new Bitmap(tBmp.Width, tBmp.Height, PixelFormat.Format32bppArgb);
                 Graphics Gra = Graphics.FromImage(NewBmp);
                 Gra.DrawImage(tBmp, 0, 0);
+                Gra.Dispose();
 
                 tBmp.Dispose();
+                ms.Dispose();
 
                 NewBmp.Save(JpgFileName, ImageFormat.Jpeg);
                 NewBmp.Dispose();
@@ -1014,8 +1020,8 @@ namespace PelviLio.Extend_Evnora
             ms.Position = sourceFileLen;
             ms.Write(ch1, 0, ch1.Length);
             ms.Flush();
+            tBmp.Dispose();
             tBmp = new Bitmap(ms);
-            ms.Dispose();
 
             try
             {
@@ -1024,12 +1030,15 @@ namespace PelviLio.Extend_Evnora
                 Gra.DrawImage(tBmp, 0, 0);
 
                 tBmp.Dispose();
+                ms.Dispose();
                 for (int i = 0; i < AddTextCount; i++)
                 {
                     if (!string.IsNullOrEmpty(AddTextDataList[i]))
-                        Gra.DrawString(AddTextDataList[i], AddTextFontList[i], new SolidBrush(AddTextColorList[i]), AddTextPosList[i]);
+                        using (SolidBrush tBrush = new SolidBrush(AddTextColorList[i]))
+                            Gra.DrawString(AddTextDataList[i], AddTextFontList[i], tBrush, AddTextPosList[i]);
 
                 }
+                Gra.Dispose();
 
                 if (File.Exists(JpgFileName))
                 {
@@ -1041,6 +1050,7 @@ namespace PelviLio.Extend_Evnora
             catch (Exception exx)
             {
                 MessageBox.Show("EX->" + exx.ToString());
+                return false;
             }
 
             return true;
@@ -1099,20 +1109,22 @@ namespace PelviLio.Extend_Evnora
                 ms.Position = sourceFileLen;
                 ms.Write(ch1, 0, ch1.Length);
                 ms.Flush();
+                tBmp.Dispose();
                 tBmp = new Bitmap(ms);
-                ms.Dispose();
 
 
                 Bitmap NewBmp = new Bitmap(tBmp.Width, tBmp.Height, PixelFormat.Format32bppArgb);
                 Graphics Gra = Graphics.FromImage(NewBmp);
                 Gra.DrawImage(tBmp, 0, 0);
                 tBmp.Dispose();
+                ms.Dispose();
                 if (AddTextCount > 0)
                 {
                     for (int i = 0; i < AddTextCount; i++)
                     {
                         if (!string.IsNullOrEmpty(AddTextDataList[i]))
-                            Gra.DrawString(AddTextDataList[i], AddTextFontList[i], new SolidBrush(AddTextColorList[i]), AddTextPosList[i]);
+                            using (SolidBrush tBrush = new SolidBrush(AddTextColorList[i]))
+                                Gra.DrawString(AddTextDataList[i], AddTextFontList[i], tBrush, AddTextPosList[i]);
 
                     }
                 }
@@ -1121,7 +1133,8 @@ namespace PelviLio.Extend_Evnora
                     for (int i = 0; i < AddCurveCount; i++)
                     {
                         if (AddCurveDataList[i] != null)
-                            Gra.DrawLines(new Pen(AddCurveColorList[i], 2.0f), AddCurveDataList[i]);
+                            using (Pen tPen = new Pen(AddCurveColorList[i], 2.0f))
+                                Gra.DrawLines(tPen, AddCurveDataList[i]);
                     }
                 }
                 Gra.Dispose();

@@ -12,7 +12,7 @@ namespace PelviLio.Extend_Evnora
     /// <summary>
     /// 灯光配置文件
     /// </summary>
-    public class WLightParamControl
+    public class WLightParamControl : IDisposable
     {
         wParamEdit WPE;
         QilCamera m_Camera;
@@ -62,6 +62,14 @@ namespace PelviLio.Extend_Evnora
             WPE.SaveParamFile();
             if (bControlIsOpen)
                 LightController.CloseLightControl(ref strErr);
+        }
+        //释放: 保存参数并关闭光源控制器, 不等终结器
+        public void Dispose()
+        {
+            WPE.SaveParamFile();
+            if (bControlIsOpen)
+                bControlIsOpen = !LightController.CloseLightControl(ref strErr);
+            GC.SuppressFinalize(this);
         }
         #endregion 
         #region 参数
@@ -344,13 +352,17 @@ namespace PelviLio.Extend_Evnora
                 m_nCurrentCh2 = (int)ParamList["CH2"];
                 CH3 = (int)ParamList["CH3"];
                 CH4 = (int)ParamList["CH4"];
-                LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
-                LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
-                LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr);
-                LightController.SetChannelLightValue(4, m_nCurrentCh4, ref strErr);
+                bool bLightSet = true;
+                if (bControlIsOpen)
+                {
+                    bLightSet &= LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
+                    bLightSet &= LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
+                    bLightSet &= LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr);
+                    bLightSet &= LightController.SetChannelLightValue(4, m_nCurrentCh4, ref strErr);
+                }
                 strCurrentParamName = GroupName;
                 Thread.Sleep(ChangeDelay);
-                return true;
+                return bLightSet;
             }
             catch (Exception err)
             {
@@ -381,16 +393,17 @@ namespace PelviLio.Extend_Evnora
                 m_nCurrentContrast = m_Camera.Contrast;
                 m_nCurrentExposure = m_Camera.Exposure;
                 JLogFile.Log("ChangeVisionParamAsName->NowParam->" + m_nCurrentBrightness.ToString()+":" +m_nCurrentContrast.ToString()+":" + m_nCurrentExposure.ToString());
+                bool bLightSet = true;
                 if (bControlIsOpen )
                 {
-                    LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
-                    LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
-                    LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr); 
-                    LightController.SetChannelLightValue(4, m_nCurrentCh4, ref strErr);
+                    bLightSet &= LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
+                    bLightSet &= LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
+                    bLightSet &= LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr); 
+                    bLightSet &= LightController.SetChannelLightValue(4, m_nCurrentCh4, ref strErr);
                 }
                 strCurrentParamName = GroupName;
                 Thread.Sleep(nVisionChangeSleep);
-                return true;
+                return bLightSet;
             }
             catch (Exception err)
             {

@@ -37,19 +37,21 @@ namespace PelviLio.Tests
             {
                 foreach (bool white in new[] { true, false })
                 {
-                    QIL_ID image = DrawCross(200, 160, 93.4, 71.7, 12, 80, 0, white);
+                    QIL_ID image = DrawCross(200, 160, 93.4, 71.7, 12, 80, white ? 0 : 6, white);
                     QilDll.QIL_RECTF rect = new QilDll.QIL_RECTF();
                     rect.x = 20;
                     rect.y = 10;
                     rect.w = 170;
                     rect.h = 140;
                     QilDll.QIL_POINTF ptCen = new QilDll.QIL_POINTF();
-                    double dScore = 0;
+                    double dScore = -1;
                     string strErr = null;
                     QIL_ID errImage = new QIL_ID();
                     Assert.True(WImage.FindCross(image, rect, 12, 80, white, ref ptCen, ref dScore, ref strErr, ref errImage), strErr);
                     Assert.InRange(ptCen.x, 93.4 - 1, 93.4 + 1);
                     Assert.InRange(ptCen.y, 71.7 - 1, 71.7 + 1);
+                    // the refined search's second value (the mark's angle here) comes back as ResultScore
+                    Assert.InRange(dScore, (white ? 0 : 6) - 0.5, (white ? 0 : 6) + 0.5);
                     QilDll.QIL_FreeImage(image);
                 }
             }

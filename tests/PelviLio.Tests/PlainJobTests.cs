@@ -151,7 +151,7 @@ namespace PelviLio.Tests
         }
 
         // answers the FormInputOnes with strTexts in turn (the last one from then on), and each other dialog (the message box) with answer
-        private static System.Windows.Forms.Timer AnswerDialogs(DialogResult answer, params string[] strTexts)
+        internal static System.Windows.Forms.Timer AnswerDialogs(DialogResult answer, params string[] strTexts)
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
             int nAnswered = 0;

@@ -50,8 +50,11 @@ namespace PelviLio.Tests
                 Assert.Equal(new byte[] { 50, 255 - 63 * 155 / 128 }, new[] { Pixel(mixed, 0, 0), Pixel(mixed, 3, 2) });
                 // a colour background is first made grey
                 QIL_ID colour = MakeImage(6, 5, 24, (x, y, c) => 100);
+                long mark = HandleMark();
                 Assert.True(WImage.GetCompoundImage(src, colour, ref mixed, ref err));
                 Assert.Equal(50, Pixel(mixed, 1, 1));
+                // only the compound image stays: the grey copy and the cut background are freed
+                Assert.Equal(1, LiveImagesSince(mark));
                 Assert.False(WImage.GetCompoundImage(colour, src, ref mixed, ref err));
                 Assert.Equal("ImageBitCount Different", err);
             }
@@ -90,6 +93,9 @@ namespace PelviLio.Tests
                 Func<QIL_ID> dot = () => MakeImage(9, 9, 8, (x, y, c) => x == 4 && y == 4 ? 200 : 50);
                 QIL_ID dilated = WImage.ImageOptimize(1, 1, dot(), ref err);
                 Assert.Equal(new byte[] { 200, 50 }, new[] { Pixel(dilated, 3, 5), Pixel(dilated, 2, 4) });
+                // two times: two passes of one pixel each
+                QIL_ID twice = WImage.ImageOptimize(1, 2, dot(), ref err);
+                Assert.Equal(new byte[] { 200, 50 }, new[] { Pixel(twice, 2, 2), Pixel(twice, 1, 4) });
                 QIL_ID sharp = WImage.ImageOptimize(5, 1, dot(), ref err);
                 Assert.Equal(new byte[] { 255, 0, 50 }, new[] { Pixel(sharp, 4, 4), Pixel(sharp, 3, 4), Pixel(sharp, 0, 0) });
                 QIL_ID smooth = WImage.ImageOptimize(6, 1, dot(), ref err);
@@ -137,6 +143,11 @@ namespace PelviLio.Tests
                         for (int x = 0; x < bmp.Width; x++)
                             bright += bmp.GetPixel(x, y).R > 128 ? 1 : 0;
                     Assert.True(bright > 20, bright.ToString());
+                }
+                // a folder that isn't there: the error is shown and the save reported failed
+                using (PlainJobTests.AnswerDialogs(System.Windows.Forms.DialogResult.OK))
+                {
+                    Assert.False(WImage.ImageAddTextSaveToJpgFile(dark, Path.Combine(m_strDir, "none", "a.jpg"), 0, null, null, null, null));
                 }
                 Assert.False(WImage.ImageSaveToJpgFile((QIL_ID)0, file, ref err));
                 Assert.Equal("Image is Null", err);
