@@ -137,15 +137,15 @@ namespace PelviLio
         {
             int oldExposure =Exposure;
             QilDll.QIL_CameraSetAutoExposure(m_cameraId, true, 180);
-            while (true)
+            for (int i = 0; i < 100; i++)
             {
                 System.Threading.Thread.Sleep(100);
                 int nexExposure=Exposure;
                 if (nexExposure==oldExposure)
-                    break;
+                    return true;
                 oldExposure=nexExposure;
             }
-            return true;
+            return false;
         }
         public bool m_bNofoundCamera=false;
         public QilCamera()

@@ -69,7 +69,7 @@ namespace PelviLio
                         myCamera.Close();
                     myCamera = null;
                 }
-                myCamera = new Basler.Pylon.Camera();
+                myCamera = new Basler.Pylon.Camera(CameraFinder.Enumerate()[(int)nCameraIndex]);
                 myCamera.Open();
 
                 if (myCamera != null && myCamera.IsOpen)
@@ -331,6 +331,8 @@ namespace PelviLio
         #region 自动曝光
         public override bool AutoExposureOnce()
         {
+            if (myCamera == null)
+                return false;
             String valueExp = "Once";
             myCamera.Parameters[(PLCamera.ExposureAuto)].SetValue(valueExp);
             while (true)

@@ -212,7 +212,7 @@ namespace PelviLio
 
         private MV_CC_DEVICE_INFO_LIST m_pDeviceList;
 
-        private Extend_Camera.CameraOperator m_pOperator;
+        private Extend_Camera.CameraOperator m_pOperator = new Extend_Camera.CameraOperator();
 
         private byte[] m_pBufForSaveImage = new byte[56625152];
 
@@ -240,7 +240,7 @@ namespace PelviLio
                 {
                     int nIndex = -1, nIndex2 = -1;
 
-                    if (m_pDeviceList.nDeviceNum > 1)
+                    if (m_pDeviceList.nDeviceNum >= 1)
                     {
                         for (int i = 0; i < m_pDeviceList.nDeviceNum; i++)
                         {
@@ -304,7 +304,10 @@ namespace PelviLio
                     m_pOperator.GetIntValue("WidthMax", ref nWinth);
                     m_pOperator.GetIntValue("HeightMax", ref nHeight);
 
-                    if (nWinth != m_nWinth || nHeight != m_nHeight)
+                    // AOI 居中于传感器: 传感器的最大尺寸为 AOI 加两边的偏移
+                    int nMaxW = m_bAoiMode ? m_nAoiW + 2 * m_nAoiX : m_nWinth;
+                    int nMaxH = m_bAoiMode ? m_nAoiH + 2 * m_nAoiY : m_nHeight;
+                    if (nWinth != nMaxW || nHeight != nMaxH)
                     {
                         strErr = "Camera Type Err!";
                         return false;

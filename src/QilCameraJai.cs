@@ -137,6 +137,8 @@ namespace PelviLio
         {
             get
             {
+                if (myExposureNode == null)
+                    return base.Exposure;
                 Int32 nValue = 0;
 
                 nValue = Convert.ToInt32(myExposureNode.Value);
@@ -145,6 +147,11 @@ namespace PelviLio
             }
             set
             {
+                if (myExposureNode == null)
+                {
+                    base.Exposure = value;
+                    return;
+                }
                 Int32 nValue = value;
                 if (nValue > 16000)
                     nValue = 16000;
@@ -163,6 +170,8 @@ namespace PelviLio
         {
             get
             {
+                if (myGainNode == null)
+                    return base.Light;
                 Int32 nValue = 0;
 
                 nValue = Convert.ToInt32(myGainNode.Value);
@@ -171,6 +180,11 @@ namespace PelviLio
             }
             set
             {
+                if (myGainNode == null)
+                {
+                    base.Light = value;
+                    return;
+                }
                 Int32 nValue = (int)value;
                 if (nValue > 1600)
                     nValue = 1600;

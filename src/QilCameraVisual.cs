@@ -89,7 +89,7 @@ namespace PelviLio
                 
                 String strRelativePath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase+"VISUAL" + nCameraIndex.ToString();
                 DirectoryInfo TheFolder = new DirectoryInfo(strRelativePath);
-                FileInfo[] fileInfo = TheFolder.GetFiles("*.bmp");  //文件类型  文件夹格式
+                FileInfo[] fileInfo = TheFolder.Exists ? TheFolder.GetFiles("*.bmp") : null;  //文件类型  文件夹格式
   
                 if (fileInfo == null || fileInfo.Length == 0)
                 {
@@ -120,6 +120,7 @@ namespace PelviLio
                 }
 
                 this.m_ThreadImageUpdata = new Thread(ImageUpdata);
+                this.m_ThreadImageUpdata.IsBackground = true;
                 this.m_ThreadImageUpdata.Start();
             }
         }
@@ -132,7 +133,7 @@ namespace PelviLio
                 if (!this.m_bStopUpdata)
                 {
                     Byte[] ImageData = this.ImageData[index];
-                    fixed (Byte* pb = &ImageData[0])
+                    fixed (Byte* pb = ImageData)
                     {
                         if (ImageData != null)
                         {

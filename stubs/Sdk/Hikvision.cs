@@ -1,7 +1,7 @@
 // Stand-in for the Hikvision MVS camera .NET SDK (namespace MvCamCtrl.NET, class MyCamera), which PelviLio's
 // QilCameraHik calls through its Extend_Camera.CameraOperator and which can't be had here. Only the members
-// those two call. It has one GigE camera (CameraDevice.cs): a 2448 x 2048 Mono8 sensor, no user-defined
-// name, that one MyCamera at a time can open (another gets MV_E_ACCESS_DENIED, as for a camera taken by
+// those two call. It has one GigE camera (CameraDevice.cs): a 2448 x 2048 Mono8 sensor, user-defined
+// name "1", that one MyCamera at a time can open (another gets MV_E_ACCESS_DENIED, as for a camera taken by
 // another program). Features are read and written by GenICam name and kind (int, float, enum, bool); a
 // value out of range answers MV_E_PARAMETER, a name unknown or of another kind MV_E_SUPPORT, a size,
 // offset or binning written while grabbing MV_E_ACCESS. Binning divides WidthMax/HeightMax and resets
@@ -103,7 +103,7 @@ namespace MvCamCtrl.NET
         {
             MV_GIGE_DEVICE_INFO gige = new MV_GIGE_DEVICE_INFO();
             gige.chSerialNumber = d.SerialNumber;
-            gige.chUserDefinedName = "";
+            gige.chUserDefinedName = "1";
             MV_CC_DEVICE_INFO info = new MV_CC_DEVICE_INFO();
             info.nTLayerType = MV_GIGE_DEVICE;
             info.SpecialInfo.stGigEInfo = new byte[64];

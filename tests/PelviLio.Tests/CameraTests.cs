@@ -140,6 +140,38 @@ namespace PelviLio.Tests
         }
 
         [Fact]
+        public void VisualWithoutItsFolderSaysSoAndSkipsAFileThatDoesNotLoad()
+        {
+            string dir = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "VISUAL8";
+            using (new BehindLicence())
+            {
+                QilCameraVisual cam = null;
+                Assert.Equal(new[] { "Open camera failed!VISUAL_MVC013" }, Closing(() => cam = new QilCameraVisual("VISUAL_MVC013", 8)));
+                cam.Dispose();
+                Directory.CreateDirectory(dir);
+                try
+                {
+                    QIL_ID bmp = QilDllTests.MakeImage(1280, 1024, 8, (x, y, c) => 40);
+                    QilDll.QIL_SaveImageToBmpFile(bmp, Path.Combine(dir, "a.bmp"));
+                    QilDll.QIL_FreeImage(bmp);
+                    File.WriteAllText(Path.Combine(dir, "b.bmp"), "no image");
+                    using (cam = new QilCameraVisual("VISUAL_MVC013", 8))
+                    {
+                        int w, h;
+                        for (int i = 0; i < 4; i++)
+                        {
+                            Assert.Equal(40, Frame(cam, true, out w, out h)[0]);
+                        }
+                    }
+                }
+                finally
+                {
+                    Directory.Delete(dir, true);
+                }
+            }
+        }
+
+        [Fact]
         public void BaslerGrabsIntoQilAndKeepsItsSettings()
         {
             using (new BehindLicence())
@@ -165,19 +197,35 @@ namespace PelviLio.Tests
                 cam.Exposure = 400;
                 Assert.True(cam.AutoExposureOnce());
                 Assert.InRange(cam.Exposure, 1, 300);
+                // the second camera by its index; no third one, so no auto exposure there
+                QilCameraBasler second = null, third = null;
+                Assert.Single(Closing(() => { second = new QilCameraBasler("BASLER", 1); third = new QilCameraBasler("BASLER", 2); }));
+                Assert.Equal(new[] { false, true }, new[] { second.NoFoundCamera, third.NoFoundCamera });
+                GiveQilCamera(second, "BASLER", 2448, 2048);
+                AssertFrame(second, 2448, 2048);
+                Assert.False(third.AutoExposureOnce());
+                second.Dispose();
+                third.Dispose();
             }
         }
 
         [Theory]
-        [InlineData("HIK", 2448, 2048)]
-        [InlineData("HIK_CA050_2", 1224, 1024)]
-        public void HikGrabsIntoQilAtTheSizeOfItsType(string name, int w, int h)
+        [InlineData("HIK", 0u, 2448, 2048)]
+        [InlineData("HIK_CA050_2", 0u, 1224, 1024)]
+        [InlineData("HIK_CA050_2_A", 0u, 1224, 1024)]
+        [InlineData("HIK", 1u, 2448, 2048)]   // the one camera, by its user-defined name "1"
+        public void HikGrabsIntoQilAtTheSizeOfItsType(string name, uint index, int w, int h)
         {
             using (new BehindLicence())
-            using (QilCameraHik cam = new QilCameraHik(name, 0))
             {
-                Assert.False(cam.NoFoundCamera);
-                AssertFrame(cam, w, h);
+                QilCameraHik cam = null;
+                List<string> shown = Closing(() => cam = new QilCameraHik(name, index));
+                using (cam)
+                {
+                    Assert.Empty(shown);
+                    Assert.False(cam.NoFoundCamera);
+                    AssertFrame(cam, w, h);
+                }
             }
         }
 
@@ -234,6 +282,13 @@ namespace PelviLio.Tests
                 cam.Exposure = 20000;
                 Assert.Equal(new[] { 100, 16000 }, new[] { cam.Light, cam.Exposure });
                 Assert.True(cam.AutoExposureOnce());
+                // another finds the camera taken: its light and exposure stay with its QIL camera
+                QilCameraJai other = null;
+                Assert.Equal(new[] { "No Cameras Found!" }, Closing(() => other = new QilCameraJai("JAI", 0)));
+                other.Light = 30;
+                other.Exposure = 70;
+                Assert.Equal(new[] { 30, 70 }, new[] { other.Light, other.Exposure });
+                other.Dispose();
             }
         }
 
