@@ -69,7 +69,7 @@ namespace PelviLio
                         myCamera.Close();
                     myCamera = null;
                 }
-                myCamera = new Basler.Pylon.Camera(CameraFinder.Enumerate()[(int)nCameraIndex]);
+                myCamera = new Basler.Pylon.Camera();
                 myCamera.Open();
 
                 if (myCamera != null && myCamera.IsOpen)

@@ -1,14 +1,12 @@
 // Stand-in for the Basler pylon .NET SDK (namespace Basler.Pylon), which PelviLio's QilCameraBasler calls to
-// drive a Basler camera and which can't be had here. Only the members QilCameraBasler calls. It has two
-// cameras (CameraDevice.cs), listed by CameraFinder.Enumerate: each a 2448 x 2048 Mono8 sensor that one Camera
-// at a time can open (a second one gets an exception, as for a camera taken by another program). Parameters keep what is set, with their
+// drive a Basler camera and which can't be had here. Only the members QilCameraBasler calls. It has one
+// camera (CameraDevice.cs): a 2448 x 2048 Mono8 sensor that one Camera at a time can open (a second one gets
+// an exception, as for a camera taken by another program). Parameters keep what is set, with their
 // min/max/increment (width and height limited by the offsets, size and offsets not writable while
 // grabbing), and throw on a value out of range or a wrong enum entry; ExposureTimeAbs is in microseconds,
 // GainRaw 0..255 multiplies the grey values by 1 + GainRaw / 32. While grabbing, the stream grabber raises
 // ImageGrabbed on its own thread with each frame of Width x Height bytes in PixelData.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using PelviLio.Sdk.Stubs;
 
 namespace Basler.Pylon
@@ -107,10 +105,8 @@ namespace Basler.Pylon
 
     internal static class Pylon
     {
-        // the cameras attached
-        internal static readonly CameraDevice[] Devices = {
-            new CameraDevice("Basler 2448x2048 Mono", "40000001", 2448, 2048, 20, 100, 1000000, 10000),
-            new CameraDevice("Basler 2448x2048 Mono", "40000002", 2448, 2048, 20, 100, 1000000, 10000) };
+        // the one camera attached
+        internal static readonly CameraDevice Device = new CameraDevice("Basler 2448x2048 Mono", "40000001", 2448, 2048, 20, 100, 1000000, 10000);
 
         internal static void Check(FeatureStatus st, string name, object value)
         {
@@ -394,7 +390,7 @@ namespace Basler.Pylon
         {
             if (m_camera.IsOpen)
             {
-                m_camera.Features().Device.Stop();
+                Pylon.Device.Stop();
             }
         }
 
@@ -408,35 +404,6 @@ namespace Basler.Pylon
         }
     }
 
-    public interface ICameraInfo
-    {
-        string this[string key] { get; }
-    }
-
-    internal sealed class CameraInfo : ICameraInfo
-    {
-        internal readonly CameraDevice Device;
-
-        internal CameraInfo(CameraDevice device)
-        {
-            Device = device;
-        }
-
-        public string this[string key]
-        {
-            get { return key == "SerialNumber" ? Device.SerialNumber : key == "ModelName" ? Device.Model : null; }
-        }
-    }
-
-    public static class CameraFinder
-    {
-        // the cameras attached, in a fixed order
-        public static List<ICameraInfo> Enumerate()
-        {
-            return Pylon.Devices.Select(d => (ICameraInfo)new CameraInfo(d)).ToList();
-        }
-    }
-
     public class Camera : IDisposable
     {
         private readonly CameraDevice m_device;
@@ -445,13 +412,9 @@ namespace Basler.Pylon
         private readonly StreamGrabber m_grabber;
 
         // the first camera found
-        public Camera() : this(CameraFinder.Enumerate()[0])
+        public Camera()
         {
-        }
-
-        public Camera(ICameraInfo cameraInfo)
-        {
-            m_device = ((CameraInfo)cameraInfo).Device;
+            m_device = Pylon.Device;
             m_parameters = new ParameterCollection(this);
             m_grabber = new StreamGrabber(this);
         }

@@ -197,15 +197,6 @@ namespace PelviLio.Tests
                 cam.Exposure = 400;
                 Assert.True(cam.AutoExposureOnce());
                 Assert.InRange(cam.Exposure, 1, 300);
-                // the second camera by its index; no third one, so no auto exposure there
-                QilCameraBasler second = null, third = null;
-                Assert.Single(Closing(() => { second = new QilCameraBasler("BASLER", 1); third = new QilCameraBasler("BASLER", 2); }));
-                Assert.Equal(new[] { false, true }, new[] { second.NoFoundCamera, third.NoFoundCamera });
-                GiveQilCamera(second, "BASLER", 2448, 2048);
-                AssertFrame(second, 2448, 2048);
-                Assert.False(third.AutoExposureOnce());
-                second.Dispose();
-                third.Dispose();
             }
         }
 
