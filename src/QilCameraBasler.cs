@@ -331,6 +331,8 @@ namespace PelviLio
         #region 自动曝光
         public override bool AutoExposureOnce()
         {
+            if (myCamera == null)
+                return false;
             String valueExp = "Once";
             myCamera.Parameters[(PLCamera.ExposureAuto)].SetValue(valueExp);
             while (true)
