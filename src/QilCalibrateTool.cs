@@ -70,32 +70,7 @@ namespace PelviLio
             }
 
             QilCalibrateTool tool = new QilCalibrateTool();
-            QilDll.QIL_CalibrateToolCopy(tool.ToolId, ToolId);
-            QilDll.QIL_CalibrateToolGetParam(tool.m_toolId, ref tool.m_bWhite, ref tool.m_nRow, ref tool.m_nCol, ref tool.m_nMinsize, ref tool.m_nMaxsize, ref tool.m_nMinspace, ref tool.m_nMaxspace);
-
-            tool.m_dCenX = m_dCenX;
-            tool.m_dCenY = m_dCenY;
-            tool.m_dSpacingX = m_dSpacingX;
-            tool.m_dSpacingY = m_dSpacingY;
-            tool.m_dScaleX = m_dScaleX;
-            tool.m_dScaleY = m_dScaleY;
-            tool.m_ptPixelCen = m_ptPixelCen;
-            tool.m_nCaliImageW = m_nCaliImageW;
-            tool.m_nCaliImageH = m_nCaliImageH;
-            tool.m_nCaliPointDisX = m_nCaliPointDisX;
-            tool.m_nCaliPointDisY = m_nCaliPointDisY;
-            tool.m_bSavePointAsUserSet = m_bSavePointAsUserSet;
-            tool.m_CaliPtListUserSet = m_CaliPtListUserSet;
-
-            if (m_ptGridBuf == null)
-            {
-                tool.m_ptGridBuf = null;
-            }
-            else
-            {
-                tool.m_ptGridBuf = new QilDll.QIL_POINTF[m_ptGridBuf.Length];
-                Array.Copy(m_ptGridBuf, tool.m_ptGridBuf, m_ptGridBuf.Length);
-            }
+            tool.CopyFrom(this);
 
             return tool;
         }

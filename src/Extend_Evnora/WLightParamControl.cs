@@ -331,6 +331,19 @@ namespace PelviLio.Extend_Evnora
             return true;
         }
         #region 改变视觉参数
+        //把当前四个通道的亮度发给打开的光源控制器, 任一通道失败返回false
+        private bool SetCurrentChannels(ref string strErr)
+        {
+            bool bLightSet = true;
+            if (bControlIsOpen)
+            {
+                bLightSet &= LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
+                bLightSet &= LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
+                bLightSet &= LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr);
+                bLightSet &= LightController.SetChannelLightValue(4, m_nCurrentCh4, ref strErr);
+            }
+            return bLightSet;
+        }
         public bool ChangeVisionParamAsName(string GroupName, int ChangeDelay, ref string strErr)
         {
             strErr = null;
@@ -352,14 +365,7 @@ namespace PelviLio.Extend_Evnora
                 m_nCurrentCh2 = (int)ParamList["CH2"];
                 CH3 = (int)ParamList["CH3"];
                 CH4 = (int)ParamList["CH4"];
-                bool bLightSet = true;
-                if (bControlIsOpen)
-                {
-                    bLightSet &= LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
-                    bLightSet &= LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
-                    bLightSet &= LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr);
-                    bLightSet &= LightController.SetChannelLightValue(4, m_nCurrentCh4, ref strErr);
-                }
+                bool bLightSet = SetCurrentChannels(ref strErr);
                 strCurrentParamName = GroupName;
                 Thread.Sleep(ChangeDelay);
                 return bLightSet;
@@ -393,14 +399,7 @@ namespace PelviLio.Extend_Evnora
                 m_nCurrentContrast = m_Camera.Contrast;
                 m_nCurrentExposure = m_Camera.Exposure;
                 JLogFile.Log("ChangeVisionParamAsName->NowParam->" + m_nCurrentBrightness.ToString()+":" +m_nCurrentContrast.ToString()+":" + m_nCurrentExposure.ToString());
-                bool bLightSet = true;
-                if (bControlIsOpen )
-                {
-                    bLightSet &= LightController.SetChannelLightValue(1, m_nCurrentCh1, ref strErr);
-                    bLightSet &= LightController.SetChannelLightValue(2, m_nCurrentCh2, ref strErr);
-                    bLightSet &= LightController.SetChannelLightValue(3, m_nCurrentCh3, ref strErr); 
-                    bLightSet &= LightController.SetChannelLightValue(4, m_nCurrentCh4, ref strErr);
-                }
+                bool bLightSet = SetCurrentChannels(ref strErr);
                 strCurrentParamName = GroupName;
                 Thread.Sleep(nVisionChangeSleep);
                 return bLightSet;

@@ -237,9 +237,9 @@ namespace PelviLio.Tests
                 {
                     into.CopyFrom(src);
                     QilCalibrateTool copy = src.GetToolCopy();
+                    Assert.True(src.SaveParamToFile(Path.Combine(m_strDir, "src.ini")));
                     foreach (QilCalibrateTool t in new[] { copy, into })
                     {
-                        Assert.True(src.SaveParamToFile(Path.Combine(m_strDir, "src.ini")));
                         Assert.True(t.SaveParamToFile(Path.Combine(m_strDir, "copy.ini")));
                         Assert.Equal(File.ReadAllText(Path.Combine(m_strDir, "src.ini")), File.ReadAllText(Path.Combine(m_strDir, "copy.ini")));
                     }
