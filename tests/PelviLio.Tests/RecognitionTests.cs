@@ -11,7 +11,7 @@ using ZXing.Common;
 
 namespace PelviLio.Tests
 {
-    // QilDll's recognition helpers (gaps/1-core.md A21), each on an image the test makes
+    // QilDll's recognition helpers, each on an image the test makes
     [Collection("QIL")]
     public class RecognitionTests
     {
