@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace PelviLio
 {
@@ -17,7 +16,7 @@ namespace PelviLio
         {
             if (QilDll.IsEnable())
             {
-                if ((long)m_toolId != 0)
+                if (m_toolId != 0)
                 {
                     QilDll.QIL_FreeBlobTool(m_toolId);
                     m_toolId = 0;
@@ -26,7 +25,7 @@ namespace PelviLio
         }
        ~QilBlobTool()
         {
-            if ((long)m_toolId != 0)
+            if (m_toolId != 0)
             {
                 QilDll.QIL_FreeBlobTool(m_toolId);
                 m_toolId = 0;
@@ -40,10 +39,10 @@ namespace PelviLio
             {
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnMaxArea = 0x3e8;
-                int pnThreshold = 0x7f;
+                int pnMaxArea = 1000;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 return pnMaskSize;
             }
 
@@ -51,12 +50,12 @@ namespace PelviLio
             {
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnMaxArea = 0x3e8;
-                int pnThreshold = 0x7f;
+                int pnMaxArea = 1000;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 pnMaskSize = value;
-                QilDll.QIL_BlobToolSetParam(this.m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
+                QilDll.QIL_BlobToolSetParam(m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
             }
         }
 
@@ -66,22 +65,22 @@ namespace PelviLio
             {
                 int pnMinArea = 1;
                 bool pbWhiteSeuil = false;
-                int pnMaxArea = 0x3e8;
-                int pnThreshold = 0x7f;
+                int pnMaxArea = 1000;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 return pnMinArea;
             }
             set
             {
                 int pnMinArea = 1;
                 bool pbWhiteSeuil = false;
-                int pnMaxArea = 0x3e8;
-                int pnThreshold = 0x7f;
+                int pnMaxArea = 1000;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 pnMinArea = value;
-                QilDll.QIL_BlobToolSetParam(this.m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
+                QilDll.QIL_BlobToolSetParam(m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
             }
         }
 
@@ -89,25 +88,25 @@ namespace PelviLio
         {
             get
             {
-                int pnMaxArea = 0x3e8;
+                int pnMaxArea = 1000;
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnThreshold = 0x7f;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 return pnMaxArea;
             }
 
             set
             {
-                int pnMaxArea = 0x3e8;
+                int pnMaxArea = 1000;
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnThreshold = 0x7f;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 pnMaxArea = value;
-                QilDll.QIL_BlobToolSetParam(this.m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
+                QilDll.QIL_BlobToolSetParam(m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
             }
         }
         /// <summary>
@@ -119,86 +118,86 @@ namespace PelviLio
             {
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnMaxArea = 0x3e8;
-                int pnThreshold = 0x7f;
+                int pnMaxArea = 1000;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 return pbWhiteSeuil;
             }
             set
             {
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnMaxArea = 0x3e8;
-                int pnThreshold = 0x7f;
+                int pnMaxArea = 1000;
+                int pnThreshold = 127;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 pbWhiteSeuil = value;
-                QilDll.QIL_BlobToolSetParam(this.m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
+                QilDll.QIL_BlobToolSetParam(m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
             }
         }
         public int BinaryThreshold
         {
             get
             {
-                int pnThreshold = 0x7f;
+                int pnThreshold = 127;
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnMaxArea = 0x3e8;
+                int pnMaxArea = 1000;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 return pnThreshold;
             }
 
             set
             {
-                int pnThreshold = 0x7f;
+                int pnThreshold = 127;
                 bool pbWhiteSeuil = false;
                 int pnMinArea = 1;
-                int pnMaxArea = 0x3e8;
+                int pnMaxArea = 1000;
                 int pnMaskSize = 0;
-                QilDll.QIL_BlobToolGetParam(this.m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
+                QilDll.QIL_BlobToolGetParam(m_toolId, ref pbWhiteSeuil, ref pnMinArea, ref pnMaxArea, ref pnThreshold, ref pnMaskSize);
                 pnThreshold = value;
-                QilDll.QIL_BlobToolSetParam(this.m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
+                QilDll.QIL_BlobToolSetParam(m_toolId, pbWhiteSeuil, pnMinArea, pnMaxArea, pnThreshold, pnMaskSize);
             }
         }
         public int GetResultsCount()
         {
-            int get_count = 0;
-            QilDll.QIL_BlobToolGetResultsCount(this.m_toolId, ref get_count);
-            return get_count;
+            int nCount = 0;
+            QilDll.QIL_BlobToolGetResultsCount(m_toolId, ref nCount);
+            return nCount;
         }
         public QilDll.CQilBlobResult GetResult(int nRes)
         {
-            QilDll.CQilBlobResult QilBlobResult = new QilDll.CQilBlobResult();
-            QilDll.QIL_BlobToolGetResultByIndex(this.m_toolId, nRes, ref QilBlobResult);
-            return QilBlobResult;
+            QilDll.CQilBlobResult stQilBlobResult = new QilDll.CQilBlobResult();
+            QilDll.QIL_BlobToolGetResultByIndex(m_toolId, nRes, ref stQilBlobResult);
+            return stQilBlobResult;
         }
         public int GetResultChainCount(int nRes)
         {
-            int num = 0;
-            QilDll.QIL_BlobToolGetResultChainsCount(this.m_toolId, nRes, ref num);
-            return num;
+            int nChainCount = 0;
+            QilDll.QIL_BlobToolGetResultChainsCount(m_toolId, nRes, ref nChainCount);
+            return nChainCount;
         }
         public QilDll.QIL_POINTF[] GetResultChainCurve(int nRes, int nChain)
         {
-            QilDll.QIL_POINTF[] array = null;
-            int num = 0;
-            QilDll.QIL_BlobToolGetResultChainsPts(this.m_toolId, nRes, nChain, ref num, null, null);
-            if (num > 0)
+            QilDll.QIL_POINTF[] pts = null;
+            int nPtNum = 0;
+            QilDll.QIL_BlobToolGetResultChainsPts(m_toolId, nRes, nChain, ref nPtNum, null, null);
+            if (nPtNum > 0)
             {
-                array = new QilDll.QIL_POINTF[num];
-                double[] array2 = new double[num];
-                double[] array3 = new double[num];
-                QilDll.QIL_BlobToolGetResultChainsPts(this.m_toolId, nRes, nChain, ref num, array2, array3);
-                for (int i = 0; i < num; i++)
+                pts = new QilDll.QIL_POINTF[nPtNum];
+                double[] ptChainsX = new double[nPtNum];
+                double[] ptChainsY = new double[nPtNum];
+                QilDll.QIL_BlobToolGetResultChainsPts(m_toolId, nRes, nChain, ref nPtNum, ptChainsX, ptChainsY);
+                for (int i = 0; i < nPtNum; i++)
                 {
-                    array[i].x = array2[i];
-                    array[i].y = array3[i];
+                    pts[i].x = ptChainsX[i];
+                    pts[i].y = ptChainsY[i];
                 }
             }
 
-            return array;
+            return pts;
         }
 
 
@@ -209,19 +208,19 @@ namespace PelviLio
 
         public virtual void SetInputImage(QIL_ID imageInput, bool bCopyImage)
         {
-            if ((long)m_toolId != 0)
+            if (m_toolId != 0)
             {
                 QilDll.QIL_BlobToolSetInputImage(m_toolId, imageInput, bCopyImage);
             }
         }
         public virtual QIL_ID GetInputImage()
         {
-            QIL_ID idout = 0;
-            if ((long)m_toolId != 0)
+            QIL_ID inputId = 0;
+            if (m_toolId != 0)
             {
-                QilDll.QIL_BlobToolGetInputImage(m_toolId, ref idout);
+                QilDll.QIL_BlobToolGetInputImage(m_toolId, ref inputId);
             }
-            return idout;
+            return inputId;
         }
 
         public virtual void Run()

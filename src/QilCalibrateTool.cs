@@ -5,7 +5,7 @@ namespace PelviLio
 {
     public class QilCalibrateTool : IDisposable
     {
-        private QIL_ID m_toolId = (QIL_ID)0;    // tool ID
+        private QIL_ID m_toolId = 0;    // tool ID
 
         private bool m_bWhite = false;
         private int m_nRow = 9;
@@ -37,9 +37,7 @@ namespace PelviLio
         {
             if (QilDll.IsEnable())
             {
-                if (QilDll.QIL_CreateCalibrateTool(ref m_toolId) == QilDll.QIL_ERR.Q_ERR_INVALIDFUN)
-                {
-                }
+                QilDll.QIL_CreateCalibrateTool(ref m_toolId);
                 QilDll.QIL_CalibrateToolGetParam(m_toolId, ref m_bWhite, ref m_nRow, ref m_nCol, ref m_nMinsize, ref m_nMaxsize, ref m_nMinspace, ref m_nMaxspace);
             }
         }
@@ -49,7 +47,7 @@ namespace PelviLio
             if (QilDll.IsEnable() && m_toolId != 0)
             {
                 QilDll.QIL_FreeCalibrateTool(m_toolId);
-                m_toolId = (QIL_ID)0;
+                m_toolId = 0;
             }
         }
         ~QilCalibrateTool()
@@ -57,7 +55,7 @@ namespace PelviLio
             if (m_toolId != 0)
             {
                 QilDll.QIL_FreeCalibrateTool(m_toolId);
-                m_toolId = (QIL_ID)0;
+                m_toolId = 0;
             }
         }
 
@@ -210,7 +208,7 @@ namespace PelviLio
         // 获取输入图像
         public virtual QIL_ID GetInputImage()
         {
-            QIL_ID inputId = (QIL_ID)0;
+            QIL_ID inputId = 0;
             if (m_toolId != 0)
             {
                 QilDll.QIL_CalibrateToolGetInputImage(m_toolId, ref inputId);
@@ -710,7 +708,7 @@ namespace PelviLio
             {
                 return false;
             }
-            return (int)QilDll.QIL_CalibrateToolSetLineaParam(m_toolId, bEnable, nImageWidth, nCorrectPixelBufLen, pCorrectPixelBuf, pCorrectLinearBuf) == 0 ? true : false;
+            return QilDll.QIL_CalibrateToolSetLineaParam(m_toolId, bEnable, nImageWidth, nCorrectPixelBufLen, pCorrectPixelBuf, pCorrectLinearBuf) == QilDll.QIL_ERR.Q_ERR_SUCCESS;
         }
         public bool GetLineaParam(ref bool bEnable, ref int nImageWidth, ref int nCorrectPixelBufLen, int[] pCorrectPixelBuf, double[] pCorrectLinearBuf)
         {
@@ -718,7 +716,7 @@ namespace PelviLio
             {
                 return false;
             }
-            return (int)QilDll.QIL_CalibrateToolGetLineaParam(m_toolId, ref bEnable, ref nImageWidth, ref nCorrectPixelBufLen, pCorrectPixelBuf, pCorrectLinearBuf) == 0 ? true : false;
+            return QilDll.QIL_CalibrateToolGetLineaParam(m_toolId, ref bEnable, ref nImageWidth, ref nCorrectPixelBufLen, pCorrectPixelBuf, pCorrectLinearBuf) == QilDll.QIL_ERR.Q_ERR_SUCCESS;
         }
 
 

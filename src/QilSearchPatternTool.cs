@@ -769,7 +769,7 @@ namespace PelviLio
                 }
                 else if (m_nImageLibraryType == 1)
                 {
-                    fMinScore = (float)_FastPatten.MinScore * 100;
+                    fMinScore = _FastPatten.MinScore * 100;
                 }
 
                 return fMinScore;
@@ -1292,15 +1292,15 @@ namespace PelviLio
                     ref QilDll.QIL_POINTF ptBase,                       //参数基准原点
                     ref double dParam1, ref double dParam2, ref double dParam3, ref double dParam4)
         {
-            double ptBase_x = 0;
-            double ptBase_y = 0;
+            double ptOriginx = 0;
+            double ptOriginy = 0;
             int nPatternType_int = 0;
             if (m_nImageLibraryType == 0)
             {
                 QilDll.QIL_SearchToolGetPatternParam(m_toolId,
                                                         ref nPatternType_int,
-                                                        ref ptBase_x,
-                                                        ref ptBase_y,
+                                                        ref ptOriginx,
+                                                        ref ptOriginy,
                                                         ref dParam1, ref dParam2, ref dParam3, ref dParam4);
 
             }
@@ -1311,12 +1311,12 @@ namespace PelviLio
                 float refPtBase_x = 0;
                 float refPtBase_y = 0;
                 _FastPatten.GetDrawOrigin(ref refPtBase_x, ref refPtBase_y);
-                ptBase_x = refPtBase_x;
-                ptBase_y = refPtBase_y;
+                ptOriginx = refPtBase_x;
+                ptOriginy = refPtBase_y;
             }
             nPatternType = (QilPatternType)nPatternType_int;
-            ptBase.x = ptBase_x;
-            ptBase.y = ptBase_y;
+            ptBase.x = ptOriginx;
+            ptBase.y = ptOriginy;
         }
 
         //以下函数与模型形状无关
@@ -1444,8 +1444,7 @@ namespace PelviLio
             }
             else if (m_nImageLibraryType == 1)
             {
-                double[] rectTemp = new double[4];
-                rectTemp = _FastPatten.GetMattchROI();
+                double[] rectTemp = _FastPatten.GetMattchROI();
                 rectSearch.x = rectTemp[0] - rectTemp[2] / 2;
                 rectSearch.y = rectTemp[1] - rectTemp[3] / 2;
                 rectSearch.w = rectTemp[2];
@@ -1738,8 +1737,8 @@ namespace PelviLio
                 paramHead.nOffsetPatternParam = Marshal.SizeOf(paramHead);
 
                 //保存训练区图像
-                QIL_ID imageIden = GetTrainImage();
-                if (imageIden != 0)
+                QIL_ID imageTrain = GetTrainImage();
+                if (imageTrain != 0)
                 {
                     paramHead.nOffsetTrainImage = Marshal.SizeOf(paramHead) + Marshal.SizeOf(patternParam);
                 }
@@ -1752,16 +1751,16 @@ namespace PelviLio
                 aFile.Write(buff, 0, buff.Length);
                 buff = JConvertTool.StructToBytes(patternParam);
                 aFile.Write(buff, 0, buff.Length);
-                if (imageIden != 0)
+                if (imageTrain != 0)
                 {
-                    QilDll.QIL_SaveImageToFile(imageIden, aFile);
+                    QilDll.QIL_SaveImageToFile(imageTrain, aFile);
                     if (m_nImageLibraryType == 1)
                     {
-                        QilDll.QIL_FreeImage(imageIden);
+                        QilDll.QIL_FreeImage(imageTrain);
                     }
                 }
                 //保存训练轮廓
-                if (GetTrainEdgeContour() != 0 & bNeedTrain == true)
+                if (GetTrainEdgeContour() != 0 & bNeedTrain)
                 {
                     long lpos = aFile.Position;
                     paramHead.nOffsetTrainContour = (int)lpos;
@@ -1860,18 +1859,18 @@ namespace PelviLio
                 if (m_nImageLibraryType == 0)
                 {
                     QilDll.QIL_SearchToolSetParam4(m_toolId,
-                                             (int)paramHead.nMaxSearchCount,
-                                             (double)paramHead.fMinAng,
-                                             (double)paramHead.fMaxAng,
-                                             (double)paramHead.fMinScale,
-                                             (double)paramHead.fMaxScale,
-                                             (double)paramHead.fMinScore,
-                                             (int)paramHead.nSearchSpeed,
-                                             (int)paramHead.nSearchAcuracy,
-                                             (int)paramHead.nSearchOutTime,
-                                             (int)paramHead.nModelSetSmoothness,
-                                             (int)paramHead.nModelSetGapContinuty,
-                                             (int)paramHead.nModelSetGapDis);
+                                             paramHead.nMaxSearchCount,
+                                             paramHead.fMinAng,
+                                             paramHead.fMaxAng,
+                                             paramHead.fMinScale,
+                                             paramHead.fMaxScale,
+                                             paramHead.fMinScore,
+                                             paramHead.nSearchSpeed,
+                                             paramHead.nSearchAcuracy,
+                                             paramHead.nSearchOutTime,
+                                             paramHead.nModelSetSmoothness,
+                                             paramHead.nModelSetGapContinuty,
+                                             paramHead.nModelSetGapDis);
                     QilDll.QIL_RECTF rect = new QilDll.QIL_RECTF();
                     rect.x = paramHead.fTrainRectX;
                     rect.y = paramHead.fTrainRectY;
@@ -1950,7 +1949,7 @@ namespace PelviLio
                             //非核心部分缩放比例
                             m_dCutCheckLinePartScale = patternParam.fReserved2;
                         }
-                        m_bFindBlobMode = (patternParam.fReserved3>0 ? true: false);
+                        m_bFindBlobMode = patternParam.fReserved3 > 0;
                         if (m_bFindBlobMode)
                         {
                             m_nPixelStatisticsMin = (int)patternParam.fReserved1;
@@ -1975,7 +1974,7 @@ namespace PelviLio
                                         10);
                 }
                 //加载训练轮廓
-                if (paramHead.nOffsetTrainContour > 0 & bNeedTrain == true)
+                if (paramHead.nOffsetTrainContour > 0 & bNeedTrain)
                 {
                     aFile.Seek(paramHead.nOffsetTrainContour, SeekOrigin.Begin);
                     QIL_ID edgeId = 0;
@@ -2021,7 +2020,7 @@ namespace PelviLio
             {
                 if(m_strCurParamFile== strFile)
                 {
-                    if (MustUpdata == false)
+                    if (!MustUpdata)
                     {
                         return true;
                     }
@@ -2057,18 +2056,18 @@ namespace PelviLio
                 }
                 //模型设置
                 QilDll.QIL_SearchToolSetParam4(m_toolId,
-                                             (int)paramHead.nMaxSearchCount,
-                                             (double)paramHead.fMinAng,
-                                             (double)paramHead.fMaxAng,
-                                             (double)paramHead.fMinScale,
-                                             (double)paramHead.fMaxScale,
-                                             (double)paramHead.fMinScore,
-                                             (int)paramHead.nSearchSpeed,
-                                             (int)paramHead.nSearchAcuracy,
-                                             (int)paramHead.nSearchOutTime,
-                                             (int)paramHead.nModelSetSmoothness,
-                                             (int)paramHead.nModelSetGapContinuty,
-                                             (int)paramHead.nModelSetGapDis);
+                                             paramHead.nMaxSearchCount,
+                                             paramHead.fMinAng,
+                                             paramHead.fMaxAng,
+                                             paramHead.fMinScale,
+                                             paramHead.fMaxScale,
+                                             paramHead.fMinScore,
+                                             paramHead.nSearchSpeed,
+                                             paramHead.nSearchAcuracy,
+                                             paramHead.nSearchOutTime,
+                                             paramHead.nModelSetSmoothness,
+                                             paramHead.nModelSetGapContinuty,
+                                             paramHead.nModelSetGapDis);
                 QilDll.QIL_POINTF ptOrigin = new QilDll.QIL_POINTF();
                 ptOrigin.x = paramHead.fTrainPatternOriginX;
                 ptOrigin.y = paramHead.fTrainPatternOriginY;
@@ -2143,7 +2142,7 @@ namespace PelviLio
                                         10);
                 }
                 //加载训练轮廓
-                if (paramHead.nOffsetTrainContour > 0 & bNeedTrain == true)
+                if (paramHead.nOffsetTrainContour > 0 & bNeedTrain)
                 {
                     aFile.Seek(paramHead.nOffsetTrainContour, SeekOrigin.Begin);
                     QIL_ID edgeId = 0;
@@ -2195,47 +2194,47 @@ namespace PelviLio
             {
                 QilDll.QIL_RECTF rectTarin = GetTrainRect();
                 double fResAngle = 0;
-                QilDll.QIL_RECTF rectTrain = GetResultMapRect(nResultIndex, rectTarin, ref fResAngle);
-                qilDisplay.StaticGraphicsAddRectAffine(rectTrain, fResAngle, Color.LightGreen);
+                QilDll.QIL_RECTF rectResult = GetResultMapRect(nResultIndex, rectTarin, ref fResAngle);
+                qilDisplay.StaticGraphicsAddRectAffine(rectResult, fResAngle, Color.LightGreen);
 
-                QilDll.QIL_POINTF ptBase_ = new QilDll.QIL_POINTF();
+                QilDll.QIL_POINTF ptOrigin = new QilDll.QIL_POINTF();
                 double dOriginAxisLenX = 0; double dOriginAxisLenY = 0; double dOriginAxisAng = 0;
-                GetTrainOrigin(ref ptBase_, ref dOriginAxisLenX, ref dOriginAxisLenY, ref dOriginAxisAng);
+                GetTrainOrigin(ref ptOrigin, ref dOriginAxisLenX, ref dOriginAxisLenY, ref dOriginAxisAng);
                 qilDisplay.StaticGraphicsAddAxisXY(stOriginPt, dOriginAxisLenX, dOriginAxisLenY, dOriginAxisAng + res.fAngle, Color.LightGreen);
             }
             else if (nPatternType == QilPatternType.Circle)
             {
                 //arc 
                 QilDll.QIL_POINTF[] arc_ps = new QilDll.QIL_POINTF[101];
-                double dd = dParam1;
+                double dRadius = dParam1;
                 if ((QilDll.InitFlag & 1) != 0)
                 {
-                    dd = dParam1 * res.fScale;
+                    dRadius = dParam1 * res.fScale;
                 }
                 for (int i = 0; i <= 100; i++)
                 {
-                    arc_ps[i].x = stOriginPt.x + dd * (float)(Math.Cos(i * 6.28f / 100f));
-                    arc_ps[i].y = stOriginPt.y + dd * (float)(Math.Sin(i * 6.28f / 100f));
+                    arc_ps[i].x = stOriginPt.x + dRadius * (float)(Math.Cos(i * 6.28f / 100f));
+                    arc_ps[i].y = stOriginPt.y + dRadius * (float)(Math.Sin(i * 6.28f / 100f));
                 }
                 qilDisplay.StaticGraphicsAddCurve(arc_ps, Color.FromArgb(0, 255, 0));
                 qilDisplay.StaticGraphicsAddCrossLine(stOriginPt, dParam1, Color.FromArgb(0, 255, 0));
             }
             else if (nPatternType == QilPatternType.Cross)
             {
-                QIL_ID cross_ = QilDll.QIL_CreateCrossLine(stOriginPt,
+                QIL_ID crossContour = QilDll.QIL_CreateCrossLine(stOriginPt,
                                                       dParam1, dParam2, dParam3, dParam4, res.fAngle,
                                                       Color.FromArgb(0, 255, 0),
                                                       Color.LightGreen);
-                qilDisplay.StaticGraphicsAddContour(cross_);
+                qilDisplay.StaticGraphicsAddContour(crossContour);
             }
             else if (nPatternType == QilPatternType.Rectangle)
             {
-                QilDll.QIL_RECTF td = new QilDll.QIL_RECTF();
-                td.x = stOriginPt.x - dParam1 / 2;
-                td.y = stOriginPt.y - dParam2 / 2;
-                td.w = dParam1;
-                td.h = dParam2;
-                qilDisplay.StaticGraphicsAddRectAffine(td, res.fAngle, Color.LightGreen);
+                QilDll.QIL_RECTF rectPattern = new QilDll.QIL_RECTF();
+                rectPattern.x = stOriginPt.x - dParam1 / 2;
+                rectPattern.y = stOriginPt.y - dParam2 / 2;
+                rectPattern.w = dParam1;
+                rectPattern.h = dParam2;
+                qilDisplay.StaticGraphicsAddRectAffine(rectPattern, res.fAngle, Color.LightGreen);
                 qilDisplay.StaticGraphicsAddCrossLine(stOriginPt, 10, Color.LightGreen);
             }
         }
@@ -2259,53 +2258,53 @@ namespace PelviLio
             {
                 QilDll.QIL_RECTF rectTarin = GetTrainRect();
                 double fResAngle = 0;
-                QilDll.QIL_RECTF rectTrain = GetResultMapRect(nResultIndex, rectTarin, ref fResAngle);
-                qilDisplay.StaticGraphicsAddRectAffine(rectTrain, fResAngle, Color.Red);
+                QilDll.QIL_RECTF rectResult = GetResultMapRect(nResultIndex, rectTarin, ref fResAngle);
+                qilDisplay.StaticGraphicsAddRectAffine(rectResult, fResAngle, Color.Red);
 
-                QilDll.QIL_POINTF ptBase_ = new QilDll.QIL_POINTF();
+                QilDll.QIL_POINTF ptOrigin = new QilDll.QIL_POINTF();
                 double dOriginAxisLenX = 0; double dOriginAxisLenY = 0; double dOriginAxisAng = 0;
-                GetTrainOrigin(ref ptBase_, ref dOriginAxisLenX, ref dOriginAxisLenY, ref dOriginAxisAng);
+                GetTrainOrigin(ref ptOrigin, ref dOriginAxisLenX, ref dOriginAxisLenY, ref dOriginAxisAng);
                 qilDisplay.StaticGraphicsAddAxisXY(stOriginPt, dOriginAxisLenX, dOriginAxisLenY, dOriginAxisAng + res.fAngle, Color.LightGreen);
             }
             else if (nPatternType == QilPatternType.Circle)
             {
                 //arc 
                 QilDll.QIL_POINTF[] arc_ps = new QilDll.QIL_POINTF[101];
-                double dd = dParam1;
+                double dRadius = dParam1;
                 if ((QilDll.InitFlag & 1) != 0)
                 {
-                    dd = dParam1 * res.fScale;
+                    dRadius = dParam1 * res.fScale;
                 }
                 for (int i = 0; i <= 100; i++)
                 {
-                    arc_ps[i].x = stOriginPt.x + dd * (float)(Math.Cos(i * 6.28f / 100f));
-                    arc_ps[i].y = stOriginPt.y + dd * (float)(Math.Sin(i * 6.28f / 100f));
+                    arc_ps[i].x = stOriginPt.x + dRadius * (float)(Math.Cos(i * 6.28f / 100f));
+                    arc_ps[i].y = stOriginPt.y + dRadius * (float)(Math.Sin(i * 6.28f / 100f));
                 }
                 qilDisplay.StaticGraphicsAddCurve(arc_ps, Color.FromArgb(0, 255, 0));
                 qilDisplay.StaticGraphicsAddCrossLine(stOriginPt, dParam1, Color.FromArgb(0, 255, 0));
             }
             else if (nPatternType == QilPatternType.Cross)
             {
-                QIL_ID cross_ = QilDll.QIL_CreateCrossLine(stOriginPt,
+                QIL_ID crossContour = QilDll.QIL_CreateCrossLine(stOriginPt,
                                                       dParam1, dParam2, dParam3, dParam4, res.fAngle,
                                                       Color.FromArgb(0, 255, 0),
                                                       Color.LightGreen);
-                qilDisplay.StaticGraphicsAddContour(cross_);
+                qilDisplay.StaticGraphicsAddContour(crossContour);
             }
             else if (nPatternType == QilPatternType.Rectangle)
             {
-                QilDll.QIL_RECTF td = new QilDll.QIL_RECTF();
-                td.x = stOriginPt.x - dParam1 / 2;
-                td.y = stOriginPt.y - dParam2 / 2;
-                td.w = dParam1;
-                td.h = dParam2;
-                qilDisplay.StaticGraphicsAddRectAffine(td, res.fAngle, Color.FromArgb(0, 255, 0));
+                QilDll.QIL_RECTF rectPattern = new QilDll.QIL_RECTF();
+                rectPattern.x = stOriginPt.x - dParam1 / 2;
+                rectPattern.y = stOriginPt.y - dParam2 / 2;
+                rectPattern.w = dParam1;
+                rectPattern.h = dParam2;
+                qilDisplay.StaticGraphicsAddRectAffine(rectPattern, res.fAngle, Color.FromArgb(0, 255, 0));
                 qilDisplay.StaticGraphicsAddCrossLine(stOriginPt, 10, Color.FromArgb(0, 255, 0));
             }
             ptBase.x = stOriginPt.x + 10;
             ptBase.y = stOriginPt.y + 10;
             string strText = string.Format("s={0:0.0},x={1:0.0},y={2:0.0},a={3:0.0}", res.fScore, res.fOriginX, res.fOriginY, res.fAngle);
-            qilDisplay.StaticGraphicsAddText(strText, ptBase, EXTEND_MODE_ONLYONE, Color.LightGreen);
+            qilDisplay.StaticGraphicsAddText(strText, ptBase, 16, Color.LightGreen);
             qilDisplay.Invalidate();
         }
 
