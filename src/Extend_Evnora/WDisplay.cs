@@ -45,10 +45,10 @@ namespace PelviLio.Extend_Evnora
             //找出下个步骤需用到的缩放参数
             disDisplay.GetZoomParam(ref curScale, ref new_StartX, ref new_StartY);//从display拿到新的数据
             //calculate origin of current zoom and starting point of this new zoom pattern
-            double radio_ZoomScale = new_StartX + (disDisplay.Width / 2) * curScale;
-            double radio_ZoomScale2 = new_StartY + disDisplay.Height / 2 * curScale;
-            new_StartX = radio_ZoomScale - disDisplay.Width / 2 * AimScale;
-            new_StartY = radio_ZoomScale2 - disDisplay.Height / 2 * AimScale;
+            double dCenterX = new_StartX + (disDisplay.Width / 2) * curScale;
+            double dCenterY = new_StartY + disDisplay.Height / 2 * curScale;
+            new_StartX = dCenterX - disDisplay.Width / 2 * AimScale;
+            new_StartY = dCenterY - disDisplay.Height / 2 * AimScale;
 
             //缩放
             disDisplay.SetZoomParam(AimScale, new_StartX, new_StartY);
@@ -57,9 +57,9 @@ namespace PelviLio.Extend_Evnora
 
         public static void GetZoomScale(QilDisplay disDisplay, ref double CurScale)
         {
-            double a = 0;
-            double b = 0;
-            disDisplay.GetZoomParam(ref CurScale, ref a, ref b);
+            double dLeftTopX = 0;
+            double dLeftTopY = 0;
+            disDisplay.GetZoomParam(ref CurScale, ref dLeftTopX, ref dLeftTopY);
         }
     }
 }

@@ -97,31 +97,28 @@ namespace PelviLio.Extend_Evnora
         }
         public int[,] OrderArray(int[,] SourceData, bool SmallToBig, int OrderCol)
         {
-            int[,] tempArray = SourceData;
-            int nLen = tempArray.GetLength(0);
-            int m;
-            for (m = 1; m < nLen; m++)
+            int nLen = SourceData.GetLength(0);
+            for (int m = 1; m < nLen; m++)
             {
-                int i;
-                for (i = 0; i < nLen - m; i++)
+                for (int i = 0; i < nLen - m; i++)
                 {
                     if (SmallToBig)
                     {
-                        if (tempArray[i, OrderCol] > tempArray[i + 1, OrderCol])
+                        if (SourceData[i, OrderCol] > SourceData[i + 1, OrderCol])
                         {
-                            swap(i, i + 1, tempArray);
+                            swap(i, i + 1, SourceData);
                         }
                     }
                     else
                     {
-                        if (tempArray[i, OrderCol] < tempArray[i + 1, OrderCol])
+                        if (SourceData[i, OrderCol] < SourceData[i + 1, OrderCol])
                         {
-                            swap(i, i + 1, tempArray);
+                            swap(i, i + 1, SourceData);
                         }
                     }
                 }
             }
-            return tempArray;
+            return SourceData;
         }
 
         #endregion
@@ -183,12 +180,12 @@ namespace PelviLio.Extend_Evnora
             bool isBaiBian = ((nSelectEdgeMode & SELECTEDGE_MODE_EDGEGREE) == SELECTEDGE_MODE_EDGEGREE);//0为白变黑-1为黑变白
 
             //提取第一个点 false - 跟随  true - 瞄准
-            bool isAim = ((nSelectEdgeMode >> 8 & SELECTEDGE_MODE_EDGEGREE) == SELECTEDGE_MODE_EDGEGREE);
+            bool isAim = ((nSelectEdgeMode & SELECTEDGE_MODE_AIMPOS) == SELECTEDGE_MODE_AIMPOS);
 
             //当灰度值大于阈值---为true，否则----false
-            bool isBigger = ((nSelectEdgeMode >> 4 & SELECTEDGE_MODE_EDGEGREE) == SELECTEDGE_MODE_EDGEGREE);
+            bool isBigger = ((nSelectEdgeMode & SELECTEDGE_MODE_GRAYBIGLIMIT) == SELECTEDGE_MODE_GRAYBIGLIMIT);
 
-            bool isReverse = ((nSelectEdgeMode >> 12 & SELECTEDGE_MODE_EDGEGREE) == SELECTEDGE_MODE_EDGEGREE);
+            bool isReverse = ((nSelectEdgeMode & SELECTEDGE_MODE_REVERSE) == SELECTEDGE_MODE_REVERSE);
 
             if (nSelectEdgeDirect == 0)
             {

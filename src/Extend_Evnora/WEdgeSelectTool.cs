@@ -346,8 +346,7 @@ namespace PelviLio.Extend_Evnora
             QIL_ID ContourID = new QIL_ID();
             int num = 0;
 
-            QilDll.QIL_POINTF ptCen_Part = new QilDll.QIL_POINTF();
-            ptCen_Part = ptCen_Now;
+            QilDll.QIL_POINTF ptCen_Part = ptCen_Now;
             if (QilDll.QIL_ERR.Q_ERR_SUCCESS != QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, ref num)
                 || ContourID == (QIL_ID)0 || 9 != num)
             {
@@ -372,15 +371,15 @@ namespace PelviLio.Extend_Evnora
                 ptContourNode[7].y = ptCen_Part.y + dRectHeight / 2;
                 ptContourNode[8].x = ptCen_Part.x - dRectWidth / 2;
                 ptContourNode[8].y = ptCen_Part.y;
-                NodeType[0] = 8;
-                NodeType[1] = 8;
-                NodeType[2] = 0;
-                NodeType[3] = 8;
-                NodeType[4] = 3;
-                NodeType[5] = 8;
-                NodeType[6] = 1;
-                NodeType[7] = 8;
-                NodeType[8] = 2;
+                NodeType[0] = QilDll.NODE_TYPE_BOX_MOVE;
+                NodeType[1] = QilDll.NODE_TYPE_BOX_MOVE;
+                NodeType[2] = QilDll.NODE_TYPE_BOX_UP;
+                NodeType[3] = QilDll.NODE_TYPE_BOX_MOVE;
+                NodeType[4] = QilDll.NODE_TYPE_BOX_RIGHT;
+                NodeType[5] = QilDll.NODE_TYPE_BOX_MOVE;
+                NodeType[6] = QilDll.NODE_TYPE_BOX_DOWN;
+                NodeType[7] = QilDll.NODE_TYPE_BOX_MOVE;
+                NodeType[8] = QilDll.NODE_TYPE_BOX_LEFT;
                 QilDll.QIL_DisplayInteractiveGraphicsContourSetNode(display_NowWork.DisplayID, sEdgeSelectToolName, 9, ptContourNode, NodeType);
             }
             bIsCreat = true;
@@ -476,8 +475,7 @@ namespace PelviLio.Extend_Evnora
             int[] NodeType = new int[9];
             QIL_ID ContourID = new QIL_ID();
             int num = 0;
-            QilDll.QIL_ERR TempS = QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, ref num);
-            if (QilDll.QIL_ERR.Q_ERR_SUCCESS == TempS)
+            if (QilDll.QIL_ERR.Q_ERR_SUCCESS == QilDll.QIL_GetDisplayInteractiveContourByName(display_NowWork.DisplayID, sEdgeSelectToolName, ref ContourID, 9, ptContourNode, NodeType, ref num))
             {
                 if (ContourID != (QIL_ID)0)
                 {
@@ -496,13 +494,13 @@ namespace PelviLio.Extend_Evnora
             QilDll.QIL_GetSubImage(ref TempImage, display_NowWork.Image, SelectRect);
             WDS.IMAGEDATA = TempImage;
 
-            bool tempSurf = WDS.GetPointList();
+            bool bGotPoints = WDS.GetPointList();
 
-            if (tempSurf && ShowPos)
+            if (bGotPoints && ShowPos)
             {
                 display_NowWork.StaticGraphicsClear();
-                int Temp = WDS.EDGEPOINTLIST.GetLength(0);
-                for (int i = 0; i < Temp; i++)
+                int nPointCount = WDS.EDGEPOINTLIST.GetLength(0);
+                for (int i = 0; i < nPointCount; i++)
                 {
                     QilDll.QIL_POINTF MarkPoint = new QilDll.QIL_POINTF();
                     if (WDS.EDGEPOINTLIST[i, 0] < 0 || WDS.EDGEPOINTLIST[i, 1] < 0) { continue; }

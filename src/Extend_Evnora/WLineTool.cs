@@ -12,7 +12,7 @@ namespace PelviLio.Extend_Evnora
         private QIL_ID m_toolId = 0;         // QIL 工具ID
         private QIL_ID m_CurImageId = 0;     // 目标图像
 
-        private int m_nResolution = 3;      // 边缘分辨率
+        private int m_nResolution = QilDll.EDGE_RES_HIGH;      // 边缘分辨率
         private int m_nSmooth = 50;        // 边缘平滑系数
         private int m_nGapDist = 3;        // 边缘间隙
         private int m_nContinuty = 50;        // 边缘连续性
@@ -47,9 +47,9 @@ namespace PelviLio.Extend_Evnora
             {
                 m_nParamModeData = value;
                 int nFlag = m_nParamModeData & 0x01;
-                ParamOrderDirectX = (nFlag > 0) ? true : false;
+                ParamOrderDirectX = nFlag > 0;
                 nFlag = m_nParamModeData & 0x02;
-                ParamOrderInverted = (nFlag > 0) ? true : false;
+                ParamOrderInverted = nFlag > 0;
             }
         }
 
@@ -231,11 +231,8 @@ namespace PelviLio.Extend_Evnora
             if (DirectLikeAxisX == true)
                 nDirFlag = 1;
 
-            int[] OrderList = new int[LineResultList.Length];
-            DateTime dt = DateTime.Now;
+            int[] OrderList;
             bool bFlag = OrderMeanAsDirectEdgeResultList(LineResultList, nDirFlag, out OrderList);
-            TimeSpan ts = DateTime.Now - dt;
-            double TotalHaomiao = ts.TotalMilliseconds;
             if (bFlag == true)
             {
                 if (OrderByPositive == false)
@@ -265,7 +262,6 @@ namespace PelviLio.Extend_Evnora
             m_nGapDist = GapDist;
             m_nContinuty = Continuty;
             m_nSmooth = Smooth;
-            DateTime dt = DateTime.Now;
             bool bFlag = GetAimLinesResults(SourceImage,
                 m_nResolution,
                 m_nSmooth,
@@ -275,11 +271,9 @@ namespace PelviLio.Extend_Evnora
                 ref EdgeCurve,
                 out strErr);
 
-            TimeSpan ts = DateTime.Now - dt;
-            double TotalHaomiao = ts.TotalMilliseconds;
             if (bFlag == true)
             {
-                List<WLineResult> ResultList1 = new List<WLineResult>();
+                List<WLineResult> LineList = new List<WLineResult>();
                 for (int nFitIndex = 0; nFitIndex < ResultList.Length; nFitIndex++)
                 {
                     //限制椭圆度！
@@ -320,10 +314,10 @@ namespace PelviLio.Extend_Evnora
                         oLinePara.pt2 = pt2;
                         oLinePara.ptCen = (pt1 + pt2) / 2;
                     }
-                    ResultList1.Add(oLinePara);
+                    LineList.Add(oLinePara);
                 }
 
-                LineResultList = ResultList1.ToArray();
+                LineResultList = LineList.ToArray();
 
                 m_nOrderList = GetLimitLineResult(m_bOrderDirectX, m_bOrderInverted);
             }
@@ -440,29 +434,26 @@ namespace PelviLio.Extend_Evnora
                     return false;
                 }
                 WQilEdgeTool EdgeTool = new WQilEdgeTool();
-                EdgeTool.MaskParam |= 64 | 1 | 256 | 4;
+                EdgeTool.MaskParam |= QilDll.EDGE_PARAM_BOX | QilDll.EDGE_PARAM_ELONGATION | QilDll.EDGE_PARAM_FITLINE | QilDll.EDGE_PARAM_CONVEX_PERIMETER;
                 EdgeTool.SetInputImage(SourceImage, true);
                 EdgeTool.EdgeResolution = Resolution;
                 EdgeTool.EdgeSmooth = Smooth;
                 EdgeTool.EdgeGapDist = GapDist;
                 EdgeTool.EdgeGapContinuty = Continuty;
                 EdgeTool.Run();
-                int sump = EdgeTool.GetResultsCount();
-                if (sump <= 0)
+                int nResultCount = EdgeTool.GetResultsCount();
+                if (nResultCount <= 0)
                 {
                     strErr = "结果数据为空";
                     EdgeTool.Dispose();
                     return false;
                 }
-                ResultList = new QilDll.CQilEdgeResult[sump];
-                EdgeCurve = new QilDll.QIL_POINTF[sump][];
-                for (int i = 0; i < sump; i++)
+                ResultList = new QilDll.CQilEdgeResult[nResultCount];
+                EdgeCurve = new QilDll.QIL_POINTF[nResultCount][];
+                for (int i = 0; i < nResultCount; i++)
                 {
                     ResultList[i] = EdgeTool.GetResult(i);
-                    DateTime dt = DateTime.Now;
                     EdgeCurve[i] = EdgeTool.GetResultEdgeCurve(i);
-                    TimeSpan ts = DateTime.Now - dt;
-                    double TotalHaomiao = ts.TotalMilliseconds;
                 }
                 EdgeTool.Dispose();
                 return true;

@@ -96,7 +96,7 @@ namespace PelviLio.MelnoRel
         {
             List<double[,]> EdgeList = new List<double[,]>();
 
-            QilSearchPatternTool rib_QilSearchPatternTool = new QilSearchPatternTool();
+            QilSearchPatternTool searchPatternTool = new QilSearchPatternTool();
             QIL_ID mImage = 0;
 
             qilDisplay1.StaticGraphicsClear();
@@ -134,8 +134,8 @@ namespace PelviLio.MelnoRel
 
             }
 
-            rib_QilSearchPatternTool.SetTrainImage(mImage);
-            rib_QilSearchPatternTool.SetTrainRect(ROI);
+            searchPatternTool.SetTrainImage(mImage);
+            searchPatternTool.SetTrainRect(ROI);
 
             QilDll.QIL_POINTF TrainOriginPoint = new QilDll.QIL_POINTF();
             TrainOriginPoint.x = ROI.x + ROI.w / 2.0;
@@ -145,16 +145,16 @@ namespace PelviLio.MelnoRel
 
             double TrainOriginAngle = 10;
 
-            rib_QilSearchPatternTool.SetTrainOrigin(TrainOriginPoint, TrainOriginLength, TrainOriginAngle, 0);
+            searchPatternTool.SetTrainOrigin(TrainOriginPoint, TrainOriginLength, TrainOriginAngle, 0);
 
-            rib_QilSearchPatternTool.SetPatternParam(QilSearchPatternTool.QilPatternType.Edge, TrainOriginPoint, 100, 100, 100, 100);
+            searchPatternTool.SetPatternParam(QilSearchPatternTool.QilPatternType.Edge, TrainOriginPoint, 100, 100, 100, 100);
 
-            rib_QilSearchPatternTool.SearchAcuracy = 0;
-            rib_QilSearchPatternTool.ModelSetSmoothness = ModelSetSmoothness;
-            rib_QilSearchPatternTool.ModelSetGapDis = ModelSetGapDis;
-            rib_QilSearchPatternTool.ModelSetGapContinuty = ModelSetGapContinuty;
+            searchPatternTool.SearchAcuracy = 0;
+            searchPatternTool.ModelSetSmoothness = ModelSetSmoothness;
+            searchPatternTool.ModelSetGapDis = ModelSetGapDis;
+            searchPatternTool.ModelSetGapContinuty = ModelSetGapContinuty;
 
-            bool bResult = rib_QilSearchPatternTool.Train();
+            bool bResult = searchPatternTool.Train();
             if (mImage != CameraImage)
             {
                 QilDll.QIL_FreeImage(mImage);
@@ -163,9 +163,7 @@ namespace PelviLio.MelnoRel
 
             if (bResult)
             {
-                QIL_ID pPatternContour = new QIL_ID();
-
-                pPatternContour = rib_QilSearchPatternTool.GetTrainEdgeContour();
+                QIL_ID pPatternContour = searchPatternTool.GetTrainEdgeContour();
 
                 QilDll.QIL_ContourMove(pPatternContour, ROI.x, ROI.y);
                 QilDll.QIL_ContourGetCurveCount(pPatternContour, ref nCurveCount);
@@ -246,7 +244,6 @@ namespace PelviLio.MelnoRel
 
             uint unWidth = (uint)QilDll.QIL_GetImageWidth(CameraImage);
             uint unHeight = (uint)QilDll.QIL_GetImageHeight(CameraImage);
-            uint unBitCount = (uint)QilDll.QIL_GetImageBitCount(CameraImage);
             QilDll.QIL_FreeImage(CameraImage);
 
             bRet = LineFindTool.LoadImageByBuffer(bCameraImage, unWidth, unHeight, ref strErr);
@@ -328,7 +325,7 @@ namespace PelviLio.MelnoRel
                 {
                     QilDll.QIL_RECTF Temp;
                     Temp = new QilDll.QIL_RECTF();
-                    float fAngleTemp = (float)0;
+                    float fAngleTemp = 0;
 
                     Temp.x = cfg.GetValueF(SectionName, "ROI_" + i +"_X");
                     Temp.y = cfg.GetValueF(SectionName, "ROI_" + i +"_Y");
@@ -427,7 +424,6 @@ namespace PelviLio.MelnoRel
 
             uint unWidth = (uint)QilDll.QIL_GetImageWidth(CameraImage);
             uint unHeight = (uint)QilDll.QIL_GetImageHeight(CameraImage);
-            uint unBitCount = (uint)QilDll.QIL_GetImageBitCount(CameraImage);
             QilDll.QIL_FreeImage(CameraImage);
 
             bRet = blobFind.LoadImageByBuffer(bCameraImage, unWidth, unHeight, ref strErr);
@@ -662,10 +658,6 @@ namespace PelviLio.MelnoRel
                     blobFind.m_blobFindParam.MinLongAxis = (uint)cfg.GetValueI(SectionName, "MinLongAxis");
                     blobFind.m_blobFindParam.MaxLongAxis = (uint)cfg.GetValueI(SectionName, "MaxLongAxis");
 
-                    blobFind.m_blobFindParam.SelectByLongAxis = cfg.GetValueB(SectionName, "SelectByLongAxis");
-                    blobFind.m_blobFindParam.MinLongAxis = (uint)cfg.GetValueI(SectionName, "MinLongAxis");
-                    blobFind.m_blobFindParam.MaxLongAxis = (uint)cfg.GetValueI(SectionName, "MaxLongAxis");
-
                     blobFind.m_blobFindParam.SelectByAxisRatio = cfg.GetValueB(SectionName, "SelectByAxisRatio");
                     blobFind.m_blobFindParam.MinAxisRatio = (uint)cfg.GetValueI(SectionName, "MinAxisRatio");
                     blobFind.m_blobFindParam.MaxAxisRatio = (uint)cfg.GetValueI(SectionName, "MaxAxisRatio");
@@ -782,10 +774,6 @@ namespace PelviLio.MelnoRel
                 cfg.SetValueI(SectionName, "MinLongAxis", (int)blobFind.m_blobFindParam.MinLongAxis);
                 cfg.SetValueI(SectionName, "MaxLongAxis", (int)blobFind.m_blobFindParam.MaxLongAxis);
 
-                cfg.SetValueB(SectionName, "SelectByLongAxis", blobFind.m_blobFindParam.SelectByLongAxis);
-                cfg.SetValueI(SectionName, "MinLongAxis", (int)blobFind.m_blobFindParam.MinLongAxis);
-                cfg.SetValueI(SectionName, "MaxLongAxis", (int)blobFind.m_blobFindParam.MaxLongAxis);
-
                 cfg.SetValueB(SectionName, "SelectByAxisRatio", blobFind.m_blobFindParam.SelectByAxisRatio);
                 cfg.SetValueI(SectionName, "MinAxisRatio", (int)blobFind.m_blobFindParam.MinAxisRatio);
                 cfg.SetValueI(SectionName, "MaxAxisRatio", (int)blobFind.m_blobFindParam.MaxAxisRatio);
@@ -807,8 +795,8 @@ namespace PelviLio.MelnoRel
                 cfg.SetValueI(SectionName, "Polarity", (int)blobFind.m_blobFindParam.Polarity);
                 cfg.SetValueI(SectionName, "Connectivity", (int)blobFind.m_blobFindParam.Connectivity);
                 cfg.SetValueI(SectionName, "HoleMinArea", (int)blobFind.m_blobFindParam.HoleMinArea);
-                cfg.SetValueI(SectionName, "LowThreshold", (int)blobFind.m_blobFindParam.LowThreshold);
-                cfg.SetValueI(SectionName, "HightThreshold", (int)blobFind.m_blobFindParam.HightThreshold);
+                cfg.SetValueI(SectionName, "LowThreshold", blobFind.m_blobFindParam.LowThreshold);
+                cfg.SetValueI(SectionName, "HightThreshold", blobFind.m_blobFindParam.HightThreshold);
                 cfg.SetValueI(SectionName, "FindNum", (int)blobFind.m_blobFindParam.FindNum);
                 cfg.SetValueB(SectionName, "EdgeOptimizeForCircleMode", EdgeOptimizeForCircleMode);
                 cfg.SetValueI(SectionName, "nMask", nMask);

@@ -91,7 +91,7 @@ namespace PelviLio.MelnoRel
             {
                 for (int j = 0; j < width; j++)
                 {
-                    byteArray[i * width + j] =( byte)( arrayBit[i, j]);
+                    byteArray[i * width + j] = arrayBit[i, j];
                 }
             }
             qImage2 = new QImage(width, height, 8, byteArray);
@@ -173,7 +173,7 @@ namespace PelviLio.MelnoRel
             {
                 for (int j = 0; j < width; j++)
                 {
-                    byteArray[i * width + j] = (byte)(ArrayBit[i, j]);
+                    byteArray[i * width + j] = ArrayBit[i, j];
                 }
             }
         
@@ -223,9 +223,6 @@ namespace PelviLio.MelnoRel
                 ys = startY;
                 ye = endY;
             }
-
-            int width = xe - xs+1;
-            int height = ye - ys +1;
 
             if (bFillOutside)
             {//按边缘点填充
