@@ -17,27 +17,27 @@ namespace PelviLio.Extend_Evnora
             //创建文件夹
             JFileTool.IsFolderExistOrCreate(strFolder, true);
             //查找文件
-            string[] patas = JFileTool.GetAllFileInFolder(strFolder, strFileType);
-            string[] temp = null;
-            if (patas != null)
+            string[] patternFiles = JFileTool.GetAllFileInFolder(strFolder, strFileType);
+            string[] lowerNames = null;
+            if (patternFiles != null)
             {
-                temp = new string[patas.Length];
-                for (int i = 0; i < patas.Length; i++)
+                lowerNames = new string[patternFiles.Length];
+                for (int i = 0; i < patternFiles.Length; i++)
                 {
-                    temp[i] = System.IO.Path.GetFileNameWithoutExtension(patas[i]).ToLower();
+                    lowerNames[i] = System.IO.Path.GetFileNameWithoutExtension(patternFiles[i]).ToLower();
                 }
             }
             //建立新的名称
             strNewName = "pattern1";
-            if (patas != null)
+            if (patternFiles != null)
             {
                 for (int i = 1; i < 10000; i++)
                 {
                     strNewName = "pattern" + i.ToString();
                     bool bfinded = false;
-                    for (int j = 0; j < patas.Length; j++)
+                    for (int j = 0; j < patternFiles.Length; j++)
                     {
-                        if (temp[j] == strNewName)
+                        if (lowerNames[j] == strNewName)
                         {
                             bfinded = true;
                             break;
@@ -56,24 +56,23 @@ namespace PelviLio.Extend_Evnora
                 ftemp.m_strUnit = "";
                 ftemp.StartPosition = FormStartPosition.CenterScreen;
                 ftemp.m_strText = strNewName;
-                ftemp.StartPosition = FormStartPosition.CenterScreen;
                 DialogResult tResult = ftemp.ShowDialog();
                 ftemp.Dispose();
                 if (tResult == DialogResult.OK)
                 {
-                    bool bnewname = false;
-                    if (patas != null)
+                    bool bNameExists = false;
+                    if (patternFiles != null)
                     {
-                        for (int j = 0; j < patas.Length; j++)
+                        for (int j = 0; j < patternFiles.Length; j++)
                         {
-                            if (temp[j] == ftemp.m_strText.ToLower())
+                            if (lowerNames[j] == ftemp.m_strText.ToLower())
                             {
-                                bnewname = true;
+                                bNameExists = true;
                                 break;
                             }
                         }
                     }
-                    if (bnewname)
+                    if (bNameExists)
                     {
                         if (MessageBox.Show(JLangFile.Str("PATTERNALREADYEXIST", "The pattern already is exist,overwrite it?"), JLangFile.Str("WARNING", "Warning"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.No)
                             continue;

@@ -31,13 +31,13 @@ namespace PelviLio.Extend_Evnora
             }
             float fFu2 = (float)Math.Sqrt(Radius2 - fTemp + pming2);
             float Len1 = pming - fFu2;
-            if (Len1 - 0 > -dValue && Len1 - fLen < dValue)
+            if (Len1 > -dValue && Len1 - fLen < dValue)
             {
                 ptInter1.X = ptStart.X + Len1 * ptDir.X;
                 ptInter1.Y = ptStart.Y + Len1 * ptDir.Y;
             }
             Len1 = pming + fFu2;
-            if (Len1 - 0 > -dValue && Len1 - fLen < dValue)
+            if (Len1 > -dValue && Len1 - fLen < dValue)
             {
                 ptInter2.X = ptStart.X + Len1 * ptDir.X;
                 ptInter2.Y = ptStart.Y + Len1 * ptDir.Y;
@@ -69,21 +69,21 @@ namespace PelviLio.Extend_Evnora
         /// <returns></returns>
         public static double[,] SortXY(double[,] a, int n)
         {
-            for (int col = 0; col < n - 1; col++)
+            for (int row = 0; row < n - 1; row++)
             {
-                int ind = col;
-                for (int row = col + 1; row < n; row++)
+                int ind = row;
+                for (int other = row + 1; other < n; other++)
                 {
-                    if (a[ind, 1] > a[row, 1])
-                        ind = row;
+                    if (a[ind, 1] > a[other, 1])
+                        ind = other;
                 }
-                if (ind != col)
+                if (ind != row)
                 {
-                    for (int col1 = 0; col1 < 2; col1++)
+                    for (int col = 0; col < 2; col++)
                     {
-                        double temp = a[ind, col1];
-                        a[ind, col1] = a[col, col1];
-                        a[col, col1] = temp;
+                        double temp = a[ind, col];
+                        a[ind, col] = a[row, col];
+                        a[row, col] = temp;
                     }
                 }
             }
@@ -130,7 +130,7 @@ namespace PelviLio.Extend_Evnora
         /// <returns></returns>
         public Point RotatePoint(Point A, Point P, Point O, double rad, bool isClockwise = true)//矩形A绕P顺（逆/）时针旋转angle度，求A的坐标，以O为起始点，以水平方向为X轴
         {
-            double distancePA = (A.DistanceTo(new Point(O.x, O.y)));
+            double distancePA = A.DistanceTo(O);
             double radPA = radPOX(O, A.x, A.y);
             double offsetRad = radPA - ((isClockwise ? 1 : -1) * rad);
             Point PA = new Point(distancePA * Math.Cos(offsetRad) + O.x, distancePA * Math.Sin(offsetRad) + O.y);

@@ -41,7 +41,7 @@ namespace PelviLio.Extend_Evnora
         {
             set
             {
-                this.m_dCameraPixelSize = value; ;
+                this.m_dCameraPixelSize = value;
             }
         }
 
@@ -196,8 +196,7 @@ namespace PelviLio.Extend_Evnora
             {
                 for (int i = 0; i < m_nCaliPoint_col; i++)
                 {
-                    QIL_POINTF p = GetGridPoint(i, j);
-                    pList[i, j] = p;
+                    pList[i, j] = GetGridPoint(i, j);
                 }
             }
             return pList;
@@ -237,22 +236,22 @@ namespace PelviLio.Extend_Evnora
                 ini.SetValueF(SectionName, "CENTERY", m_dCenterY_Log);
                 ini.SetValueF(SectionName, "SPACINGX", m_dSpaceX_Log);
                 ini.SetValueF(SectionName, "SPACINGY", m_dSpaceY_Log);
-                ini.SetValueI(SectionName, "HorDist", (int)m_nSpaceX_Pixel);
-                ini.SetValueI(SectionName, "VerDist", (int)m_nSpaceY_Pixel);
+                ini.SetValueI(SectionName, "HorDist", m_nSpaceX_Pixel);
+                ini.SetValueI(SectionName, "VerDist", m_nSpaceY_Pixel);
 
-                ini.SetValueI(SectionName, "row", (int)m_nCaliPoint_row);
-                ini.SetValueI(SectionName, "col", (int)m_nCaliPoint_col);
+                ini.SetValueI(SectionName, "row", m_nCaliPoint_row);
+                ini.SetValueI(SectionName, "col", m_nCaliPoint_col);
                 for (int j = 0; j < m_nCaliPoint_col; j++)//保存点坐标到新数组里，从上往下，从左往右保存   
                 {
                     for (int i = 0; i < m_nCaliPoint_row; i++)
                     {
                         int n = i * m_nCaliPoint_col + j;
                         QIL_POINTF pPos = m_PointfList_GridBuf[j, i];
-                        int   u = n % m_nCaliPoint_col;
-                        int   v = n / m_nCaliPoint_col;
-                        string  key = "R" + v.ToString() + "_C" + u.ToString() +"_X";
+                        int nCol = n % m_nCaliPoint_col;
+                        int nRow = n / m_nCaliPoint_col;
+                        string  key = "R" + nRow.ToString() + "_C" + nCol.ToString() +"_X";
                         ini.SetValueF(SectionName, key, pPos.x);
-                        string key2 = "R" + v.ToString() + "_C" + u.ToString() + "_Y";
+                        string key2 = "R" + nRow.ToString() + "_C" + nCol.ToString() + "_Y";
                         ini.SetValueF(SectionName, key2, pPos.y);
                     }
                 }
@@ -276,22 +275,22 @@ namespace PelviLio.Extend_Evnora
                 ini.SetValueF(strKeyName, "CENTERY", m_dCenterY_Log);
                 ini.SetValueF(strKeyName, "SPACINGX", m_dSpaceX_Log);
                 ini.SetValueF(strKeyName, "SPACINGY", m_dSpaceY_Log);
-                ini.SetValueI(strKeyName, "HorDist", (int)m_nSpaceX_Pixel);
-                ini.SetValueI(strKeyName, "VerDist", (int)m_nSpaceY_Pixel);
+                ini.SetValueI(strKeyName, "HorDist", m_nSpaceX_Pixel);
+                ini.SetValueI(strKeyName, "VerDist", m_nSpaceY_Pixel);
 
-                ini.SetValueI(strKeyName, "row", (int)m_nCaliPoint_row);
-                ini.SetValueI(strKeyName, "col", (int)m_nCaliPoint_col);
+                ini.SetValueI(strKeyName, "row", m_nCaliPoint_row);
+                ini.SetValueI(strKeyName, "col", m_nCaliPoint_col);
                 for (int j = 0; j < m_nCaliPoint_col; j++)//保存点坐标到新数组里，从上往下，从左往右保存   
                 {
                     for (int i = 0; i < m_nCaliPoint_row; i++)
                     {
                         int n = i * m_nCaliPoint_col + j;
                         QIL_POINTF pPos = m_PointfList_GridBuf[j, i];
-                        int u = n % m_nCaliPoint_col;
-                        int v = n / m_nCaliPoint_col;
-                        string key = "R" + v.ToString() + "_C" + u.ToString() + "_X";
+                        int nCol = n % m_nCaliPoint_col;
+                        int nRow = n / m_nCaliPoint_col;
+                        string key = "R" + nRow.ToString() + "_C" + nCol.ToString() + "_X";
                         ini.SetValueF(strKeyName, key, pPos.x);
-                        string key2 = "R" + v.ToString() + "_C" + u.ToString() + "_Y";
+                        string key2 = "R" + nRow.ToString() + "_C" + nCol.ToString() + "_Y";
                         ini.SetValueF(strKeyName, key2, pPos.y);
                     }
                 }

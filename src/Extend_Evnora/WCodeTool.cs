@@ -160,7 +160,7 @@ namespace PelviLio.Extend_Evnora
                 //point mode
                 if (m_bPointModeBarcode == true)
                 {
-                    MIL.McodeControl(MyBarcode, M_Pointmode_Component_Width, (MIL_INT)((m_nPointDis / 2)));
+                    MIL.McodeControl(MyBarcode, M_Pointmode_Component_Width, (MIL_INT)(m_nPointDis / 2));
                     MIL.McodeControl(MyBarcode, M_Pointmode_Component_Space, (MIL_INT)((m_nPointDis + m_nPointSize) / 2));
                 }
 
@@ -210,18 +210,18 @@ namespace PelviLio.Extend_Evnora
             m_strCodeString = null;
             try
             {
-                QIL_ID tempSOURCE = (QIL_ID)0;
-                QilDll.QIL_GetSubImage(ref tempSOURCE, m_SourceImage, m_SelectRect);
+                QIL_ID subImage = 0;
+                QilDll.QIL_GetSubImage(ref subImage, m_SourceImage, m_SelectRect);
                 string strErr = null;
-                var img = GetMilImageID(m_SysID_MIL, tempSOURCE, out strErr);
+                var img = GetMilImageID(m_SysID_MIL, subImage, out strErr);
                 if (string.IsNullOrEmpty(strErr) == false)
                 {
                     m_strErr = "image:" + strErr;
-                    QilDll.QIL_FreeImage(tempSOURCE);
+                    QilDll.QIL_FreeImage(subImage);
                     return;
                 }
 
-                QilDll.QIL_FreeImage(tempSOURCE);
+                QilDll.QIL_FreeImage(subImage);
 
                 MILReadCode(m_MilCodeType, img, m_MilForeground, ref m_strCodeString, ref m_strErr);
                 MIL.MbufFree(img);
@@ -247,7 +247,7 @@ namespace PelviLio.Extend_Evnora
             }
             if (QilDll.QIL_GetImageBitCount(SourceImage) != 8)
             {
-                var er = QilDll.QIL_CetImageCopyTo8Grey(ref SourceImage, SourceImage);
+                QilDll.QIL_CetImageCopyTo8Grey(ref SourceImage, SourceImage);
             }
             if (QilDll.QIL_GetImageBitCount(SourceImage) != 8)
             {
@@ -270,12 +270,12 @@ namespace PelviLio.Extend_Evnora
             }
             else
             {
-                byte[] tempp = new Byte[nW * nH];
+                byte[] packedBits = new Byte[nW * nH];
                 for (Int32 nHy = 0; nHy < nH; nHy++)
                 {
-                    System.Array.Copy(bits, (0 + nHy) * scanW, tempp, nHy * nW, nW);
+                    System.Array.Copy(bits, nHy * scanW, packedBits, nHy * nW, nW);
                 }
-                MIL.MbufPut2d(milimage, (MIL_INT)0, (MIL_INT)0, (MIL_INT)nW, (MIL_INT)nH, tempp);
+                MIL.MbufPut2d(milimage, (MIL_INT)0, (MIL_INT)0, (MIL_INT)nW, (MIL_INT)nH, packedBits);
             }
             return milimage;
         }

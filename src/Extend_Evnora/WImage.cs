@@ -107,8 +107,6 @@ namespace PelviLio.Extend_Evnora
         }
         public static bool GetCompoundImage(QIL_ID SourceImage, QIL_ID BackgroundImage, ref QIL_ID CompoundImage, ref string strErr)
         {
-            QIL_ID nDstImageId = (QIL_ID)0;
-
 
             int SourceWidth = QilDll.QIL_GetImageWidth(SourceImage);
             int SourceHeight = QilDll.QIL_GetImageHeight(SourceImage);
@@ -186,7 +184,6 @@ namespace PelviLio.Extend_Evnora
             {
                 Bitmap tBitmap = new Bitmap(strFileName);
                 if (tBitmap == null) return false;
-                PixelFormat tFormat = tBitmap.PixelFormat;
                 int tBitCount = 0;
 
                 switch (tBitmap.PixelFormat)
@@ -465,7 +462,6 @@ namespace PelviLio.Extend_Evnora
         public static QIL_ID ImageOptimize(int nMode, int nTimes, QIL_ID SourceImage, ref string strErr)
         {
             QIL_ID tTempImage = (QIL_ID)0;
-            int nTempTimes = nTimes;
             bool bIgrayMax = false;
             strErr = null;
             try
@@ -478,7 +474,7 @@ namespace PelviLio.Extend_Evnora
                 }
                 if (nMode == 1)
                 {
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         err1 = QilDll.QIL_ImageDilationFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
@@ -490,7 +486,7 @@ namespace PelviLio.Extend_Evnora
                 }
                 else if (nMode == 2)
                 {
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         err1 = QilDll.QIL_ImageErosionFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
@@ -502,7 +498,7 @@ namespace PelviLio.Extend_Evnora
                 }
                 else if (nMode == 3)
                 {
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         err1 = QilDll.QIL_ImageDilationFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
@@ -511,7 +507,7 @@ namespace PelviLio.Extend_Evnora
                             break;
                         }
                     }
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         err1 = QilDll.QIL_ImageErosionFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
@@ -524,7 +520,7 @@ namespace PelviLio.Extend_Evnora
                 else if (nMode == 4)
                 {
 
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         err1 = QilDll.QIL_ImageErosionFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
@@ -533,7 +529,7 @@ namespace PelviLio.Extend_Evnora
                             break;
                         }
                     }
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         err1 = QilDll.QIL_ImageDilationFilter(tTempImage, 1, bIgrayMax);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
@@ -546,7 +542,7 @@ namespace PelviLio.Extend_Evnora
 
                 else if (nMode == 5)
                 {
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         int[] FilterData = new int[] { -1, -1, -1, -1, 9, -1, -1, -1, -1 };
                         int FilterDiv = 1;
@@ -563,11 +559,11 @@ namespace PelviLio.Extend_Evnora
 
                 else if (nMode == 6)
                 {
-                    for (int i = 0; i < nTempTimes; i++)
+                    for (int i = 0; i < nTimes; i++)
                     {
                         int[] FilterData = new int[] { 1, 1, 1, 1, 2, 1, 1, 1, 1 };
                         int FilterDiv = 10;
-                        int FilterOffset = 00;
+                        int FilterOffset = 0;
                         bool bColor = true;
                         err1 = QilDll.QIL_ImageFilter(tTempImage, FilterData, FilterDiv, FilterOffset, bColor);
                         if (err1 != QilDll.QIL_ERR.Q_ERR_SUCCESS)
@@ -627,12 +623,12 @@ namespace PelviLio.Extend_Evnora
                 {
                     LimitGray = 127;
                     //如果不限制灰度 则自动找灰度
-                    QilImageBinaryTool tTempUse = new QilImageBinaryTool();
-                    tTempUse.AutoBinary = true;
-                    tTempUse.SetInputImage(Temp_Target_SourceImage);
-                    QIL_ID tGrayAuto = tTempUse.GetOutputImage();
+                    QilImageBinaryTool binaryTool = new QilImageBinaryTool();
+                    binaryTool.AutoBinary = true;
+                    binaryTool.SetInputImage(Temp_Target_SourceImage);
+                    QIL_ID tGrayAuto = binaryTool.GetOutputImage();
                     QilDll.QIL_ERR errCopyAuto = QilDll.QIL_CopyImage(Temp_Target_SourceImage, tGrayAuto);
-                    tTempUse.Dispose();
+                    binaryTool.Dispose();
                     QilDll.QIL_FreeImage(tGrayAuto);
 
                 }
@@ -692,24 +688,24 @@ namespace PelviLio.Extend_Evnora
                     return false;
                 }
                 int chainCount = tBlobTool.GetResultChainCount(iTargetId);
-                QilDll.QIL_POINTF[] tArr = null;
+                QilDll.QIL_POINTF[] longestChain = null;
                 for (int ik = 0; ik < chainCount; ik++)
                 {
-                    QilDll.QIL_POINTF[] ff = tBlobTool.GetResultChainCurve(iTargetId, ik);
-                    if (tArr != null && tArr.Length > ff.Length)
+                    QilDll.QIL_POINTF[] chain = tBlobTool.GetResultChainCurve(iTargetId, ik);
+                    if (longestChain != null && longestChain.Length > chain.Length)
                     {
 
                     }
                     else
                     {
-                        tArr = ff;
+                        longestChain = chain;
                     }
                 }
-                LorroviaMath.Pt2d[] p2DArr = new LorroviaMath.Pt2d[tArr.Length];
-                for (int hj = 0; hj < tArr.Length; hj++)
+                LorroviaMath.Pt2d[] p2DArr = new LorroviaMath.Pt2d[longestChain.Length];
+                for (int hj = 0; hj < longestChain.Length; hj++)
                 {
-                    p2DArr[hj].X = tArr[hj].x;
-                    p2DArr[hj].Y = tArr[hj].y;
+                    p2DArr[hj].X = longestChain[hj].x;
+                    p2DArr[hj].Y = longestChain[hj].y;
                 }
                 LorroviaMath.Pt2d ccen = new LorroviaMath.Pt2d();
                 double cR = 0;
@@ -928,12 +924,11 @@ namespace PelviLio.Extend_Evnora
                 MemoryStream ms = new MemoryStream();
                 tBmp.Save(ms, ImageFormat.Bmp);
                 ms.Flush();
-                int sourceFileLen = (int)ReadData(ms, 10, 4);
-                int sourceFileStart = (int)54;
-                int fileLenth = (int)sourceFileLen;
+                int pixelDataOffset = ReadData(ms, 10, 4);
+                int paletteStart = 54;
                 int colorSeed = 0;
 
-                for (int i = sourceFileStart; i < fileLenth; i += 4)
+                for (int i = paletteStart; i < pixelDataOffset; i += 4)
                 {
                     byte[] _data = new byte[4] { (byte)colorSeed, (byte)colorSeed, (byte)colorSeed, (byte)0 };
                     colorSeed++;
@@ -949,7 +944,7 @@ namespace PelviLio.Extend_Evnora
                         ch1[index * nScanWidth + j] = bData[i * nScanWidth + j];
                     }
                 }
-                ms.Position = sourceFileLen;
+                ms.Position = pixelDataOffset;
                 ms.Write(ch1, 0, ch1.Length);
                 ms.Flush();
                 tBmp.Dispose();
@@ -996,12 +991,11 @@ namespace PelviLio.Extend_Evnora
             MemoryStream ms = new MemoryStream();
             tBmp.Save(ms, ImageFormat.Bmp);
             ms.Flush();
-            int sourceFileLen = (int)ReadData(ms, 10, 4);
-            int sourceFileStart = (int)54;
-            int fileLenth = (int)sourceFileLen;
+            int pixelDataOffset = ReadData(ms, 10, 4);
+            int paletteStart = 54;
             int colorSeed = 0;
 
-            for (int i = sourceFileStart; i < fileLenth; i += 4)
+            for (int i = paletteStart; i < pixelDataOffset; i += 4)
             {
                 byte[] _data = new byte[4] { (byte)colorSeed, (byte)colorSeed, (byte)colorSeed, (byte)0 };
                 colorSeed++;
@@ -1017,7 +1011,7 @@ namespace PelviLio.Extend_Evnora
                     ch1[index * nScanWidth + j] = bData[i * nScanWidth + j];
                 }
             }
-            ms.Position = sourceFileLen;
+            ms.Position = pixelDataOffset;
             ms.Write(ch1, 0, ch1.Length);
             ms.Flush();
             tBmp.Dispose();
@@ -1085,12 +1079,11 @@ namespace PelviLio.Extend_Evnora
                 MemoryStream ms = new MemoryStream();
                 tBmp.Save(ms, ImageFormat.Bmp);
                 ms.Flush();
-                int sourceFileLen = (int)ReadData(ms, 10, 4);
-                int sourceFileStart = (int)54;
-                int fileLenth = (int)sourceFileLen;
+                int pixelDataOffset = ReadData(ms, 10, 4);
+                int paletteStart = 54;
                 int colorSeed = 0;
 
-                for (int i = sourceFileStart; i < fileLenth; i += 4)
+                for (int i = paletteStart; i < pixelDataOffset; i += 4)
                 {
                     byte[] _data = new byte[4] { (byte)colorSeed, (byte)colorSeed, (byte)colorSeed, (byte)0 };
                     colorSeed++;
@@ -1106,7 +1099,7 @@ namespace PelviLio.Extend_Evnora
                         ch1[index * nScanWidth + j] = bData[i * nScanWidth + j];
                     }
                 }
-                ms.Position = sourceFileLen;
+                ms.Position = pixelDataOffset;
                 ms.Write(ch1, 0, ch1.Length);
                 ms.Flush();
                 tBmp.Dispose();
@@ -1152,10 +1145,6 @@ namespace PelviLio.Extend_Evnora
 
                 QilDll.QIL_SaveImageToBmpFile(BaseImage, JpgFileName);
                 return false;
-            }
-            finally
-            {
-
             }
         }
         public static int ReadData(MemoryStream curStream, int startPosition, int length)

@@ -56,7 +56,6 @@ namespace PelviLio.Extend_Evnora
 
                 UInt32 pWidthActual = (uint)QIL_GetImageWidth(GrayImage);
                 UInt32 pHeightActual = (uint)QIL_GetImageHeight(GrayImage);
-                UInt32 pImageType = (uint)QIL_GetImageBitCount(GrayImage);
 
                 string ErrHik = "";
                 _FastPatten.LoadImageByBuffer(pData, pWidthActual, pHeightActual, ref ErrHik);
@@ -270,8 +269,7 @@ namespace PelviLio.Extend_Evnora
                     tWline.ParamSmooth = (int)dParam1; //平滑值越大 越平滑
                     tWline.ParamGapDist = (int)dParam2; //边缘差距 基于阈值，小的值要更复制，大的 结果更少
                     tWline.ParamContinuty = (int)dParam3; //连续性 平滑 大，平滑值越大
-                    int tset = (int)dParam4;
-                    tWline.ParamModeData = tset;
+                    tWline.ParamModeData = (int)dParam4;
                     tWline.ParamMinAngle = MinSearchAngle;
                     tWline.ParamMaxAngle = MaxSearchAngle;
                     tWline.ParamMaxScale = MaxSearchScale;
@@ -369,9 +367,7 @@ namespace PelviLio.Extend_Evnora
                     tWline.ParamSmooth = (int)dParam1; //平滑值越大 越平滑
                     tWline.ParamGapDist = (int)dParam2; //边缘差距 基于阈值，小的值要更复制，大的 结果更少
                     tWline.ParamContinuty = (int)dParam3; //连续性 平滑 大，平滑值越大
-                    int tset = (int)dParam4;
-                    int model =tset;
-                    tWline.ParamModeData = (int)model;
+                    tWline.ParamModeData = (int)dParam4;
                     bool bDirectX = tWline.ParamOrderDirectX;
                     double angl = 0;
                     if(bDirectX)
@@ -576,8 +572,7 @@ namespace PelviLio.Extend_Evnora
                     tWline.ParamSmooth = (int)dParam1; //平滑值越大 越平滑
                     tWline.ParamGapDist = (int)dParam2; //边缘差距 基于阈值，小的值要更复制，大的 结果更少
                     tWline.ParamContinuty = (int)dParam3; //连续性 平滑 大，平滑值越大
-                    int tset = (int)dParam4;
-                    tWline.ParamModeData = tset;
+                    tWline.ParamModeData = (int)dParam4;
                     bool bDirectX = tWline.ParamOrderDirectX;
                     tWline.ParamMinAngle = MinSearchAngle;
                     tWline.ParamMaxAngle = MaxSearchAngle;
@@ -896,8 +891,7 @@ namespace PelviLio.Extend_Evnora
                                 tPoint.x = _FastPatten.m_SearchResult[i].dOriginX;
                                 tPoint.y = _FastPatten.m_SearchResult[i].dOriginY;
                                 m_qilDisplay.StaticGraphicsAddAxisXY(tPoint, 50, 50, -1 * _FastPatten.m_SearchResult[i].dAngle, Color.Blue);
-                                QIL_RECTF TR1 = new QIL_RECTF();
-                                TR1 = GetHikResultMatchBox(i);
+                                QIL_RECTF TR1 = GetHikResultMatchBox(i);
                                 m_qilDisplay.StaticGraphicsAddRectAffine(TR1, -1 * _FastPatten.m_SearchResult[i].dAngle, Color.Blue);
 
                             }
@@ -936,8 +930,8 @@ namespace PelviLio.Extend_Evnora
             if (m_nImageLibraryType == 1)
             {
 
-                int temp = _FastPatten.GetResultsCount();
-                for (int i = 0; i < temp; i++)
+                int nCount = _FastPatten.GetResultsCount();
+                for (int i = 0; i < nCount; i++)
                 {
                     double dROIW = _FastPatten.PattenROI[2];
                     double dROIH = _FastPatten.PattenROI[3];
@@ -1166,32 +1160,32 @@ namespace PelviLio.Extend_Evnora
                                     angle = 0;
                                     pca = pcb;
                                 }
-                                WLineResult m_TempLine = m_Extend_Line_ResultList[index];
-                                double pw = m_TempLine.angle + angle;
-                                Pt2d pf = GeometryComputer.GetPtNewCoordinate(m_TempLine.ptCen, pcb, pca, -1 * angle / 180 * 3.14159265359);//线的中心点
+                                WLineResult tLineResult = m_Extend_Line_ResultList[index];
+                                double pw = tLineResult.angle + angle;
+                                Pt2d pf = GeometryComputer.GetPtNewCoordinate(tLineResult.ptCen, pcb, pca, -1 * angle / 180 * 3.14159265359);//线的中心点
                                 Pt2d pf1 = pf + new Pt2d(5, 0).Rotate(-pw / 180 * Math.PI + Math.PI / 2);
                                 Pt2d pf2 = pf + new Pt2d(5, 0).Rotate(-pw / 180 * Math.PI - Math.PI / 2);
-                                Pt2d pc = GeometryComputer.GetPtNewCoordinate(m_TempLine.pt1, pcb, pca, -1 * angle / 180 * 3.14159265359);//线pt1
-                                Pt2d pc1 = GeometryComputer.GetPtNewCoordinate(m_TempLine.pt2, pcb, pca, -1 * angle / 180 * 3.14159265359);//线pt2
+                                Pt2d pc = GeometryComputer.GetPtNewCoordinate(tLineResult.pt1, pcb, pca, -1 * angle / 180 * 3.14159265359);//线pt1
+                                Pt2d pc1 = GeometryComputer.GetPtNewCoordinate(tLineResult.pt2, pcb, pca, -1 * angle / 180 * 3.14159265359);//线pt2
 
-                                PointF[] OneCirlce1Center = new PointF[2];
-                                OneCirlce1Center[0] = new PointF((float)pc.X, (float)pc.Y);
-                                OneCirlce1Center[1] = new PointF((float)pc1.X, (float)pc1.Y);
-                                PointF[] OneCirlce1Up = new PointF[2];
-                                OneCirlce1Up[0] = new PointF((float)pf1.X, (float)pf1.Y);
-                                OneCirlce1Up[1] = new PointF((float)pf2.X, (float)pf2.Y);
-                                int nCount2 = m_TempLine.LinePoint.Length;
-                                PointF[] OneCirlce1Point = new PointF[nCount2];
+                                PointF[] LineEnds = new PointF[2];
+                                LineEnds[0] = new PointF((float)pc.X, (float)pc.Y);
+                                LineEnds[1] = new PointF((float)pc1.X, (float)pc1.Y);
+                                PointF[] LineNormal = new PointF[2];
+                                LineNormal[0] = new PointF((float)pf1.X, (float)pf1.Y);
+                                LineNormal[1] = new PointF((float)pf2.X, (float)pf2.Y);
+                                int nCount2 = tLineResult.LinePoint.Length;
+                                PointF[] LinePoints = new PointF[nCount2];
                                 for (int nX = 0; nX < nCount2; nX++)//绘制OK
                                 {
-                                    Pt2d temp1 = new Pt2d(m_TempLine.LinePoint[nX].x, m_TempLine.LinePoint[nX].y);
+                                    Pt2d temp1 = new Pt2d(tLineResult.LinePoint[nX].x, tLineResult.LinePoint[nX].y);
                                     Pt2d OneP = GeometryComputer.GetPtNewCoordinate(temp1, pcb, pca, -1 * angle / 180 * 3.14159265359);
-                                    OneCirlce1Point[nX] = new PointF((float)OneP.X, (float)OneP.Y);
+                                    LinePoints[nX] = new PointF((float)OneP.X, (float)OneP.Y);
                                 }
 
                                 OneResultCurveList = new PointF[3][]
                                 {
-                                      OneCirlce1Center,OneCirlce1Up,OneCirlce1Point,
+                                      LineEnds,LineNormal,LinePoints,
                                 };
                             }
                             else//定位模式
@@ -1296,27 +1290,26 @@ namespace PelviLio.Extend_Evnora
                             double dRotat = 0;
 
                             GetTrainOrigin(ref tPoint, ref dScaleX, ref dScaleY, ref dRotat);
-                            QIL_POINTF tPointRot;
-                            tPointRot = new QIL_POINTF();
+                            QIL_POINTF tPointRot = new QIL_POINTF();
                             QIL_RECTF r1 = GetTrainRect();
                             QIL_RECTF r2 = GetSearchRect();
                             tPointRot.x = tPoint.x - r1.x;
                             tPointRot.y = tPoint.y - r1.y;
 
                             //由圆提取上述信息
-                            QIL_ID draw = GetTrainEdgeContour();
-                            int dd = 0;
-                            QIL_ContourGetCurveCount(draw, ref dd);
-                            if (dd > 0)
+                            QIL_ID trainContour = GetTrainEdgeContour();
+                            int nCurveCount = 0;
+                            QIL_ContourGetCurveCount(trainContour, ref nCurveCount);
+                            if (nCurveCount > 0)
                             {
-                                for (int i = 0; i < dd; i++)
+                                for (int i = 0; i < nCurveCount; i++)
                                 {
                                     int nCount = 0;
-                                    QIL_ContourGetCurvePtNum(draw, i, ref nCount);
+                                    QIL_ContourGetCurvePtNum(trainContour, i, ref nCount);
                                     QIL_POINTF[] tResultTempA = new QIL_POINTF[nCount];
 
                                     double[,] TempBuf = new double[nCount, 2];
-                                    QIL_ContourGetCurvePtBuf(draw, i, TempBuf, nCount);
+                                    QIL_ContourGetCurvePtBuf(trainContour, i, TempBuf, nCount);
 
                                     QIL_POINTF tT;
                                     for (int j = 0; j < nCount; j++)
@@ -1331,7 +1324,6 @@ namespace PelviLio.Extend_Evnora
 
 
                             Matrix2d m = Matrix2d.Identity();
-                            m = Matrix2d.Identity();
                             CQilSearchResult f = m_SearchResultList[ResultIndex];
 
 
