@@ -89,7 +89,7 @@ namespace PelviLio
 
         public QGdi32()
         {
-            this.gdiPen = (IntPtr)0;
+            this.gdiPen = IntPtr.Zero;
             this.borderColor = Color.Transparent;
             this.fillColor = Color.White;
             this.lineWidth = 1;
@@ -104,10 +104,7 @@ namespace PelviLio
 
         private int GetRGBFromColor(Color fromColor)
         {
-            int result;
-            result = ColorTranslator.ToWin32(fromColor);
-
-            return result;
+            return ColorTranslator.ToWin32(fromColor);
         }
 
 
@@ -117,7 +114,7 @@ namespace PelviLio
             int x_margin = (int)-g.VisibleClipBounds.X;
             int y_margin = (int)-g.VisibleClipBounds.Y;
             this.InitPenAndBrush(g);
-            MoveToEx(this.hdc, p1.X + x_margin, p1.Y + y_margin, (IntPtr)0);
+            MoveToEx(this.hdc, p1.X + x_margin, p1.Y + y_margin, IntPtr.Zero);
             LineTo(this.hdc, p2.X + x_margin, p2.Y + y_margin);   
          
 
@@ -139,7 +136,7 @@ namespace PelviLio
                 {
                     for (int i = p1.Y; i >= p2.Y; i--)
                     {
-                        MoveToEx(this.hdc, p1.X + x_margin, i + y_margin, (IntPtr)0);
+                        MoveToEx(this.hdc, p1.X + x_margin, i + y_margin, IntPtr.Zero);
                         LineTo(this.hdc, p2.X + x_margin, i + y_margin);
                     }
                 }
@@ -147,14 +144,14 @@ namespace PelviLio
                 {
                     for (int i = p1.Y; i <= p2.Y; i++)
                     {
-                        MoveToEx(this.hdc, p1.X + x_margin, i + y_margin, (IntPtr)0);
+                        MoveToEx(this.hdc, p1.X + x_margin, i + y_margin, IntPtr.Zero);
                         LineTo(this.hdc, p2.X + x_margin, i + y_margin);
                     }
                 }
             }
             else
             {
-                MoveToEx(this.hdc, p1.X + x_margin, p1.Y + y_margin, (IntPtr)0);
+                MoveToEx(this.hdc, p1.X + x_margin, p1.Y + y_margin, IntPtr.Zero);
                 LineTo(this.hdc, p2.X + x_margin, p1.Y + y_margin);
                 LineTo(this.hdc, p2.X + x_margin, p2.Y + y_margin);
                 LineTo(this.hdc, p1.X + x_margin, p2.Y + y_margin);

@@ -92,10 +92,10 @@ namespace PelviLio
             {
                 if (m_cameraId == 0)
                     return false;
-                bool isDownAuto = false;
+                bool isCanAutoFocus = false;
 
-                QilDll.QIL_CameraIsCanAutoFocus(m_cameraId, ref isDownAuto);
-                return isDownAuto;
+                QilDll.QIL_CameraIsCanAutoFocus(m_cameraId, ref isCanAutoFocus);
+                return isCanAutoFocus;
             }
         }
         public bool IsAutoFocus
@@ -104,9 +104,9 @@ namespace PelviLio
             {
                 if (m_cameraId == 0)
                     return false;
-                bool Isautoflash = false;
-                QilDll.QIL_CameraIsAutoFocus(m_cameraId, ref Isautoflash);
-                return Isautoflash;
+                bool isAutoFocus = false;
+                QilDll.QIL_CameraIsAutoFocus(m_cameraId, ref isAutoFocus);
+                return isAutoFocus;
             }
             set
             {
@@ -247,13 +247,13 @@ namespace PelviLio
             get
             {
                 bool bInvert = false;
-                bool bMirrorY = false;
+                bool bOffset = false;
                 bool bStretch = false;
-                int light = 0;
+                int nOffsetValue = 0;
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if(m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return bInvert;
             }
             set
@@ -261,15 +261,15 @@ namespace PelviLio
                 if (m_cameraId != 0)
                 {
                     bool bInvert = false;
-                    bool bMirrorY = false;
+                    bool bOffset = false;
                     bool bStretch = false;
-                    int light = 0;
+                    int nOffsetValue = 0;
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                     bInvert = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bOffset, nOffsetValue, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -278,29 +278,29 @@ namespace PelviLio
             get 
             {
                 bool bInvert=false ;
-                bool bMirrorY=false;
+                bool bOffset=false;
                 bool bStretch=false;
-                int light=0;
+                int nOffsetValue=0;
                 int nScaleMax=0;
                 int nScaleMin=0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
-                return bMirrorY;
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
+                return bOffset;
             }
             set 
             {
                 if (m_cameraId != 0)
                 {
                     bool bInvert = false;
-                    bool bMirrorY = false;
+                    bool bOffset = false;
                     bool bStretch = false;
-                    int light = 0;
+                    int nOffsetValue = 0;
                     int nScaleMax = 0;
                     int nScaleMin = 0;
                     
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
-                    bMirrorY = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    bOffset = value;
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bOffset, nOffsetValue, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -309,13 +309,13 @@ namespace PelviLio
             get 
             {
                 bool bInvert = false;
-                bool bMirrorY = false;
+                bool bOffset = false;
                 bool bStretch = false;
-                int light = 0;
+                int nOffsetValue = 0;
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return bStretch;
             }
             set 
@@ -323,15 +323,15 @@ namespace PelviLio
                 if (m_cameraId != 0)
                 {
                     bool bInvert = false;
-                    bool bMirrorY = false;
+                    bool bOffset = false;
                     bool bStretch = false;
-                    int light = 0;
+                    int nOffsetValue = 0;
                     int nScaleMax = 0;
                     int nScaleMin = 0;
                     
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                     bStretch = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bOffset, nOffsetValue, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -495,29 +495,29 @@ namespace PelviLio
             get
             {
                 bool bInvert = false;
-                bool bMirrorY = false;
+                bool bOffset = false;
                 bool bStretch = false;
-                int light = 0;
+                int nOffsetValue = 0;
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
-                return light;
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
+                return nOffsetValue;
             }
             set
             {
                 if (m_cameraId != 0)
                 {
                     bool bInvert = false;
-                    bool bMirrorY = false;
+                    bool bOffset = false;
                     bool bStretch = false;
-                    int light = 0;
+                    int nOffsetValue = 0;
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
-                    light = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    nOffsetValue = value;
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bOffset, nOffsetValue, bStretch, nScaleMin, nScaleMax);
                 }
             }
 
@@ -527,13 +527,13 @@ namespace PelviLio
             get
             {
                 bool bInvert = false;
-                bool bMirrorY = false;
+                bool bOffset = false;
                 bool bStretch = false;
-                int light = 0;
+                int nOffsetValue = 0;
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return nScaleMin;
             }
             set
@@ -541,15 +541,15 @@ namespace PelviLio
                 if (m_cameraId != 0)
                 {
                     bool bInvert = false;
-                    bool bMirrorY = false;
+                    bool bOffset = false;
                     bool bStretch = false;
-                    int light = 0;
+                    int nOffsetValue = 0;
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                     nScaleMin = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bOffset, nOffsetValue, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -558,13 +558,13 @@ namespace PelviLio
             get
             {
                 bool bInvert = false;
-                bool bMirrorY = false;
+                bool bOffset = false;
                 bool bStretch = false;
-                int light = 0;
+                int nOffsetValue = 0;
                 int nScaleMax = 0;
                 int nScaleMin = 0;
                 if (m_cameraId != 0)
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                 return nScaleMax;
             }
             set
@@ -572,15 +572,15 @@ namespace PelviLio
                 if (m_cameraId != 0)
                 {
                     bool bInvert = false;
-                    bool bMirrorY = false;
+                    bool bOffset = false;
                     bool bStretch = false;
-                    int light = 0;
+                    int nOffsetValue = 0;
                     int nScaleMax = 0;
                     int nScaleMin = 0;
 
-                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bMirrorY, ref light, ref bStretch, ref nScaleMin, ref nScaleMax);
+                    QilDll.QIL_GetCameraParam2(m_cameraId, ref bInvert, ref bOffset, ref nOffsetValue, ref bStretch, ref nScaleMin, ref nScaleMax);
                     nScaleMax = value;
-                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bMirrorY, light, bStretch, nScaleMin, nScaleMax);
+                    QilDll.QIL_SetCameraParam2(m_cameraId, bInvert, bOffset, nOffsetValue, bStretch, nScaleMin, nScaleMax);
                 }
             }
         }
@@ -607,11 +607,11 @@ namespace PelviLio
         }
         public int GetFrameID()
         {
-            int nTimeTick = 0;
+            int nFrameId = 0;
             if (m_cameraId != 0)
-                QilDll.QIL_GetCameraFrameID(m_cameraId,ref nTimeTick);
+                QilDll.QIL_GetCameraFrameID(m_cameraId,ref nFrameId);
 
-            return nTimeTick;
+            return nFrameId;
         }
         virtual public void SaveParam(JIniFile ini, string strKey)
         {

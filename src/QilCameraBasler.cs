@@ -294,16 +294,13 @@ namespace PelviLio
             {
                 if (myCamera == null)
                     return;
-                bool bValue = value;
-                myCamera.Parameters[PLCamera.AcquisitionFrameRateEnable].SetValue(bValue);
+                myCamera.Parameters[PLCamera.AcquisitionFrameRateEnable].SetValue(value);
             }
             get
             {
                 if (myCamera == null)
                     return false;
-                bool bValue = false;
-                bValue = myCamera.Parameters[PLCamera.AcquisitionFrameRateEnable].GetValue();
-                return bValue;
+                return myCamera.Parameters[PLCamera.AcquisitionFrameRateEnable].GetValue();
             }
         }
 
@@ -314,16 +311,13 @@ namespace PelviLio
             {
                 if (myCamera == null)
                     return;
-                double fFps = (double)value;
-                myCamera.Parameters[(PLCamera.AcquisitionFrameRateAbs)].SetValue(fFps);
+                myCamera.Parameters[PLCamera.AcquisitionFrameRateAbs].SetValue(value);
             }
             get
             {
                 if (myCamera == null)
                     return 0;
-                double fFps = 0;
-                fFps = myCamera.Parameters[PLCamera.AcquisitionFrameRateAbs].GetValue();
-                return (double)fFps;
+                return myCamera.Parameters[PLCamera.AcquisitionFrameRateAbs].GetValue();
             }
         }
         #endregion 亮度和对比度
@@ -334,10 +328,10 @@ namespace PelviLio
             if (myCamera == null)
                 return false;
             String valueExp = "Once";
-            myCamera.Parameters[(PLCamera.ExposureAuto)].SetValue(valueExp);
+            myCamera.Parameters[PLCamera.ExposureAuto].SetValue(valueExp);
             while (true)
             {
-                valueExp = myCamera.Parameters[PLCamera.ExposureAuto].GetValue() as string;
+                valueExp = myCamera.Parameters[PLCamera.ExposureAuto].GetValue();
                 if (valueExp == "Off")
                     break; // once mode is done.now acquiring at the auto exposure time. 
             }
@@ -362,8 +356,7 @@ namespace PelviLio
             {
                 if (myCamera == null)
                     return base.MirrorX;
-                bool bB = Convert.ToBoolean(myCamera.Parameters[PLCamera.ReverseX].GetValue());
-                return bB;
+                return myCamera.Parameters[PLCamera.ReverseX].GetValue();
             }
         }
 
@@ -383,8 +376,7 @@ namespace PelviLio
                 if (myCamera == null)
                     return base.MirrorY;
 
-                bool bB = Convert.ToBoolean(myCamera.Parameters[PLCamera.ReverseY].GetValue());
-                return bB;
+                return myCamera.Parameters[PLCamera.ReverseY].GetValue();
             }
         }
 

@@ -17,7 +17,7 @@ namespace PelviLio
             {
                 QilDll.QIL_CreateCamera("USERDEF", 0, ref this.m_cameraId);
 
-                if ((Int64)this.m_cameraId == 0)
+                if (this.m_cameraId == 0)
                 {
                     MessageBox.Show("Open camera failed!" + nameCamera,
                         "Error",
@@ -202,7 +202,7 @@ namespace PelviLio
 
             if (QilDll.IsEnable())
             {
-                if ((Int64)this.m_cameraId != 0)
+                if (this.m_cameraId != 0)
                 {
                     QilDll.QIL_FreeCamera(this.m_cameraId);
                     this.m_cameraId = 0;
@@ -238,7 +238,7 @@ namespace PelviLio
                 bool is_find = DeviceListAcq();
                 if (is_find)
                 {
-                    int nIndex = -1, nIndex2 = -1;
+                    int nRet = -1, nIndex = -1;
 
                     if (m_pDeviceList.nDeviceNum >= 1)
                     {
@@ -252,28 +252,28 @@ namespace PelviLio
 
                                 if (gigeInfo.chUserDefinedName == nCameraIndex.ToString())
                                 {
-                                    nIndex2 = i;
+                                    nIndex = i;
                                     break;
                                 }
                             }
                         }
                     }
 
-                    if (nCameraIndex == 0 && nIndex2 == -1)
+                    if (nCameraIndex == 0 && nIndex == -1)
                     {
-                        nIndex2 = 0;
+                        nIndex = 0;
                     }
 
-                    if (nIndex2 == -1)
+                    if (nIndex == -1)
                     {
                         strErr = "No Find User Index " + nCameraIndex.ToString() + " Camera";
                         return false;
                     }
 
-                    MV_CC_DEVICE_INFO deviceInfo = (MV_CC_DEVICE_INFO)Marshal.PtrToStructure(m_pDeviceList.pDeviceInfo[nIndex2], typeof(MV_CC_DEVICE_INFO));
+                    MV_CC_DEVICE_INFO deviceInfo = (MV_CC_DEVICE_INFO)Marshal.PtrToStructure(m_pDeviceList.pDeviceInfo[nIndex], typeof(MV_CC_DEVICE_INFO));
 
-                    nIndex = m_pOperator.Open(ref deviceInfo);
-                    if (nIndex != 0)
+                    nRet = m_pOperator.Open(ref deviceInfo);
+                    if (nRet != MyCamera.MV_OK)
                     {
                         strErr = "Camera Open Fail!";
                         return false;
@@ -314,13 +314,13 @@ namespace PelviLio
                     }
 
                     ImageCallback = new cbOutputdelegate(OnImageGrabbed);
-                    nIndex = m_pOperator.RegisterImageCallBack(ImageCallback, IntPtr.Zero);
-                    if (nIndex != 0)
+                    nRet = m_pOperator.RegisterImageCallBack(ImageCallback, IntPtr.Zero);
+                    if (nRet != MyCamera.MV_OK)
                     {
                         strErr = "Register Image Data CallBack Fail!";
                         return false;
                     }
-                    nIndex = m_pOperator.StartGrabbing();
+                    nRet = m_pOperator.StartGrabbing();
 
                     return true;
                 }
@@ -343,7 +343,7 @@ namespace PelviLio
 
             int nRet = Extend_Camera.CameraOperator.EnumDevices(
                 MyCamera.MV_GIGE_DEVICE | MyCamera.MV_USB_DEVICE, ref m_pDeviceList);
-            if (0 != nRet)
+            if (MyCamera.MV_OK != nRet)
             {
                 MessageBox.Show("Enum Camera Devices Fail!");
                 return false;
@@ -369,7 +369,7 @@ namespace PelviLio
                     {
                         if (QilDll.IsEnable())
                         {
-                            if ((Int64)this.m_cameraId != 0)
+                            if (this.m_cameraId != 0)
                             {
                                 QilDll.QIL_SetCameraImageBits(this.m_cameraId, (byte*)pData);
                             }
@@ -477,9 +477,9 @@ namespace PelviLio
         {
             get
             {
-                float nExposure=0;
-                m_pOperator.GetFloatValue("ExposureTime", ref nExposure);
-                return (int)nExposure/100;
+                float fExposure=0;
+                m_pOperator.GetFloatValue("ExposureTime", ref fExposure);
+                return (int)fExposure/100;
             }
             set
             {
@@ -490,14 +490,14 @@ namespace PelviLio
         }
         public override bool AutoExposureOnce()
         {
-            m_pOperator.SetEnumValue("ExposureAuto",(uint) 1);
+            m_pOperator.SetEnumValue("ExposureAuto", 1);
 
             while (true)
             {
                 UInt32 uStatus=0;
                 m_pOperator.GetEnumValue("ExposureAuto", ref uStatus);
 
-                if ((UInt32)uStatus == 0)
+                if (uStatus == 0)
                     break;
             }
             return true;
@@ -616,7 +616,7 @@ namespace PelviLio
             }
             set
             {
-                int nValue = (int)value;
+                int nValue = value;
                 m_pOperator.SetEnumValue("GainAuto", 0);
                 int nRet = m_pOperator.SetFloatValue("Gain", nValue);
             }
@@ -641,16 +641,16 @@ namespace PelviLio
             set
             {
                 int nContrast = value;
-                float nValue=1.0f;
+                float fValue=1.0f;
                 if(nContrast>128)
                 {
-                    nValue=(nContrast-128)/128.0f*3+1;
+                    fValue=(nContrast-128)/128.0f*3+1;
                 }
                 else
                 {
-                    nValue=nContrast/128.0f;
+                    fValue=nContrast/128.0f;
                 }
-                int nRet = m_pOperator.SetFloatValue("Gamma", nValue);
+                int nRet = m_pOperator.SetFloatValue("Gamma", fValue);
             }
         }
         #endregion

@@ -17,13 +17,13 @@ namespace PelviLio
 
         public QilCameraJai(string nameCamera, UInt32 nCameraIndex)
         {
-            Jai_FactoryWrapper.EFactoryError bRet = Jai_FactoryWrapper.EFactoryError.Success;
+            Jai_FactoryWrapper.EFactoryError eRet = Jai_FactoryWrapper.EFactoryError.Success;
 
             if (QilDll.IsEnable())
             {
                 QilDll.QIL_CreateCamera("USERDEF", 0, ref this.m_cameraId);
 
-                if ((Int64)this.m_cameraId == 0)
+                if (this.m_cameraId == 0)
                 {
                     MessageBox.Show("Open camera failed!" + nameCamera,
                         "Error",
@@ -37,7 +37,7 @@ namespace PelviLio
             }
 
             myFactory = new CFactory();
-            bRet = myFactory.Open("");
+            eRet = myFactory.Open("");
 
             this.SearchCamera();
         }
@@ -59,7 +59,7 @@ namespace PelviLio
 
             if (QilDll.IsEnable())
             {
-                if ((Int64)this.m_cameraId != 0)
+                if (this.m_cameraId != 0)
                 {
                     QilDll.QIL_FreeCamera(this.m_cameraId);
                     this.m_cameraId = 0;
@@ -118,7 +118,7 @@ namespace PelviLio
                     {
                         if (QilDll.IsEnable())
                         {
-                            if ((Int64)this.m_cameraId != 0)
+                            if (this.m_cameraId != 0)
                             {
                                 QilDll.QIL_SetCameraImageBits(this.m_cameraId, (byte*)ImageInfo.ImageBuffer);
                             }
@@ -185,7 +185,7 @@ namespace PelviLio
                     base.Light = value;
                     return;
                 }
-                Int32 nValue = (int)value;
+                Int32 nValue = value;
                 if (nValue > 1600)
                     nValue = 1600;
                 if (nValue < 100)

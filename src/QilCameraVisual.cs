@@ -29,7 +29,7 @@ namespace PelviLio
             {
                 QilDll.QIL_CreateCamera("USERDEF", 0, ref this.m_cameraId);
 
-                if ((Int64)this.m_cameraId == 0)
+                if (this.m_cameraId == 0)
                 {
                     MessageBox.Show("Open camera failed!" + nameCamera,
                         "Error",
@@ -112,9 +112,9 @@ namespace PelviLio
                     String strFileName = filesPath[i];
                     QilDll.QIL_CreateImageFromFile(strFileName, ref this.m_CurImageID);
 
-                    Byte[] ImageData = QilDll.QIL_GetImageBitsBuf(this.m_CurImageID);
+                    Byte[] imageBits = QilDll.QIL_GetImageBitsBuf(this.m_CurImageID);
 
-                    this.ImageData[i] = ImageData;
+                    this.ImageData[i] = imageBits;
 
                     QilDll.QIL_FreeImage(this.m_CurImageID);
                 }
@@ -132,14 +132,14 @@ namespace PelviLio
             {
                 if (!this.m_bStopUpdata)
                 {
-                    Byte[] ImageData = this.ImageData[index];
-                    fixed (Byte* pb = ImageData)
+                    Byte[] imageBits = this.ImageData[index];
+                    fixed (Byte* pb = imageBits)
                     {
-                        if (ImageData != null)
+                        if (imageBits != null)
                         {
                             if (QilDll.IsEnable())
                             {
-                                if ((Int64)this.m_cameraId != 0)
+                                if (this.m_cameraId != 0)
                                 {
                                     QilDll.QIL_SetCameraImageBits(this.m_cameraId, pb);
                                 }
@@ -211,7 +211,7 @@ namespace PelviLio
 
             if (QilDll.IsEnable())
             {
-                if ((Int64)this.m_cameraId != 0)
+                if (this.m_cameraId != 0)
                 {
                     QilDll.QIL_FreeCamera(this.m_cameraId);
                     this.m_cameraId = 0;

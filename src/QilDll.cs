@@ -217,7 +217,7 @@ namespace PelviLio
             int rgb;
             rgb = color.B;
             rgb <<= 16;
-            rgb |= (ushort)((color.G << 8) | color.R);
+            rgb |= (color.G << 8) | color.R;
             return rgb;
         }
 
@@ -739,7 +739,7 @@ namespace PelviLio
         private static extern QIL_ERR qil_EdgeToolGetResultsCount(long toolid, ref int nResult);
 
         [DllImport("QIL", EntryPoint = "QIL_EdgeToolGetResultByIndex", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-        private static extern QIL_ERR qil_EdgeToolGetResultByIndex(long toolid, int nResultIndex, ref CQilEdgeResult BlobResult);
+        private static extern QIL_ERR qil_EdgeToolGetResultByIndex(long toolid, int nResultIndex, ref CQilEdgeResult EdgeResult);
 
 
         [DllImport("QIL", EntryPoint = "QIL_EdgeToolGetResultCurvePts", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
@@ -811,7 +811,7 @@ namespace PelviLio
 
         //摄像机
         [DllImport("QIL", EntryPoint = "QIL_CreateCamera", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
-        private static extern QIL_ERR qil_CreateCamera(string tonameolid, int nParam, ref long pt);
+        private static extern QIL_ERR qil_CreateCamera(string cameraName, int nParam, ref long cameraid);
 
         [DllImport("QIL", EntryPoint = "QIL_FreeCamera", CharSet = System.Runtime.InteropServices.CharSet.Unicode, CallingConvention = CallingConvention.StdCall)]
         public static extern QIL_ERR qil_FreeCamera(long cameraid);
@@ -1021,7 +1021,7 @@ namespace PelviLio
             double norm;
 
             norm = (pt.x * pt.x) + (pt.y * pt.y);
-            norm = (double)Math.Sqrt(norm);
+            norm = Math.Sqrt(norm);
 
 
             pt.x /= norm;
@@ -1838,7 +1838,7 @@ namespace PelviLio
                 long id = 0;
                 rel = QIL_GetDisplayInteractiveContourByName((long)displayid, strName, ref id, nMaxNodeCount, pPT, nNodeType, ref nNodeCount);
                 contoutid = (QIL_ID)id;
-            };
+            }
             return rel;
         }
 
@@ -2214,9 +2214,9 @@ namespace PelviLio
             return qil_EdgeToolGetResultsCount((long)toolid, ref nResult);
         }
 
-        public static QIL_ERR QIL_EdgeToolGetResultByIndex(QIL_ID toolid, int nResultIndex, ref CQilEdgeResult BlobResult)
+        public static QIL_ERR QIL_EdgeToolGetResultByIndex(QIL_ID toolid, int nResultIndex, ref CQilEdgeResult EdgeResult)
         {
-            return qil_EdgeToolGetResultByIndex((long)toolid, nResultIndex, ref BlobResult);
+            return qil_EdgeToolGetResultByIndex((long)toolid, nResultIndex, ref EdgeResult);
         }
 
         public static QIL_ERR QIL_EdgeToolGetResultCurvePts(QIL_ID toolid, int nResultIndex, ref int nPtNum, double[] ptChainsX, double[] ptChainsY)
@@ -2338,10 +2338,10 @@ namespace PelviLio
             return qil_SetImageCorrectParam((long)toolid, nImageHeight, nImageWidth, nRow, nCol, nPixelHorDist, nPixelVerDist, ptCircleCenter);
         }
         //摄像机
-        public static QIL_ERR QIL_CreateCamera(string tonameolid, int nParam, ref QIL_ID cameraid)
+        public static QIL_ERR QIL_CreateCamera(string cameraName, int nParam, ref QIL_ID cameraid)
         {
             long id = 0;
-            QIL_ERR rel = qil_CreateCamera(tonameolid, nParam, ref id);
+            QIL_ERR rel = qil_CreateCamera(cameraName, nParam, ref id);
             cameraid = (QIL_ID)id;
             return rel;
         }
@@ -2375,7 +2375,7 @@ namespace PelviLio
         {
             int nmode = 0;
             QIL_ERR rel = QIL_GetCamerCaptureMode((long)cameraid, ref nmode);
-            mode = (nmode == 0 ? false : true);
+            mode = nmode != 0;
             return rel;
         }
 
@@ -2585,11 +2585,11 @@ namespace PelviLio
             pt[9].x = pt[1].x;
             pt[9].y = pt[8].y;
 
-            pt[QilDll.NODE_TYPE_CROSS].x = pt[9].x;
-            pt[QilDll.NODE_TYPE_CROSS].y = pt[7].y;
+            pt[10].x = pt[9].x;
+            pt[10].y = pt[7].y;
 
-            pt[QilDll.NODE_TYPE_ARC].x = pt[0].x;
-            pt[QilDll.NODE_TYPE_ARC].y = pt[QilDll.NODE_TYPE_CROSS].y;
+            pt[11].x = pt[0].x;
+            pt[11].y = pt[10].y;
 
             pt[12] = pt[0];
 
@@ -2630,10 +2630,9 @@ namespace PelviLio
             return contourid;
         }
         #region 新图像处理
-        public unsafe static QIL_ERR QIL_SearchChessboardLine(QIL_ID imageid, QIL_RECT roi, int nMaxLineW, int nMaxLineH, ref QIL_POINTF ptCen, ref double fAng, ref double dScore)
+        public static QIL_ERR QIL_SearchChessboardLine(QIL_ID imageid, QIL_RECT roi, int nMaxLineW, int nMaxLineH, ref QIL_POINTF ptCen, ref double fAng, ref double dScore)
         {
-            QIL_ERR rel = qil_SearchChessboardLine((long)imageid, roi, nMaxLineW, nMaxLineH, ref ptCen, ref fAng, ref dScore);
-            return rel;
+            return qil_SearchChessboardLine((long)imageid, roi, nMaxLineW, nMaxLineH, ref ptCen, ref fAng, ref dScore);
         }
         #endregion
         #endregion

@@ -103,12 +103,11 @@ namespace PelviLio.Extend_Evnora
         {
             get { return strCurrentParamName; }
             set {
-                string key = value;
                 string[] KeyList = WPE.GroupNameList();
                 strCurrentParamName = null;
                 for (int i = 0; i < KeyList.Length; i++)
                 {
-                    if (KeyList[i] == key)
+                    if (KeyList[i] == value)
                     {
                         strCurrentParamName = value;
                     }
@@ -555,7 +554,7 @@ namespace PelviLio.Extend_Evnora
             byte[] TBufferList = new byte[nLen];
             SerialCOM.Read(TBufferList, 0, nLen);
             string strTemp = Encoding.ASCII.GetString(TBufferList);
-            if (strTemp.IndexOf('!') >= 00)
+            if (strTemp.IndexOf('!') >= 0)
             {
                 if (m_bWaitReplay)
                     m_bReceiveReply = true;
@@ -570,7 +569,7 @@ namespace PelviLio.Extend_Evnora
                 SerialCOM.Open();
                 if (SerialCOM.IsOpen)
                     return true;
-                strErr = strErr = "COM:" + m_strCom + "Open EI fail";
+                strErr = "COM:" + m_strCom + "Open EI fail";
                 return false;
             }
             catch (Exception Erro)
@@ -623,7 +622,6 @@ namespace PelviLio.Extend_Evnora
                 byte[] TBufferList = Encoding.ASCII.GetBytes(LightCmd);
                 SerialCOM.Write(TBufferList, 0, TBufferList.Length);
                 m_bWaitReplay = true;
-                int n = m_nOutTime / 20;
                 return true;
             }
             catch (Exception Erro)
@@ -721,7 +719,7 @@ namespace PelviLio.Extend_Evnora
                 SerialCOM.Open();
                 if (SerialCOM.IsOpen)
                     return true;
-                strErr = strErr = "COM:" + m_strCom + "Open VL fail";
+                strErr = "COM:" + m_strCom + "Open VL fail";
                 return false;
             }
             catch (Exception Erro)

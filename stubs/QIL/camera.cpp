@@ -57,11 +57,11 @@ bool qil_camera_set_display(QID camera, QID display)
     return true;
 }
 
-QIL_API int QIL_CreateCamera(const char16_t* tonameolid, int nParam, QID* pt)
+QIL_API int QIL_CreateCamera(const char16_t* cameraName, int nParam, QID* cameraid)
 {
-    *pt = 0;
-    if (qil_str(tonameolid) != "USERDEF") return Q_ERR_FAIL;
-    *pt = qil_add(std::make_shared<QilCameraObj>());
+    *cameraid = 0;
+    if (qil_str(cameraName) != "USERDEF") return Q_ERR_FAIL;
+    *cameraid = qil_add(std::make_shared<QilCameraObj>());
     return Q_ERR_SUCCESS;
 }
 
