@@ -9,8 +9,7 @@ using LorroviaMath;
 namespace HikBase
 {
     /// <summary>
-    /// 快速模板匹配: the code base's own wrapper over a Hikvision pattern matcher, which is not here;
-    /// the matching is done here in C#. A model is a set of edge points with their gradient directions,
+    /// 快速模板匹配: the matching is done in C#. A model is a set of edge points with their gradient directions,
     /// learned from the train ROI (type 0) or drawn (1 circle: outer radius; 2 cross: width, height,
     /// vertical bar width m_fCrossWidth, horizontal bar height m_fCrossHeight). It is found on an image
     /// pyramid by the mean cosine between the model's and the image's gradient directions (score 0-100;

@@ -1,7 +1,7 @@
 namespace HikBase
 {
     /// <summary>
-    /// 海康算法封装的公共定义 (the code base's own wrapper over Hikvision algorithms, which are not here)
+    /// 海康算法封装的公共定义
     /// </summary>
     public class HikBase
     {

@@ -5,7 +5,7 @@ namespace HikBase
 {
     /// <summary>
     /// 海康卡尺直线查找的封装: 在8位灰度图像的旋转ROI内找直边, 结果为直线段的两端点
-    /// (the Hikvision algorithm runtime is not here; the search is done in C#)
+    /// (the search is done in C#)
     /// ROI: 中心, 宽(沿直线方向), 高(卡尺搜索方向), 角度(度, 宽方向由图像X轴转向图像Y轴)
     /// </summary>
     public class LineFind

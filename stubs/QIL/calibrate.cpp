@@ -1,7 +1,7 @@
 // Stand-in for the native imaging library "QIL" (QIL.dll): the calibrate tool (a dot-grid plate found
 // in an image, ordered row by row, and the correction of points and images onto the ideal grid), its
 // line-scan linearity table, its mounting on a camera, and the cross-mark search QIL_SearchCrossLine.
-// Written from the callers in QilDll.cs / QilCalibrateTool.cs / WImage.cs; image work through OpenCV.
+// Called from QilDll.cs / QilCalibrateTool.cs / WImage.cs; image work through OpenCV.
 #include "qil.h"
 #include <algorithm>
 #include <cmath>

@@ -15,7 +15,7 @@ using static PelviLio.Tests.QilDllTests;
 
 namespace PelviLio.Tests
 {
-    // jobs of the first commit that run without the native library
+    // jobs that run without the native library
     [Collection("QIL")]
     public class PlainJobTests : TempFolderTest
     {
