@@ -676,8 +676,8 @@ QIL_API int QIL_SearchCrossLine(QID imageid, QIL_RECT roi, int nMaxLineWidth, in
     // fit both centre lines, then again with only the pixels of the mark (within half its length)
     for (int pass = 0; pass < 3; ++pass)
     {
-        cv::Point2d e1 = c1, f1 = d1;
-        if (!FitBar(px, c1, d1, c2, d2, half) || !FitBar(px, c2, d2, e1, f1, half) || !Cross(c1, d1, c2, d2, cen))
+        cv::Point2d c1Before = c1, d1Before = d1;
+        if (!FitBar(px, c1, d1, c2, d2, half) || !FitBar(px, c2, d2, c1Before, d1Before, half) || !Cross(c1, d1, c2, d2, cen))
             return Q_ERR_NOFINDGRAPH;
         if (nMaxLineLength > 0)
         {

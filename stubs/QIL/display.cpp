@@ -3,7 +3,7 @@
 // window pixel) with the image point at the window's top-left, a list of static graphics, and the
 // interactive shapes (rect, circle, rotated rect, axes, curve, contour) with their nodes, selection and
 // dragging by hit-testing nodes. A display mounted on a camera takes the camera's frames while live.
-// QIL_ShowDisplayToDC draws nothing: the renderer is not rebuilt. See qil.h.
+// QIL_ShowDisplayToDC draws nothing. See qil.h.
 #include "qil.h"
 #include <algorithm>
 #include <cmath>
@@ -19,7 +19,6 @@ enum { CUR_ARROW = 0, CUR_MOVE = 1, CUR_ROTATE = 2, CUR_LEFT = 3, CUR_RIGHT = 4,
 // graphic types (QilDll.cs GRAPHTYPE_*); a contour has none of its own
 enum { GT_CONTOUR = 0, GT_RECT = 1, GT_CIRCLE = 2, GT_AXISXY = 4, GT_CURVE = 5, GT_AFFINERECT = 6 };
 const int ATTRIB_DISABLE_CHANGESIZE = 0x01, ATTRIB_DISABLE_ROTATE = 0x02;
-const double PI = 3.14159265358979323846;
 const double HIT_TOL_WND = 6;   // hit tolerance, in window pixels
 
 typedef std::vector<QIL_POINTF> Poly;
@@ -28,8 +27,8 @@ QIL_POINTF P(double x, double y) { QIL_POINTF p; p.x = x; p.y = y; return p; }
 
 // Angles are degrees, counter-clockwise as seen on the screen (image y points down): the local x axis
 // of a rotated shape runs along (cos a, -sin a) in the image, its local y axis along (sin a, cos a).
-QIL_POINTF Ex(double deg) { double a = deg * PI / 180; return P(cos(a), -sin(a)); }
-QIL_POINTF Ey(double deg) { double a = deg * PI / 180; return P(sin(a), cos(a)); }
+QIL_POINTF Ex(double deg) { double a = deg * CV_PI / 180; return P(cos(a), -sin(a)); }
+QIL_POINTF Ey(double deg) { double a = deg * CV_PI / 180; return P(sin(a), cos(a)); }
 QIL_POINTF Local(QIL_POINTF c, double deg, double u, double v)
 {
     QIL_POINTF ex = Ex(deg), ey = Ey(deg);
@@ -60,7 +59,7 @@ Poly RectPoly(QIL_RECTF r, double deg)
 Poly CirclePoly(QIL_POINTF c, double r)
 {
     Poly p;
-    for (int i = 0; i <= 100; ++i) p.push_back(P(c.x + r * cos(i * 2 * PI / 100), c.y + r * sin(i * 2 * PI / 100)));
+    for (int i = 0; i <= 100; ++i) p.push_back(P(c.x + r * cos(i * 2 * CV_PI / 100), c.y + r * sin(i * 2 * CV_PI / 100)));
     return p;
 }
 std::vector<Poly> AxisPolys(QIL_POINTF o, double xLen, double yLen, double deg)
@@ -327,7 +326,7 @@ void ApplyDrag(Display& d, QIL_POINTF to)
         case NODE_RT: u1 = u; v0 = v; break;
         case NODE_LB: u0 = u; v1 = v; break;
         case NODE_RB: u1 = u; v1 = v; break;
-        case NODE_ARC: s.ang = atan2(-(q.y - c.y), q.x - c.x) * 180 / PI; return;
+        case NODE_ARC: s.ang = atan2(-(q.y - c.y), q.x - c.x) * 180 / CV_PI; return;
         default: move(); return;
         }
         s.rect = RectFromLocal(c, a, std::min(u0, u1), std::max(u0, u1), std::min(v0, v1), std::max(v0, v1));
@@ -340,7 +339,7 @@ void ApplyDrag(Display& d, QIL_POINTF to)
     case GT_AXISXY:
         if (g.nodeType == NODE_ARC)
         {
-            if (!(s.attrib & ATTRIB_DISABLE_ROTATE)) s.ang = atan2(-(q.y - o.pt.y), q.x - o.pt.x) * 180 / PI;
+            if (!(s.attrib & ATTRIB_DISABLE_ROTATE)) s.ang = atan2(-(q.y - o.pt.y), q.x - o.pt.x) * 180 / CV_PI;
             if (!(s.attrib & ATTRIB_DISABLE_CHANGESIZE)) s.xLen = Dist(q, o.pt);
         }
         else if (g.nodeType == NODE_DOWN)
@@ -464,7 +463,7 @@ QIL_API int QIL_GetDisplayImageCopy(QID id, QID* image)
 QIL_API int QIL_StartLive(QID id) { DISPLAY(id); d->live = true; return Q_ERR_SUCCESS; }
 QIL_API int QIL_StopLive(QID id) { DISPLAY(id); d->live = false; return Q_ERR_SUCCESS; }
 
-// the renderer is not rebuilt: nothing is drawn
+// nothing is drawn
 QIL_API int QIL_ShowDisplayToDC(QID id, void*, int, int) { DISPLAY(id); return Q_ERR_SUCCESS; }
 
 // a camera hands its latest frame to the display mounted on it: shown while the display is live

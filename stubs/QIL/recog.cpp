@@ -256,10 +256,10 @@ QIL_API int QIL_SearchChessboardLine(QID imageid, QIL_RECT roi, int nMaxLineW, i
     cv::Scharr(g, gx, CV_32F, 1, 0);
     cv::Scharr(g, gy, CV_32F, 0, 1);
     int hw = nMaxLineW / 2, hh = nMaxLineH / 2;
-    cv::Rect win2 = cv::Rect((int)std::lround(p.x) - hw, (int)std::lround(p.y) - hh, 2 * hw + 1, 2 * hh + 1) & cv::Rect(0, 0, g.cols, g.rows);
+    cv::Rect angleWin = cv::Rect((int)std::lround(p.x) - hw, (int)std::lround(p.y) - hh, 2 * hw + 1, 2 * hh + 1) & cv::Rect(0, 0, g.cols, g.rows);
     double sc = 0, ss = 0;
-    for (int y = win2.y; y < win2.y + win2.height; ++y)
-        for (int x = win2.x; x < win2.x + win2.width; ++x)
+    for (int y = angleWin.y; y < angleWin.y + angleWin.height; ++y)
+        for (int x = angleWin.x; x < angleWin.x + angleWin.width; ++x)
         {
             double dx = gx.at<float>(y, x), dy = gy.at<float>(y, x), m2 = dx * dx + dy * dy;
             double a = std::atan2(dy, dx);
@@ -270,8 +270,8 @@ QIL_API int QIL_SearchChessboardLine(QID imageid, QIL_RECT roi, int nMaxLineW, i
     // score: normalised correlation with the ideal crossing (sign of u times sign of v in the lines' frame)
     double ca = std::cos(ang), sa = std::sin(ang), sv = 0, svv = 0, st = 0, stt = 0, sxt = 0;
     int n = 0;
-    for (int y = win2.y; y < win2.y + win2.height; ++y)
-        for (int x = win2.x; x < win2.x + win2.width; ++x)
+    for (int y = angleWin.y; y < angleWin.y + angleWin.height; ++y)
+        for (int x = angleWin.x; x < angleWin.x + angleWin.width; ++x)
         {
             double u = (x - p.x) * ca + (y - p.y) * sa, v = -(x - p.x) * sa + (y - p.y) * ca;
             if (std::fabs(u) < 1 || std::fabs(v) < 1) continue;

@@ -18,7 +18,6 @@
 
 namespace
 {
-const double kPi = 3.14159265358979323846;
 
 struct MPt { float x, y, gx, gy; };
 struct Level { std::vector<MPt> pts; double radius = 0; };
@@ -256,8 +255,8 @@ bool DrawModel(int type, double p1, double p2, double p3, double p4, const Searc
     p.smoothness = 50;
     auto curves = TraceCurves(EdgeMap(img, cv::Mat(), p));
     if (!BuildModel(img, curves, c, p, true, m)) return false;
-    for (auto& cv_ : m.curves)
-        for (auto& q : cv_) q -= cv::Point2f((float)c.x, (float)c.y);   // curves relative to the centre
+    for (auto& curve : m.curves)
+        for (auto& q : curve) q -= cv::Point2f((float)c.x, (float)c.y);   // curves relative to the centre
     m.centre = cv::Point2d(0, 0);
     return true;
 }
@@ -299,7 +298,7 @@ struct Pose
 Pose MakePose(const Level& lv, int stride, double angDeg, double scale)
 {
     Pose ps;
-    double a = angDeg * kPi / 180, c = std::cos(a), s = std::sin(a);
+    double a = angDeg * CV_PI / 180, c = std::cos(a), s = std::sin(a);
     for (auto& q : lv.pts)
     {
         cv::Point2d o = Rot(q.x * scale, q.y * scale, c, s);
@@ -336,7 +335,7 @@ double ScoreSub(const SearchLevel& s, const Level& lv, double bx, double by, dou
 {
     const cv::Mat& mx = raw ? s.rx : s.gx;
     const cv::Mat& my = raw ? s.ry : s.gy;
-    double a = angDeg * kPi / 180, c = std::cos(a), sn = std::sin(a), sum = 0;
+    double a = angDeg * CV_PI / 180, c = std::cos(a), sn = std::sin(a), sum = 0;
     int W = s.gx.cols, H = s.gx.rows;
     for (auto& q : lv.pts)
     {
@@ -397,7 +396,7 @@ std::vector<Found> Search(const Model& m, const cv::Mat& grey, cv::Rect roi, con
         r.height = (int)std::ceil(b.y) - r.y;
         sl[l] = MakeSearchLevel(pyr[l], r, (int)std::ceil(m.lv[l].radius * sHi) + 3, Sigma(p));
     }
-    auto angStep = [&](int l) { return std::min(10.0, std::atan(1.0 / std::max(1.0, m.lv[l].radius)) * 180 / kPi); };
+    auto angStep = [&](int l) { return std::min(10.0, std::atan(1.0 / std::max(1.0, m.lv[l].radius)) * 180 / CV_PI); };
     auto sclStep = [&](int l) { return 1.0 / std::max(2.0, m.lv[l].radius); };
     bool timedOut = false;
     auto late = [&]() {
@@ -500,7 +499,7 @@ std::vector<Found> Search(const Model& m, const cv::Mat& grey, cv::Rect roi, con
         {
             double da = rotationFree ? 0 : angStep(0), ds = sHi > sLo ? sclStep(0) : 0;
             auto f = [&](double x, double y, double a, double sc) { return ScoreSub(s0, m.lv[0], x, y, a, sc, m.anyPolarity, true); };
-            double x0 = bx, y0 = by, a0 = c.ang, s0_ = c.scale;
+            double x0 = bx, y0 = by, a0 = c.ang, scale0 = c.scale;
             for (int round = 0; round < 3; ++round)
             {
                 bx = x0 + 0.5 * Parabola(f(x0 - 1, by, c.ang, c.scale), f(x0, by, c.ang, c.scale), f(x0 + 1, by, c.ang, c.scale));
@@ -508,7 +507,7 @@ std::vector<Found> Search(const Model& m, const cv::Mat& grey, cv::Rect roi, con
                 if (da > 0)
                     c.ang = std::max(aLo, std::min(aHi, a0 + 0.5 * da * Parabola(f(bx, by, a0 - da, c.scale), f(bx, by, a0, c.scale), f(bx, by, a0 + da, c.scale))));
                 if (ds > 0)
-                    c.scale = std::max(sLo, std::min(sHi, s0_ + 0.5 * ds * Parabola(f(bx, by, c.ang, s0_ - ds), f(bx, by, c.ang, s0_), f(bx, by, c.ang, s0_ + ds))));
+                    c.scale = std::max(sLo, std::min(sHi, scale0 + 0.5 * ds * Parabola(f(bx, by, c.ang, scale0 - ds), f(bx, by, c.ang, scale0), f(bx, by, c.ang, scale0 + ds))));
             }
         }
         c.score = ScoreSub(s0, m.lv[0], bx, by, c.ang, c.scale, m.anyPolarity);
@@ -561,7 +560,7 @@ QIL_POINTF Origin(SearchTool* t)
 // the train region (the rotated rect, straightened) cut out of an image
 cv::Mat AffineCut(const cv::Mat& src, QIL_RECTF r, double angDeg)
 {
-    double a = angDeg * kPi / 180, c = std::cos(a), s = std::sin(a);
+    double a = angDeg * CV_PI / 180, c = std::cos(a), s = std::sin(a);
     double cx = r.x + r.w / 2, cy = r.y + r.h / 2;
     // output (u,v) -> input centre + Rot((u - w/2, v - h/2))
     cv::Mat M = (cv::Mat_<double>(2, 3) << c, s, cx - c * r.w / 2 - s * r.h / 2 + c * 0.5 + s * 0.5 - 0.5,
@@ -575,7 +574,7 @@ cv::Mat AffineCut(const cv::Mat& src, QIL_RECTF r, double angDeg)
 cv::Mat RegionMask(cv::Size size, QIL_RECTF r, double angDeg)
 {
     cv::Mat mask = cv::Mat::zeros(size, CV_8UC1);
-    double a = angDeg * kPi / 180, c = std::cos(a), s = std::sin(a);
+    double a = angDeg * CV_PI / 180, c = std::cos(a), s = std::sin(a);
     double cx = r.x + r.w / 2, cy = r.y + r.h / 2;
     std::vector<cv::Point> pp;
     for (auto k : { cv::Point2d(-r.w / 2, -r.h / 2), cv::Point2d(r.w / 2, -r.h / 2), cv::Point2d(r.w / 2, r.h / 2), cv::Point2d(-r.w / 2, r.h / 2) })
@@ -605,7 +604,7 @@ void SetContour(SearchTool* t, const std::vector<std::vector<cv::Point2f>>& curv
 // map a point of the pattern frame through result r
 QIL_POINTF MapPt(SearchTool* t, const CQilSearchResult& r, QIL_POINTF p)
 {
-    double a = r.fAngle * kPi / 180;
+    double a = r.fAngle * CV_PI / 180;
     cv::Point2d d = Rot((p.x - t->ref.x) * r.fScale, (p.y - t->ref.y) * r.fScale, std::cos(a), std::sin(a));
     return QIL_POINTF{ r.fOriginX + d.x, r.fOriginY + d.y };
 }
@@ -976,7 +975,7 @@ QIL_API int QIL_SearchToolRun(QID id)
     {
         // f is where the model centre lies; the origin is the pattern's reference point mapped the same way
         CQilSearchResult r{ f.score, f.ang, f.scale, f.x, f.y };
-        double a = f.ang * kPi / 180;
+        double a = f.ang * CV_PI / 180;
         cv::Point2d d = Rot((t->ref.x - t->model.centre.x) * f.scale, (t->ref.y - t->model.centre.y) * f.scale, std::cos(a), std::sin(a));
         r.fOriginX = f.x + d.x;
         r.fOriginY = f.y + d.y;

@@ -40,7 +40,7 @@ namespace PelviLio.Tests
         // the next frame of the camera: its size and its bytes (rows padded to 4)
         private static byte[] Frame(QilCamera cam, bool bNext, out int w, out int h)
         {
-            QIL_ID img = bNext ? cam.GetImage(true) : cam.GetImage(false);
+            QIL_ID img = cam.GetImage(bNext);
             Assert.NotEqual(0L, (long)img);
             w = QilDll.QIL_GetImageWidth(img);
             h = QilDll.QIL_GetImageHeight(img);

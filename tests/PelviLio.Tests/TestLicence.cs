@@ -8,7 +8,7 @@ namespace PelviLio.Tests
 {
     /// <summary>
     /// Tests begin behind the licence check: QilDll.Open refuses here, so a test that needs a working
-    /// tool sets QilDll's private m_bEnable for its own run and resets it after (DESIGN.md, "Licence").
+    /// tool sets QilDll's private m_bEnable for its own run and resets it after.
     /// </summary>
     public sealed class BehindLicence : IDisposable
     {
