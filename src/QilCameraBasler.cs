@@ -25,7 +25,7 @@ namespace PelviLio
                     System.Windows.Forms.MessageBox.Show("Open camera failed!" + nameCamera, "Error", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
                     return;
                 }
-                QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(m_cameraId, nameCamera, 2448, 2048, 8);
+                QilDll.QIL_OpenCamera2(m_cameraId, nameCamera, 2448, 2048, 8);
             }
             string strErr = null;
             if (!SearchCamera(nCameraIndex, out strErr))

@@ -29,63 +29,63 @@ namespace PelviLio
 
                 if (strType == "")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 2448, 2048, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 2448, 2048, 8);
                 }
                 if (strType == "_CA050")
                 {
                     this.m_nWinth = 2448;
                     this.m_nHeight = 2048;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CA020")
                 {
                     this.m_nWinth = 1920;
                     this.m_nHeight = 1200;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CA013")
                 {
                     this.m_nWinth = 1280;
                     this.m_nHeight = 1024;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CA013_CCD")
                 {
                     this.m_nWinth = 1280;
                     this.m_nHeight = 960;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_DALSA_1920")
                 {
                     this.m_nWinth = 1936;
                     this.m_nHeight = 1216;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_DALSA_2020")
                 {
                     this.m_nWinth = 2048;
                     this.m_nHeight = 1536;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CA003")
                 {
                     this.m_nWinth = 672;
                     this.m_nHeight = 512;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CA050_4")
                 {
                     this.m_nWinth = 612;
                     this.m_nHeight = 512;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                     this.m_nPixelBinning = 4;
                 }
                 else if (strType == "_CA050_2")
@@ -93,7 +93,7 @@ namespace PelviLio
                     this.m_nWinth = 1224;
                     this.m_nHeight = 1024;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                     this.m_nPixelBinning = 2;
                 }
                 else if (strType == "_CA050_4_A")
@@ -101,7 +101,7 @@ namespace PelviLio
                     this.m_nWinth = 612;
                     this.m_nHeight = 512;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
 
                     this.m_bAoiMode = true;
                     this.m_nAoiW = 612;
@@ -114,7 +114,7 @@ namespace PelviLio
                     this.m_nWinth = 1224;
                     this.m_nHeight = 1024;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
 
                     this.m_bAoiMode = true;
                     this.m_nAoiW = 1224;
@@ -127,49 +127,49 @@ namespace PelviLio
                     this.m_nWinth = 2592;
                     this.m_nHeight = 1944;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CE100_C")
                 {
                     this.m_nWinth = 3840;
                     this.m_nHeight = 2748;
                     this.m_nBitCount = 24;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CE100")
                 {
                     this.m_nWinth = 3840;
                     this.m_nHeight = 2748;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CE120")
                 {
                     this.m_nWinth = 4024;
                     this.m_nHeight = 3036;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CE200")
                 {
                     this.m_nWinth = 5472;
                     this.m_nHeight = 3648;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CH290")
                 {
                     this.m_nWinth = 6576;
                     this.m_nHeight = 4384;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
                 else if (strType == "_CS060")
                 {
                     this.m_nWinth = 3072;
                     this.m_nHeight = 2048;
                     this.m_nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, this.m_nWinth, this.m_nHeight, this.m_nBitCount);
                 }
             }
 
@@ -485,7 +485,7 @@ namespace PelviLio
             {
                 m_pOperator.SetEnumValue("ExposureAuto", 0);
                 int nValue = value;
-                int nRet = m_pOperator.SetFloatValue("ExposureTime", nValue*100);
+                m_pOperator.SetFloatValue("ExposureTime", nValue*100);
             }
         }
         public override bool AutoExposureOnce()
@@ -618,7 +618,7 @@ namespace PelviLio
             {
                 int nValue = value;
                 m_pOperator.SetEnumValue("GainAuto", 0);
-                int nRet = m_pOperator.SetFloatValue("Gain", nValue);
+                m_pOperator.SetFloatValue("Gain", nValue);
             }
         }
         public override int Contrast
@@ -650,7 +650,7 @@ namespace PelviLio
                 {
                     fValue=nContrast/128.0f;
                 }
-                int nRet = m_pOperator.SetFloatValue("Gamma", fValue);
+                m_pOperator.SetFloatValue("Gamma", fValue);
             }
         }
         #endregion

@@ -41,50 +41,50 @@ namespace PelviLio
 
                 if (strType == "_MVC050")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 2592, 1944, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 2592, 1944, 8);
                 }
                 if (strType == "_MVC013")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 1280, 1024, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 1280, 1024, 8);
                 }
                 else if (strType == "_CA050")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 2448, 2048, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 2448, 2048, 8);
                 }
                 else if (strType == "_CA020")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 1920, 1200, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 1920, 1200, 8);
                 }
                 else if (strType == "_CA013")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 1280, 1024, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 1280, 1024, 8);
                 }
                 else if (strType == "_CE120")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 4024, 3036, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 4024, 3036, 8);
                 }
                 else if (strType == "_CE100_C")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 3840, 2748, 24);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 3840, 2748, 24);
                 }
                 else if (strType == "_CE100")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 3840, 2748, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 3840, 2748, 8);
                 }
                 else if (strType == "_CE200")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 5472, 3648, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 5472, 3648, 8);
                 }
                 else if (strType == "_CH290")
                 {
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 6576, 4384, 8);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, 6576, 4384, 8);
                 }
                 else if (strType == "_CS060")
                 {
                     Int32 nWidth = 3072;
                     Int32 nHeight = 2048;
                     Int32 nBitCount = 8;
-                    QilDll.QIL_ERR ret = QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, nWidth, nHeight, nBitCount);
+                    QilDll.QIL_OpenCamera2(this.m_cameraId, nameCamera, nWidth, nHeight, nBitCount);
                 }
                 
                 String strRelativePath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase+"VISUAL" + nCameraIndex.ToString();

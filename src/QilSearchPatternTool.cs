@@ -1991,7 +1991,7 @@ namespace PelviLio
                 }
                 else
                 {
-                    bool bRes = Train();
+                    Train();
                 }
 
                 aFile.Close();
@@ -2149,14 +2149,14 @@ namespace PelviLio
                     QilDll.QIL_ReadContourFromFile(ref edgeId, aFile);
                     if (edgeId != 0)
                     {
-                        bool bRes = Train();
+                        Train();
                         SetTrainEdgeContour(edgeId);
                     }
 
                 }
                 else
                 {
-                    bool bRes = Train();
+                    Train();
                 }
 
                 aFile.Close();

@@ -149,12 +149,12 @@ namespace PelviLio.Extend_Evnora
             RectOriginal.h = SourceHeight;
             if (nTempImageId1 != (QIL_ID)0)
             {
-                QilDll.QIL_ERR errSub1 = QilDll.QIL_GetSubImage(ref nTempImageId2, nTempImageId1, RectOriginal);
+                QilDll.QIL_GetSubImage(ref nTempImageId2, nTempImageId1, RectOriginal);
                 QilDll.QIL_FreeImage(nTempImageId1);
             }
             else
             {
-                QilDll.QIL_ERR errSub1 = QilDll.QIL_GetSubImage(ref nTempImageId2, BackgroundImage, RectOriginal);
+                QilDll.QIL_GetSubImage(ref nTempImageId2, BackgroundImage, RectOriginal);
             }
 
             byte[] PartA = QilDll.QIL_GetImageBitsBuf(SourceImage);
@@ -241,7 +241,7 @@ namespace PelviLio.Extend_Evnora
             {
                 dst_buff[k] = tMap[src_buff[k]];
             }
-            QilDll.QIL_ERR errCreate = QilDll.QIL_CreateImage(Width, Height, Bitcount, dst_buff, ref tTempImage);
+            QilDll.QIL_CreateImage(Width, Height, Bitcount, dst_buff, ref tTempImage);
             return tTempImage;
         }
 
@@ -331,7 +331,7 @@ namespace PelviLio.Extend_Evnora
 
 
             src_buff = GetImage1D(SourceData, Width, ScanWidth, Height);
-            QilDll.QIL_ERR errCreate = QilDll.QIL_CreateImage(Width, Height, 8, src_buff, ref tTempImage);
+            QilDll.QIL_CreateImage(Width, Height, 8, src_buff, ref tTempImage);
             return tTempImage;
 
         }
@@ -627,7 +627,7 @@ namespace PelviLio.Extend_Evnora
                     binaryTool.AutoBinary = true;
                     binaryTool.SetInputImage(Temp_Target_SourceImage);
                     QIL_ID tGrayAuto = binaryTool.GetOutputImage();
-                    QilDll.QIL_ERR errCopyAuto = QilDll.QIL_CopyImage(Temp_Target_SourceImage, tGrayAuto);
+                    QilDll.QIL_CopyImage(Temp_Target_SourceImage, tGrayAuto);
                     binaryTool.Dispose();
                     QilDll.QIL_FreeImage(tGrayAuto);
 
